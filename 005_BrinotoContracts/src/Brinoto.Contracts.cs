@@ -32,14 +32,17 @@ namespace Brinoto.Contracts {
     public static bool IsInFlight(ConnectionState state) {
       // States not listed here, including any added later, count as not in flight.
       switch (state) {
-      case ConnectionState.Connecting:
-      case ConnectionState.StartingHelper:
+      case ConnectionState.Preparing:
+      case ConnectionState.Preflighting:
       case ConnectionState.Disconnecting:
-      case ConnectionState.RestoringSystem:
-      case ConnectionState.EmergencyRestore:
+      case ConnectionState.Recovering:
       case ConnectionState.StartingEngine:
-      case ConnectionState.WaitingForProxy:
-      case ConnectionState.VerifyingTraffic:
+      case ConnectionState.WaitingForEngine:
+      case ConnectionState.PreparingNetwork:
+      case ConnectionState.StartingTunnel:
+      case ConnectionState.ConfiguringRoutes:
+      case ConnectionState.ConfiguringDns:
+      case ConnectionState.Verifying:
       case ConnectionState.Reconnecting:
         return true;
 
@@ -377,10 +380,10 @@ namespace Brinoto.Contracts.Transport {
         return IpcRejectionReason.ContractMajorMismatch;
       }
 
-      // Json.NET accepts any integer for an enum, so undefined values are caught here. Unspecified
+      // Json.NET accepts any integer for an enum, so undefined values are caught here. Unknown
       // is a defined member and is rejected explicitly.
       if (!Enum.IsDefined(typeof(IpcMessageKind), envelope.Kind)
-          || envelope.Kind == IpcMessageKind.Unspecified) {
+          || envelope.Kind == IpcMessageKind.Unknown) {
         detail = "The message kind is missing or not a defined value.";
         return IpcRejectionReason.InvalidKind;
       }
