@@ -117,7 +117,10 @@ namespace Brinoto.Engines
         CipherNotImplemented = 7,
 
         /// <summary>The capability has not been measured.</summary>
-        Unmeasured = 8
+        Unmeasured = 8,
+
+        /// <summary>The engine carries the plan only with a component it does not ship itself.</summary>
+        RequiresExternalComponent = 9
     }
 
     /// <summary>

@@ -116,6 +116,39 @@ namespace Brinoto.Engines
                 });
         }
 
+        /// <summary>
+        /// What the Xray-core build at <see cref="Xray.XrayEngine.MeasuredVersion"/> was measured
+        /// to carry: the four protocols <see cref="Xray.XrayEngine"/> renders, the transports it
+        /// maps to a stream network, and plain, TLS and Reality security. It has no tunnel
+        /// inbound; sing-box provides that.
+        /// </summary>
+        public static EngineCapabilities CreateForXray()
+        {
+            return new EngineCapabilities(
+                new[]
+                {
+                    ProxyProtocol.Vless,
+                    ProxyProtocol.Vmess,
+                    ProxyProtocol.Trojan,
+                    ProxyProtocol.Shadowsocks,
+                },
+                new[]
+                {
+                    TransportKind.Tcp,
+                    TransportKind.WebSocket,
+                    TransportKind.Grpc,
+                    TransportKind.Http2,
+                    TransportKind.HttpUpgrade,
+                    TransportKind.Kcp,
+                },
+                // None is listed so that a profile with no security layer is carried rather than
+                // refused at the security check.
+                new[] { SecurityKind.None, SecurityKind.Tls, SecurityKind.Reality },
+                ShadowsocksMethodCatalog.CreateForXray(),
+                false,
+                CapabilityConfidence.Measured);
+        }
+
         public bool Supports(ProxyProtocol protocol)
         {
             // Membership only; an empty set makes every query false.

@@ -18,7 +18,7 @@ namespace Brinoto.Engines
 
             // Checked first, so an unmeasured build never reaches a Supported verdict whatever its
             // sets contain.
-            if (capabilities.Confidence == CapabilityConfidence.Unmeasured)
+            if (capabilities.Confidence == CapabilityConfidence.Unverified)
             {
                 return new EngineCompatibilityResult(
                     EngineCompatibilityVerdict.Unmeasured,

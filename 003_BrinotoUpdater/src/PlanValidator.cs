@@ -91,7 +91,7 @@ namespace Brinoto.Updater
             // cannot claim an upgrade that policy would not offer.
             UpdateEvaluation evaluation = UpdateReleasePolicy.Evaluate(
                 UpdateManifestParser.Parse(plan.ManifestDocument), installed, publicKey, fingerprint);
-            if (evaluation.Kind != UpdateEvaluationKind.UpdateAvailable || evaluation.Offer == null)
+            if (evaluation.Kind != UpdateEvaluationKind.Available || evaluation.Offer == null)
             {
                 return evaluation.Error ?? new BrinotoError(ErrorCode.UpdateInstallFailed,
                     "The plan does not name a release this program would install.");

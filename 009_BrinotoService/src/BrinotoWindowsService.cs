@@ -1,4 +1,5 @@
 using System.ServiceProcess;
+using Brinoto.Platform.Network;
 
 namespace Brinoto.Service
 {
@@ -16,6 +17,7 @@ namespace Brinoto.Service
             CanStop = true;
             CanPauseAndContinue = false;
             CanShutdown = true;
+            CanHandlePowerEvent = true;
             AutoLog = true;
         }
 
@@ -23,6 +25,30 @@ namespace Brinoto.Service
         {
             _host = new ServiceHost();
             _host.Start(waitForPipe: true);
+        }
+
+        /// <summary>
+        /// Hands sleep and wake to the host, which re-checks the connection after a resume.
+        /// </summary>
+        protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus)
+        {
+            ServiceHost host = _host;
+            if (host != null)
+            {
+                switch (powerStatus)
+                {
+                    case PowerBroadcastStatus.Suspend:
+                        host.ReportPowerTransition(PowerTransition.Suspending);
+                        break;
+                    // Every wake brings ResumeAutomatic; ResumeSuspend follows it only when
+                    // someone is at the machine, so it is not reported a second time.
+                    case PowerBroadcastStatus.ResumeAutomatic:
+                    case PowerBroadcastStatus.ResumeCritical:
+                        host.ReportPowerTransition(PowerTransition.Resumed);
+                        break;
+                }
+            }
+            return true;
         }
 
         protected override void OnStop()

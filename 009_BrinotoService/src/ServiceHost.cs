@@ -159,7 +159,11 @@ namespace Brinoto.Service
         /// the coordinator and the recovery manager, and reads the DNS registry from the stores, so
         /// it must come after all three steps.
         /// </summary>
-        public void Start(bool withFileLog = true)
+        /// <param name="withFileLog">False for a run that owns no data root: no log file, journal,
+        /// stored servers or updates.</param>
+        /// <param name="waitForPipe">True to return only once the pipe accepts clients, as the
+        /// service start does.</param>
+        public void Start(bool withFileLog = true, bool waitForPipe = false)
         {
             if (_server != null)
             {
@@ -248,6 +252,10 @@ namespace Brinoto.Service
             // IpcServer's code settles that; here it is 8.
             _server = new IpcServer(_pipeName, dispatcher, _policy, _hub, _logger, 8);
             _server.Start();
+            if (waitForPipe && !_server.WaitUntilListening(TimeSpan.FromSeconds(10)))
+            {
+                _logger.Warning("The IPC pipe did not come up in time", new LogField("pipe", _pipeName));
+            }
         }
 
         /// <summary>
@@ -472,7 +480,7 @@ namespace Brinoto.Service
             }
             _logger?.Information("The network changed", new LogField("kind", e.Kind),
                 new LogField("coalesced", e.Coalesced), new LogField("available", e.NetworkAvailable));
-            connections.NotifyEnvironmentChanged(Brinoto.Contracts.Messages.AnnouncementKind.NetworkChanged);
+            connections.NotifyEnvironmentChanged(Brinoto.Contracts.Messages.AnnouncementKind.RebuildingAfterNetworkChange);
         }
 
         private void OnPowerChanged(object? sender, PowerEventArgs e)
@@ -491,7 +499,7 @@ namespace Brinoto.Service
             // A suspend can take the adapters down without a route change, so re-evaluate
             // unconditionally rather than waiting on the trigger path.
             _networkWatcher?.RequestReevaluation();
-            connections.NotifyEnvironmentChanged(Brinoto.Contracts.Messages.AnnouncementKind.PowerResumed);
+            connections.NotifyEnvironmentChanged(Brinoto.Contracts.Messages.AnnouncementKind.RebuildingAfterResume);
         }
 
         private void OnConnectionProgress(object? sender, Brinoto.Contracts.Messages.ConnectionProgressEvent progress)

@@ -269,7 +269,7 @@ namespace Brinoto.Engines.Xray
 
             switch (profile.Transport.Kind)
             {
-                case TransportKind.Websocket:
+                case TransportKind.WebSocket:
                     stream["wsSettings"] = BuildWebSocketSettings(profile.Transport);
                     anyField = true;
                     break;
@@ -277,7 +277,7 @@ namespace Brinoto.Engines.Xray
                     stream["grpcSettings"] = BuildGrpcSettings(profile.Transport);
                     anyField = true;
                     break;
-                case TransportKind.Http:
+                case TransportKind.Http2:
                     stream["httpSettings"] = BuildHttpSettings(profile.Transport);
                     anyField = true;
                     break;
@@ -311,13 +311,13 @@ namespace Brinoto.Engines.Xray
             switch (kind)
             {
                 case TransportKind.Tcp: return "tcp";
-                case TransportKind.Websocket: return "ws";
+                case TransportKind.WebSocket: return "ws";
                 case TransportKind.Grpc: return "grpc";
-                case TransportKind.Http: return "http";
+                case TransportKind.Http2: return "http";
                 case TransportKind.HttpUpgrade: return "httpupgrade";
                 // The KCP kind maps only the network name; the switch below adds no extra settings
                 // block for it.
-                case TransportKind.KcpMuxCool: return "kcp";
+                case TransportKind.Kcp: return "kcp";
                 default: return null;
             }
         }

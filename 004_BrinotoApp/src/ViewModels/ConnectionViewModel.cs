@@ -89,9 +89,9 @@ namespace Brinoto.App.ViewModels
                 if (_stopping)
                 {
                     // During a stop, the stage is shown only once the report has reached
-                    // Disconnecting or Cancelling. Before that the line stays blank, so it does
+                    // Disconnecting. Before that the line stays blank, so it does
                     // not show the stage being abandoned.
-                    return _report.State == ConnectionState.Disconnecting || _report.State == ConnectionState.Cancelling
+                    return _report.State == ConnectionState.Disconnecting
                         ? _loc.Get(TextKeys.State(_report.State), TextKeys.State_Unknown)
                         : string.Empty;
                 }
@@ -146,18 +146,18 @@ namespace Brinoto.App.ViewModels
                 if (_submitting || _stopping) { return true; }
                 switch (_report.State)
                 {
-                    case ConnectionState.Switching:
-                    case ConnectionState.Connecting:
-                    case ConnectionState.Preflight:
-                    case ConnectionState.LoadingRoute:
+                    case ConnectionState.Preparing:
+                    case ConnectionState.Preflighting:
+                    case ConnectionState.WaitingForEngine:
+                    case ConnectionState.PreparingNetwork:
                     case ConnectionState.StartingEngine:
-                    case ConnectionState.WaitingForSafety:
-                    case ConnectionState.Protecting:
+                    case ConnectionState.StartingTunnel:
+                    case ConnectionState.ConfiguringRoutes:
+                    case ConnectionState.ConfiguringDns:
                     case ConnectionState.Verifying:
                     case ConnectionState.Disconnecting:
-                    case ConnectionState.Cancelling:
                     case ConnectionState.Reconnecting:
-                    case ConnectionState.RestoringSettings:
+                    case ConnectionState.Recovering:
                         return true;
                     default:
                         return false;
@@ -182,19 +182,19 @@ namespace Brinoto.App.ViewModels
                     case ConnectionState.Reconnecting:
                         return PrimaryAction.Disconnect;
                     case ConnectionState.Disconnecting:
-                    case ConnectionState.Cancelling:
                         return PrimaryAction.Wait;
                     case ConnectionState.RecoveryRequired:
                         return PrimaryAction.PutSettingsBack;
-                    case ConnectionState.Connecting:
-                    case ConnectionState.Switching:
-                    case ConnectionState.Preflight:
-                    case ConnectionState.LoadingRoute:
+                    case ConnectionState.Preparing:
+                    case ConnectionState.Preflighting:
+                    case ConnectionState.WaitingForEngine:
+                    case ConnectionState.PreparingNetwork:
                     case ConnectionState.StartingEngine:
-                    case ConnectionState.WaitingForSafety:
-                    case ConnectionState.Protecting:
+                    case ConnectionState.StartingTunnel:
+                    case ConnectionState.ConfiguringRoutes:
+                    case ConnectionState.ConfiguringDns:
                     case ConnectionState.Verifying:
-                    case ConnectionState.RestoringSettings:
+                    case ConnectionState.Recovering:
                         return PrimaryAction.Cancel;
                     default:
                         return PrimaryAction.Connect;
@@ -278,9 +278,9 @@ namespace Brinoto.App.ViewModels
 
         public void SetSelection(ProfileSummary profile)
         {
-            // A profile marked TooNew cannot be connected, so it counts as having nothing to
+            // A profile marked Unsupported cannot be connected, so it counts as having nothing to
             // select, and CanAct stays false for Connect.
-            _canSelectProfile = profile != null && profile.Compatibility != ProfileCompatibility.TooNew;
+            _canSelectProfile = profile != null && profile.Compatibility != ProfileCompatibility.Unsupported;
             // While online or busy, the displayed name belongs to the live connection, so a new
             // selection changes what Connect can do but not the labels.
             if (!IsOnline && !IsBusy)
@@ -525,13 +525,13 @@ namespace Brinoto.App.ViewModels
             get
             {
                 if (_serviceNotRunning) { return ConnectionProblem.ServiceNotRunning; }
-                if (_report.LastFailure == null) { return ConnectionProblem.NotConnected; }
+                if (_report.LastFailure == null) { return ConnectionProblem.Unknown; }
                 int raw = _report.LastFailure.Problem;
                 // Numbers the service sends that this enum does not define fall back to
-                // NotConnected instead of casting to an unnamed value.
+                // Unknown instead of casting to an unnamed value.
                 return Enum.IsDefined(typeof(ConnectionProblem), raw)
                     ? (ConnectionProblem)raw
-                    : ConnectionProblem.NotConnected;
+                    : ConnectionProblem.Unknown;
             }
         }
 
@@ -698,8 +698,7 @@ namespace Brinoto.App.ViewModels
         {
             // The comparison is ordinal and case-sensitive, so only these exact code names count
             // as cancellations.
-            return string.Equals(codeName, "ConnectionCancelled", StringComparison.Ordinal)
-                || string.Equals(codeName, "TransactionCancelled", StringComparison.Ordinal);
+            return string.Equals(codeName, "OperationCancelled", StringComparison.Ordinal);
         }
 
         // ------------------------------------------------------------------ test
@@ -783,7 +782,7 @@ namespace Brinoto.App.ViewModels
                 return text;
             }
             // A timeout has a better sentence than the general failed-test text.
-            if (string.Equals(response.FailureCodeName, "ConnectionTimedOut", StringComparison.Ordinal))
+            if (string.Equals(response.FailureCodeName, "ConnectionTestTimedOut", StringComparison.Ordinal))
             {
                 return _loc.Format(TextKeys.Test_Timeout, response.TimeoutSeconds.ToString("0", CultureInfo.InvariantCulture));
             }

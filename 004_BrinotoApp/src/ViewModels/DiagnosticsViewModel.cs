@@ -198,10 +198,10 @@ namespace Brinoto.App.ViewModels
                 case NetworkRepairOutcome.AlreadyClean:
                     SetRepairText(_loc.Get("Repair_AlreadyClean"), NoticeSeverity.Information);
                     break;
-                case NetworkRepairOutcome.OwnershipChanged:
+                case NetworkRepairOutcome.SkippedOwnershipChanged:
                     SetRepairText(_loc.Format("Repair_OwnershipChanged", response.Conflicts), NoticeSeverity.Warning);
                     break;
-                case NetworkRepairOutcome.PartialConflict:
+                case NetworkRepairOutcome.Conflict:
                     SetRepairText(_loc.Format("Repair_Conflict", response.Restored, response.Conflicts), NoticeSeverity.Warning);
                     break;
                 // Any outcome not listed, including ones added later to the enum, shows as a

@@ -47,9 +47,9 @@ namespace Brinoto.App.ViewModels
             // Every protocol whose lookups the session can actually carry, plus Automatic. The list
             // is the same whatever the service reports, so it is built where the names are.
             _transports.Add(new DnsTransportViewModel(DnsTransportPreference.Automatic, loc));
-            _transports.Add(new DnsTransportViewModel(DnsTransportPreference.ForceDoT, loc));
-            _transports.Add(new DnsTransportViewModel(DnsTransportPreference.ForceDoH, loc));
-            _transports.Add(new DnsTransportViewModel(DnsTransportPreference.ForceUdp, loc));
+            _transports.Add(new DnsTransportViewModel(DnsTransportPreference.Udp, loc));
+            _transports.Add(new DnsTransportViewModel(DnsTransportPreference.Tcp, loc));
+            _transports.Add(new DnsTransportViewModel(DnsTransportPreference.UdpThenTcp, loc));
             // Automatic is first, and FindTransport falls back to index 0, so it must stay at the
             // head of the list.
             _selectedTransport = _transports[0];
@@ -148,7 +148,7 @@ namespace Brinoto.App.ViewModels
         }
 
         /// <summary>
-        /// Saves a chosen way of resolving. <see cref="DnsPreferenceMode.NetworkProvided"/> is not
+        /// Saves a chosen way of resolving. <see cref="DnsPreferenceMode.NetworkDns"/> is not
         /// silent: it is put to the person first, as what lookups are used is no longer the software's.
         /// </summary>
         public async Task SetModeAsync(DnsModeViewModel value)
@@ -160,7 +160,7 @@ namespace Brinoto.App.ViewModels
 
             // Choosing the network's resolvers sends nothing yet; the save waits for
             // ConfirmNetworkDnsAsync.
-            if (value.Mode == DnsPreferenceMode.NetworkProvided)
+            if (value.Mode == DnsPreferenceMode.NetworkDns)
             {
                 _awaitingLeakConfirmation = true;
                 RaiseState();
@@ -255,7 +255,7 @@ namespace Brinoto.App.ViewModels
         public async Task ApplyCustomAsync()
         {
             var primaryVerdict = AddressText.Judge(_customPrimary);
-            if (primaryVerdict != AddressVerdict.Usable)
+            if (primaryVerdict != AddressVerdict.Acceptable)
             {
                 _validationKey = KeyFor(primaryVerdict, true);
                 RaiseState();
@@ -266,7 +266,7 @@ namespace Brinoto.App.ViewModels
             if (!string.IsNullOrWhiteSpace(_customSecondary))
             {
                 var secondaryVerdict = AddressText.Judge(_customSecondary);
-                if (secondaryVerdict != AddressVerdict.Usable)
+                if (secondaryVerdict != AddressVerdict.Acceptable)
                 {
                     _validationKey = KeyFor(secondaryVerdict, false);
                     RaiseState();
@@ -294,7 +294,7 @@ namespace Brinoto.App.ViewModels
         public async Task ConfirmNetworkDnsAsync()
         {
             _awaitingLeakConfirmation = false;
-            await SaveAsync(_saved.ManualEnabled, DnsPreferenceMode.NetworkProvided, null, null, _saved.Transport);
+            await SaveAsync(_saved.ManualEnabled, DnsPreferenceMode.NetworkDns, null, null, _saved.Transport);
         }
 
         private void AbandonNetworkDns()
@@ -372,9 +372,9 @@ namespace Brinoto.App.ViewModels
 
             _modeSignature = signature;
             _modes.Clear();
-            // SafeBypass comes first, which makes it the fallback that Find returns for an unknown
+            // Automatic comes first, which makes it the fallback that Find returns for an unknown
             // mode.
-            _modes.Add(new DnsModeViewModel(DnsPreferenceMode.SafeBypass, _loc, null));
+            _modes.Add(new DnsModeViewModel(DnsPreferenceMode.Automatic, _loc, null));
 
             foreach (var preset in report.Presets)
             {
@@ -382,7 +382,7 @@ namespace Brinoto.App.ViewModels
             }
 
             _modes.Add(new DnsModeViewModel(DnsPreferenceMode.Custom, _loc, null));
-            _modes.Add(new DnsModeViewModel(DnsPreferenceMode.NetworkProvided, _loc, null));
+            _modes.Add(new DnsModeViewModel(DnsPreferenceMode.NetworkDns, _loc, null));
         }
 
         private static string Signature(DnsPreferenceReport report)
@@ -449,8 +449,8 @@ namespace Brinoto.App.ViewModels
             return new DnsPreferenceReport
             {
                 ManualEnabled = false,
-                Mode = DnsPreferenceMode.SafeBypass,
-                EffectiveMode = DnsPreferenceMode.SafeBypass,
+                Mode = DnsPreferenceMode.Automatic,
+                EffectiveMode = DnsPreferenceMode.Automatic,
                 PermitsNetworkDns = false,
                 Transport = DnsTransportPreference.Automatic,
                 EffectiveTransport = DnsTransportPreference.Automatic,

@@ -562,7 +562,7 @@ namespace Brinoto.App.ViewModels
                 PasswordAction = ActionFor(_clearPassword, ReplacementPassword),
             };
 
-            // The password is sent only with Replace; Keep and Delete send null, so an entered
+            // The password is sent only with Replace; Keep and Clear send null, so an entered
             // value is dropped when deletion is ticked.
             request.Password = request.PasswordAction == SecretAction.Replace ? ReplacementPassword : null;
             request.UserIdAction = ActionFor(_clearUserId, ReplacementUserId);
@@ -579,9 +579,9 @@ namespace Brinoto.App.ViewModels
         /// </summary>
         public static SecretAction ActionFor(bool clear, string replacement)
         {
-            // Delete wins over an entered value: a ticked clear box with text in the field still
+            // Clear wins over an entered value: a ticked clear box with text in the field still
             // deletes.
-            if (clear) return SecretAction.Delete;
+            if (clear) return SecretAction.Clear;
             // Only null or empty means Keep; a value of spaces alone is a replacement and is sent
             // as typed.
             return string.IsNullOrEmpty(replacement) ? SecretAction.Keep : SecretAction.Replace;

@@ -22,6 +22,11 @@ namespace Brinoto.App.ViewModels
         {
             if (subscription == null) throw new ArgumentNullException("subscription");
             _subscription = subscription;
+            // The spinner follows the subscription's own refresh, which starts and ends elsewhere.
+            subscription.PropertyChanged += delegate(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+            {
+                if (e.PropertyName == "IsRefreshing") Raise("IsRefreshing");
+            };
         }
 
         public ProfileGroupViewModel(string subscriptionId, Loc loc)

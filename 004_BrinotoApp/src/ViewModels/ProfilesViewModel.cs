@@ -90,7 +90,7 @@ namespace Brinoto.App.ViewModels
         /// <summary>
         /// Usable, but the engine noticed something worth saying.
         /// </summary>
-        public bool HasWarning { get { return _summary.Compatibility == ProfileCompatibility.Warning; } }
+        public bool HasWarning { get { return _summary.Compatibility == ProfileCompatibility.SupportedWithWarning; } }
 
         public string CompatibilityText
         {
@@ -771,7 +771,7 @@ namespace Brinoto.App.ViewModels
             string codeName = error.CodeName;
             // Code names are compared exactly and case-sensitively. A null error or any other code
             // counts as a real failure.
-            return codeName == "RequestThrottled"
+            return codeName == "RateLimited"
                 || codeName == "RepairAlreadyRunning"
                 || codeName == "EngineBusy";
         }

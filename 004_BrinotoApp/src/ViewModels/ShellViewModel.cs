@@ -63,6 +63,12 @@ namespace Brinoto.App.ViewModels
         private int _statusStale = 1;
         private int _profilesStale = 1;
 
+        /// <summary>
+        /// Set when the service links up, so the lists only InitializeAsync loads (subscriptions,
+        /// DNS, update status) are loaded again when the service came up after start-up.
+        /// </summary>
+        private int _listsStale;
+
         private ServiceLinkState _lastLink;
         private bool _disposed;
 
@@ -284,8 +290,8 @@ namespace Brinoto.App.ViewModels
                     case ConnectionState.Connected: return TrayState.Connected;
                     case ConnectionState.Degraded: return TrayState.Degraded;
                     case ConnectionState.Failed:
-                    case ConnectionState.TimedOut: return TrayState.Problem;
-                    case ConnectionState.Stopped: return TrayState.Disconnected;
+                    case ConnectionState.RecoveryRequired: return TrayState.Problem;
+                    case ConnectionState.Disconnected: return TrayState.Disconnected;
                     default: return TrayState.Working;
                 }
             }
@@ -330,6 +336,13 @@ namespace Brinoto.App.ViewModels
             // first pump after it links.
             if (!IsLinked) { return; }
 
+            // Subscriptions come before profiles, whose headings are built from them.
+            if (Interlocked.Exchange(ref _listsStale, 0) != 0)
+            {
+                await Subscriptions.ReloadAsync().ConfigureAwait(true);
+                await Settings.Dns.ReloadAsync().ConfigureAwait(true);
+                await Update.RefreshAsync().ConfigureAwait(true);
+            }
             // Exchange reads and clears the flag in one step, so a mark set during the reload
             // survives until the next tick.
             if (Interlocked.Exchange(ref _profilesStale, 0) != 0)
@@ -599,6 +612,7 @@ namespace Brinoto.App.ViewModels
             {
                 // The reconnected service may have new profiles or a different status.
                 Interlocked.Exchange(ref _profilesStale, 1);
+                Interlocked.Exchange(ref _listsStale, 1);
                 MarkStatusStale();
             }
             _lastLink = state;
@@ -723,11 +737,11 @@ namespace Brinoto.App.ViewModels
             }
             else if (now == ConnectionState.Failed)
             {
-                // Only a fall into Failed from an up state is a drop. Reaching Stopped after a
+                // Only a fall into Failed from an up state is a drop. Reaching Disconnected after a
                 // disconnect is not announced.
                 var wasUp = previous == ConnectionState.Connected
                     || previous == ConnectionState.Degraded
-                    || previous == ConnectionState.HandedOver;
+                    || previous == ConnectionState.Reconnecting;
                 if (wasUp)
                 {
                     handler(this, new NoticeViewModel(

@@ -129,7 +129,7 @@ namespace Brinoto.App.ViewModels
                 {
                     case UpdateStage.Checking:
                         return _loc.Get("Update_Checking");
-                    case UpdateStage.Available:
+                    case UpdateStage.UpdateAvailable:
                         return _loc.Format("Update_Available", _availableVersion ?? string.Empty);
                     case UpdateStage.Downloading:
                         return _loc.Get("Update_Downloading");
@@ -141,7 +141,7 @@ namespace Brinoto.App.ViewModels
                         return _loc.Get("Update_Installing");
                     case UpdateStage.Restarting:
                         return _loc.Get("Update_Restarting");
-                    case UpdateStage.Error:
+                    case UpdateStage.Failed:
                         return Wording();
                     case UpdateStage.UpToDate:
                         return _justUpdated
@@ -155,7 +155,7 @@ namespace Brinoto.App.ViewModels
 
         public bool HasProblem
         {
-            get { return _stage == UpdateStage.Error; }
+            get { return _stage == UpdateStage.Failed; }
         }
 
         public bool CanCheck
@@ -167,7 +167,7 @@ namespace Brinoto.App.ViewModels
 
         public bool CanDownload
         {
-            get { return _stage == UpdateStage.Available; }
+            get { return _stage == UpdateStage.UpdateAvailable; }
         }
 
         public bool CanInstall
@@ -184,7 +184,7 @@ namespace Brinoto.App.ViewModels
         {
             get
             {
-                return _stage == UpdateStage.Available
+                return _stage == UpdateStage.UpdateAvailable
                     || _stage == UpdateStage.Downloading
                     || _stage == UpdateStage.Verifying
                     || _stage == UpdateStage.ReadyToInstall;
@@ -275,10 +275,10 @@ namespace Brinoto.App.ViewModels
             if (!result.Succeeded)
             {
                 // A failed background check stays silent and leaves the shown stage as it was.
-                // Only a forced check switches to Error.
+                // Only a forced check switches to Failed.
                 if (force)
                 {
-                    _stage = UpdateStage.Error;
+                    _stage = UpdateStage.Failed;
                     _errorName = result.Error == null ? null : result.Error.CodeName;
                     RaiseEverything();
                 }
@@ -324,8 +324,8 @@ namespace Brinoto.App.ViewModels
 
             if (!result.Succeeded)
             {
-                // Any failed command moves the panel to Error, whatever stage it was in.
-                _stage = UpdateStage.Error;
+                // Any failed command moves the panel to Failed, whatever stage it was in.
+                _stage = UpdateStage.Failed;
                 _errorName = result.Error == null ? null : result.Error.CodeName;
                 RaiseEverything();
                 return false;

@@ -19,4 +19,6 @@ public enum AnnouncementKind
     RebuildingAfterResume = 8,
     NetworkDnsInUse = 9,
     RecoveryRequired = 10,
+    /// <summary>IPv6 traffic keeps the machine's own route and does not pass through the tunnel.</summary>
+    Ipv6Bypassed = 11,
 }

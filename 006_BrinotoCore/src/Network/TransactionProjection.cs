@@ -381,7 +381,7 @@ namespace Brinoto.Core.Network
             NetworkStateValue after = Rebuild(stored.AfterAvailability, stored.After, stored.AfterFingerprint, ref intact);
 
             NetworkStateOperation operation = stored.Operation;
-            if (operation == NetworkStateOperation.Unknown)
+            if (operation == NetworkStateOperation.Unspecified)
             {
                 result.AddFault(string.Format(
                     CultureInfo.InvariantCulture,

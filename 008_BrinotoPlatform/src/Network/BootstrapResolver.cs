@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Brinoto.Core.Network;
+using AddressFamily = Brinoto.Core.Network.AddressFamily;
 
 namespace Brinoto.Platform.Network
 {
@@ -64,7 +65,7 @@ namespace Brinoto.Platform.Network
                 {
                     // IPv4 is preferred; the order among remaining addresses is the name
                     // service's.
-                    if (_addresses[i].Family == AddressFamily.V4)
+                    if (_addresses[i].Family == AddressFamily.Ipv4)
                     {
                         return _addresses[i];
                     }

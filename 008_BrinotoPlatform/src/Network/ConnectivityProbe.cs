@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Brinoto.Core.Network;
+using AddressFamily = System.Net.Sockets.AddressFamily;
 
 namespace Brinoto.Platform.Network
 {

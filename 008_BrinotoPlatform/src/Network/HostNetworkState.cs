@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Brinoto.Core.Errors;
 using Brinoto.Core.Network;
+using AddressFamily = System.Net.Sockets.AddressFamily;
 
 namespace Brinoto.Platform.Network
 {

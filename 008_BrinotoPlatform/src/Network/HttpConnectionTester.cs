@@ -64,7 +64,7 @@ namespace Brinoto.Platform.Network
             catch (NotSupportedException)
             {
                 // A scheme WebRequest does not support is reported as a disallowed destination.
-                outcome.Failure = ErrorCode.SubscriptionDestinationDisallowed;
+                outcome.Failure = ErrorCode.ConnectionTestRefused;
                 return outcome;
             }
 
@@ -190,7 +190,7 @@ namespace Brinoto.Platform.Network
             {
                 if (!SubscriptionDestinationPolicy.IsPubliclyRoutable(literal))
                 {
-                    return ErrorCode.SubscriptionDestinationDisallowed;
+                    return ErrorCode.ConnectionTestRefused;
                 }
 
                 return ErrorCode.Success;
@@ -209,7 +209,7 @@ namespace Brinoto.Platform.Network
             }
             catch (ArgumentException)
             {
-                return ErrorCode.SubscriptionDestinationDisallowed;
+                return ErrorCode.ConnectionTestRefused;
             }
 
             // An empty answer is treated like a failed lookup.
@@ -224,7 +224,7 @@ namespace Brinoto.Platform.Network
             {
                 if (!SubscriptionDestinationPolicy.IsPubliclyRoutable(candidate))
                 {
-                    return ErrorCode.SubscriptionDestinationDisallowed;
+                    return ErrorCode.ConnectionTestRefused;
                 }
             }
 

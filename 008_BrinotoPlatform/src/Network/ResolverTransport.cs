@@ -31,7 +31,7 @@ namespace Brinoto.Platform.Network
                 // A negative answer still proves the nominee replied over this transport, so it
                 // counts as reached.
                 return Outcome == ResolverProbeOutcome.Answered
-                    || Outcome == ResolverProbeOutcome.Truncated
+                    || Outcome == ResolverProbeOutcome.AnsweredTruncated
                     || Outcome == ResolverProbeOutcome.NegativeAnswer;
             }
         }

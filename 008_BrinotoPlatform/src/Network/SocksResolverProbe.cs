@@ -430,7 +430,7 @@ namespace Brinoto.Platform.Network
                 case DnsAnswerKind.Answer:
                     return ResolverProbeOutcome.Answered;
                 case DnsAnswerKind.Truncated:
-                    return ResolverProbeOutcome.Truncated;
+                    return ResolverProbeOutcome.AnsweredTruncated;
                 case DnsAnswerKind.Negative:
                     return ResolverProbeOutcome.NegativeAnswer;
                 default:

@@ -229,10 +229,10 @@ namespace Brinoto.Platform.Network
                 {
                     return LookupOutcome.Unreadable;
                 }
-                // The table starts with a row count, padded to pointer size, followed by packed
-                // rows.
+                // The table starts with a row count, padded to 8 bytes (the rows' alignment on
+                // x86 and x64 alike), followed by packed rows.
                 int count = Marshal.ReadInt32(table);
-                IntPtr cursor = IntPtr.Add(table, IntPtr.Size);
+                IntPtr cursor = IntPtr.Add(table, 8);
                 int size = Marshal.SizeOf(typeof(MibIpForwardRow2));
                 for (int i = 0; i < count; i++)
                 {
@@ -294,7 +294,7 @@ namespace Brinoto.Platform.Network
             return value;
         }
 
-        static NetworkAddress ReadAddress(SockaddrInet value)
+        internal static NetworkAddress ReadAddress(SockaddrInet value)
         {
             if (value.Family == NativeMethods.AfInet)
             {

@@ -282,7 +282,7 @@ namespace Brinoto.Service.Connection
                 }
 
                 // The change was ours and inside its window.
-                if (reason == AnnouncementKind.NetworkChanged && _networkMutatedAt != TimeSpan.MinValue && _options.Clock.Elapsed - _networkMutatedAt < _options.Timeouts.OwnNetworkChangeSettling)
+                if (reason == AnnouncementKind.RebuildingAfterNetworkChange && _networkMutatedAt != TimeSpan.MinValue && _options.Clock.Elapsed - _networkMutatedAt < _options.Timeouts.OwnNetworkChangeSettling)
                 {
                     _log.Information("A network change arrived inside Brinoto's own settling window and was not treated as the world moving", new LogField("sinceMutationMs", (int)(_options.Clock.Elapsed - _networkMutatedAt).TotalMilliseconds));
                     return;
@@ -476,11 +476,11 @@ namespace Brinoto.Service.Connection
             // AdvanceAsync returns null when the phase was entered. Anything else is the final
             // answer for this attempt: either the current snapshot for a superseded attempt, or a
             // failure that has already been torn down.
-            if ((await AdvanceAsync(attempt, ConnectionPhase.Starting, metrics).ConfigureAwait(false)) is ConnectionResult result) return result;
+            if ((await AdvanceAsync(attempt, ConnectionPhase.Preparing, metrics).ConfigureAwait(false)) is ConnectionResult result) return result;
 
             lock (_stateGate)
             {
-                // Reset only once Starting has been entered, so a superseded start leaves the
+                // Reset only once Preparing has been entered, so a superseded start leaves the
                 // previous failure and its explanation in place.
                 _profile = profile;
                 _lastFailure = ErrorCode.None;
@@ -502,7 +502,7 @@ namespace Brinoto.Service.Connection
             // arrived meanwhile is only noticed here.
             cancellationToken.ThrowIfCancellationRequested();
 
-            if ((await AdvanceAsync(attempt, ConnectionPhase.PreflightChecking, metrics).ConfigureAwait(false)) is ConnectionResult preflightPhase) return preflightPhase;
+            if ((await AdvanceAsync(attempt, ConnectionPhase.Preflighting, metrics).ConfigureAwait(false)) is ConnectionResult preflightPhase) return preflightPhase;
             var steps = new StepTimer(_options.Clock);
             var engineAdapter = _engine.Engine;
             var preflight = await _preflight.RunAsync(profile, engineAdapter, policy, cancellationToken).ConfigureAwait(false);
@@ -520,7 +520,7 @@ namespace Brinoto.Service.Connection
             RememberProbeTarget(profile, preflight);
             lock (_stateGate) _facts.ProfileValidated = true;
 
-            if ((await AdvanceAsync(attempt, ConnectionPhase.Connecting, metrics).ConfigureAwait(false)) is ConnectionResult connectingPhase) return connectingPhase;
+            if ((await AdvanceAsync(attempt, ConnectionPhase.StartingEngine, metrics).ConfigureAwait(false)) is ConnectionResult connectingPhase) return connectingPhase;
 
             // Engine before the TUN, and the TUN before the routes. A route installed before the
             // engine is listening would blackhole the machine even though the tunnel "came up".
@@ -548,7 +548,7 @@ namespace Brinoto.Service.Connection
             }
 
             // The local listener has to be proven before anything points routes at it.
-            if ((await AdvanceAsync(attempt, ConnectionPhase.VerifyingEngine, metrics).ConfigureAwait(false)) is ConnectionResult engineReady) return engineReady;
+            if ((await AdvanceAsync(attempt, ConnectionPhase.WaitingForEngine, metrics).ConfigureAwait(false)) is ConnectionResult engineReady) return engineReady;
             Report(attempt, SubsystemKind.LocalProxy, SubsystemState.Starting);
             if (!(await WaitForLocalProxyAsync(proxyPort, cancellationToken).ConfigureAwait(false)))
             {
@@ -558,11 +558,11 @@ namespace Brinoto.Service.Connection
             Report(attempt, SubsystemKind.LocalProxy, SubsystemState.Running);
             steps.Mark("socksReady");
 
-            if ((await AdvanceAsync(attempt, ConnectionPhase.VerifyingDns, metrics).ConfigureAwait(false)) is ConnectionResult dnsVerifyingPhase) return dnsVerifyingPhase;
+            if ((await AdvanceAsync(attempt, ConnectionPhase.PreparingNetwork, metrics).ConfigureAwait(false)) is ConnectionResult dnsVerifyingPhase) return dnsVerifyingPhase;
             var underlay = preflight.Underlay ?? _underlay.Read();
             // Only an IPv4 default route is looked for. Without one, the attempt fails here,
             // before the tunnel or any route is set up.
-            var preferred = underlay.PreferredDefaultRoute(Brinoto.Core.Network.AddressFamily.IPv4);
+            var preferred = underlay.PreferredDefaultRoute(Brinoto.Core.Network.AddressFamily.Ipv4);
             if (preferred == null)
             {
                 return await FailAsync(ErrorCode.UnderlayUnavailable, "This computer has no route to the internet.").ConfigureAwait(false);
@@ -587,15 +587,15 @@ namespace Brinoto.Service.Connection
             // precedence over the routing decision.
             if (resolvers.LeakAccepted)
             {
-                Announce(AnnouncementKind.CustomDnsApplied);
+                Announce(AnnouncementKind.NetworkDnsInUse);
             }
             else
             {
-                Announce(resolvers.Decision == ResolverDecision.BootstrapRouted ? AnnouncementKind.DnsBootstrapRouted : AnnouncementKind.DnsBypassed);
+                Announce(resolvers.Decision == ResolverDecision.BootstrapRouted ? AnnouncementKind.ResolversReplaced : AnnouncementKind.ResolversKept);
             }
             lock (_stateGate) _facts.NetworkDnsAccepted = resolvers.LeakAccepted;
 
-            if ((await AdvanceAsync(attempt, ConnectionPhase.ApplyingNetwork, metrics).ConfigureAwait(false)) is ConnectionResult applyingPhase) return applyingPhase;
+            if ((await AdvanceAsync(attempt, ConnectionPhase.StartingTunnel, metrics).ConfigureAwait(false)) is ConnectionResult applyingPhase) return applyingPhase;
 
             Report(attempt, SubsystemKind.Tunnel, SubsystemState.Starting);
             var tunnelSettings = new TunnelSettings { LocalProxyPort = proxyPort };
@@ -647,7 +647,7 @@ namespace Brinoto.Service.Connection
                 _facts.ServerBypassValid = true;
             }
 
-            if ((await AdvanceAsync(attempt, ConnectionPhase.VerifyingRoutes, metrics).ConfigureAwait(false)) is ConnectionResult routesVerifyingPhase) return routesVerifyingPhase;
+            if ((await AdvanceAsync(attempt, ConnectionPhase.ConfiguringRoutes, metrics).ConfigureAwait(false)) is ConnectionResult routesVerifyingPhase) return routesVerifyingPhase;
             Report(attempt, SubsystemKind.Routes, SubsystemState.Starting);
 
             // The steps are announced one at a time, as the transaction actually reaches them,
@@ -659,10 +659,10 @@ namespace Brinoto.Service.Connection
             var phaseRefused = new bool[1];
             planned.Plan.StepStarted = stepId =>
             {
-                // Only steps whose id begins with "dns." move the attempt into ApplyingDns. Every
+                // Only steps whose id begins with "dns." move the attempt into ConfiguringDns. Every
                 // other step leaves the phase unchanged.
                 if (stepId == null || !stepId.StartsWith("dns.", StringComparison.Ordinal)) return;
-                if (SetPhase(attempt, ConnectionPhase.ApplyingDns, metrics) == PhaseChange.Refused)
+                if (SetPhase(attempt, ConnectionPhase.ConfiguringDns, metrics) == PhaseChange.Refused)
                 {
                     // Remembered so that the verification callback rolls the transaction back
                     // instead of committing it.
@@ -702,7 +702,7 @@ namespace Brinoto.Service.Connection
                 // FailAsync then hands it to recovery for release.
                 _transactionId = transaction.TransactionId;
                 // Starts the settling window that NotifyEnvironmentChanged measures against. A
-                // NetworkChanged report shortly after this is taken as the echo of our own
+                // RebuildingAfterNetworkChange report shortly after this is taken as the echo of our own
                 // changes.
                 _networkMutatedAt = _options.Clock.Elapsed;
             }
@@ -710,7 +710,7 @@ namespace Brinoto.Service.Connection
             // A conflict is announced even when the transaction went on to commit.
             if (transaction.HadConflict)
             {
-                Announce(AnnouncementKind.RollbackConflict);
+                Announce(AnnouncementKind.ExternalSettingPreserved);
             }
             if (transaction.State != TransactionState.Committed)
             {
@@ -792,8 +792,8 @@ namespace Brinoto.Service.Connection
             ConnectionPhase phase = Phase;
             // Read before anything is stopped. Afterwards the tunnel reports Stopped either way,
             // and only this value says whether an adapter is expected to vanish.
-            bool ownedAdapter = _tunnel.GetStatus().State != TunnelRunState.Stopped;
-            if (phase == ConnectionPhase.Disconnected && _tunnel.GetStatus().State == TunnelRunState.Stopped)
+            bool ownedAdapter = _tunnel.GetStatus().State != TunnelState.Stopped;
+            if (phase == ConnectionPhase.Disconnected && _tunnel.GetStatus().State == TunnelState.Stopped)
             {
                 // Already disconnected and no tunnel running: there is nothing to tear down.
                 return new ConnectionResult(Snapshot);
@@ -835,7 +835,7 @@ namespace Brinoto.Service.Connection
                 _metrics.RecordRecovery(_options.Clock.Elapsed - releaseStarted);
                 if (outcome.Conflicts > 0)
                 {
-                    Announce(AnnouncementKind.RollbackConflict);
+                    Announce(AnnouncementKind.ExternalSettingPreserved);
                 }
                 // A conflict is not a failure to stop. Only a release that did not succeed makes
                 // the session no longer verifiably clean, and that is decided below.
@@ -920,7 +920,7 @@ namespace Brinoto.Service.Connection
                     _lastDetail = verified.Detail;
                 }
                 _log.Error("A disconnect finished with Brinoto network state still in force", new LogField("from", phase), new LogField("remaining", verified.Detail), new LogField("timing", teardown.Summarise()));
-                Announce(AnnouncementKind.DisconnectCleanupIncomplete);
+                Announce(AnnouncementKind.RecoveryRequired);
                 if (SetPhase(null, ConnectionPhase.RecoveryRequired, null) == PhaseChange.Refused)
                 {
                     _log.Error("The connection could not enter RecoveryRequired", new LogField("from", Phase));
@@ -942,7 +942,7 @@ namespace Brinoto.Service.Connection
         {
             // Only a running tunnel counts as our own leftover; anything else the preflight
             // objects to is left to refuse.
-            if (_tunnel.GetStatus().State == TunnelRunState.Stopped) return false;
+            if (_tunnel.GetStatus().State == TunnelState.Stopped) return false;
             _log.Warning("A tunnel from an earlier session is still standing; releasing it before connecting");
             // Ends in the default Disconnected terminal, inside the gate the caller already holds.
             await DisconnectCoreAsync(AnnouncementKind.None).ConfigureAwait(false);
@@ -974,7 +974,7 @@ namespace Brinoto.Service.Connection
                 actions.Add(released.Succeeded ? "released an earlier session's network changes" : "could not fully release an earlier session's network changes");
             }
 
-            if (_tunnel.GetStatus().State != TunnelRunState.Stopped)
+            if (_tunnel.GetStatus().State != TunnelState.Stopped)
             {
                 _tunnel.Stop();
                 actions.Add("stopped a tunnel that was still running");
@@ -1041,7 +1041,7 @@ namespace Brinoto.Service.Connection
         {
             // While the tunnel still runs, its adapter is expected to stay. No wait happens, and
             // NonePresent is returned without counting.
-            if (_tunnel.GetStatus().State != TunnelRunState.Stopped) return AdapterWait.NonePresent;
+            if (_tunnel.GetStatus().State != TunnelState.Stopped) return AdapterWait.NonePresent;
 
             var waited = Stopwatch.StartNew();
             bool sawOne = false;
@@ -1142,7 +1142,7 @@ namespace Brinoto.Service.Connection
                 remaining.Add("the protocol engine is still running");
             }
             // Any tunnel state other than Stopped is reported as still running.
-            if (_tunnel.GetStatus().State != TunnelRunState.Stopped)
+            if (_tunnel.GetStatus().State != TunnelState.Stopped)
             {
                 remaining.Add("the tunnel process is still running");
             }
@@ -1209,10 +1209,10 @@ namespace Brinoto.Service.Connection
             // Passed as established because a rebuild only starts from a usable connection, so
             // this failure always follows a working session.
             var verdict = _reconnect.Consider(cause, true);
-            if (verdict != null && (verdict.Decision == ReconnectDecision.ScheduleWithBackoff || verdict.Decision == ReconnectDecision.UserActionRequired))
+            if (verdict != null && (verdict.Decision == ReconnectDecision.Retry || verdict.Decision == ReconnectDecision.WaitForNetwork))
             {
                 // The teardown above ended in Failed. Moving back to Reconnecting shows that a
-                // retry is scheduled or is waiting on the user. A refused change here is only
+                // retry is scheduled or is waiting for a network. A refused change here is only
                 // logged inside SetPhase.
                 SetPhase(null, ConnectionPhase.Reconnecting, null);
             }
@@ -1269,9 +1269,9 @@ namespace Brinoto.Service.Connection
             }
 
             _log.Warning("A live connection lost something it depends on; rebuilding");
-            // Reported as NetworkChanged. The settling window in NotifyEnvironmentChanged is not
+            // Reported as RebuildingAfterNetworkChange. The settling window in NotifyEnvironmentChanged is not
             // consulted on this path.
-            Task.Run(() => RebuildAsync(AnnouncementKind.NetworkChanged));
+            Task.Run(() => RebuildAsync(AnnouncementKind.RebuildingAfterNetworkChange));
         }
 
         // ------------------------------------------------------------------ bookkeeping
@@ -1532,7 +1532,7 @@ namespace Brinoto.Service.Connection
                 // Established stays false until this request has connected once. This lets the
                 // coordinator tell a first-connect failure from a drop after a working session.
                 var verdict = _reconnect.Consider(code, established);
-                rescheduled = verdict != null && (verdict.Decision == ReconnectDecision.ScheduleWithBackoff || verdict.Decision == ReconnectDecision.UserActionRequired);
+                rescheduled = verdict != null && (verdict.Decision == ReconnectDecision.Retry || verdict.Decision == ReconnectDecision.WaitForNetwork);
                 if (rescheduled)
                 {
                     // Shown as Reconnecting while a retry waits.
@@ -1671,7 +1671,7 @@ namespace Brinoto.Service.Connection
             var progress = new Brinoto.Contracts.Messages.ConnectionProgressEvent
             {
                 AttemptId = attempt == null ? null : attempt.Id,
-                Stage = phase,
+                Stage = Brinoto.Service.Ipc.ConnectionStatusMapper.ToState(phase),
                 StageName = phase.ToString(),
                 Progress = ProgressOf(phase),
                 AtUtc = DateTime.UtcNow,
@@ -1694,17 +1694,17 @@ namespace Brinoto.Service.Connection
             // as Disconnecting, Failed or Reconnecting, reports 0.
             switch (phase)
             {
-                case ConnectionPhase.Starting: return 0.05;
-                case ConnectionPhase.PreflightChecking: return 0.15;
-                case ConnectionPhase.Connecting: return 0.30;
-                case ConnectionPhase.VerifyingEngine: return 0.40;
-                case ConnectionPhase.VerifyingDns: return 0.50;
-                case ConnectionPhase.ApplyingNetwork: return 0.65;
-                case ConnectionPhase.VerifyingRoutes: return 0.75;
-                case ConnectionPhase.ApplyingDns: return 0.85;
+                case ConnectionPhase.Preparing: return 0.05;
+                case ConnectionPhase.Preflighting: return 0.15;
+                case ConnectionPhase.StartingEngine: return 0.30;
+                case ConnectionPhase.WaitingForEngine: return 0.40;
+                case ConnectionPhase.PreparingNetwork: return 0.50;
+                case ConnectionPhase.StartingTunnel: return 0.65;
+                case ConnectionPhase.ConfiguringRoutes: return 0.75;
+                case ConnectionPhase.ConfiguringDns: return 0.85;
                 case ConnectionPhase.Verifying: return 0.95;
                 case ConnectionPhase.Connected:
-                case ConnectionPhase.ConnectedDegraded:
+                case ConnectionPhase.Degraded:
                     return 1.0;
                 default: return 0.0;
             }

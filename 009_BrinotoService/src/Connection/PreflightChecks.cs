@@ -344,7 +344,7 @@ public sealed class PreflightCoordinator
 		report.Add(new PreflightCheck("networkArrangement", passed: true, code: ErrorCode.None, detail: "Read."));
 
 		// Only an IPv4 default route is looked for, so an IPv6-only machine fails this gate.
-		UnderlayDefaultRoute? route = underlay.PreferredDefaultRoute(AddressFamily.IPv4);
+		UnderlayDefaultRoute? route = underlay.PreferredDefaultRoute(AddressFamily.Ipv4);
 		report.Add(new PreflightCheck(
 			"defaultRoute",
 			passed: route != null,
@@ -431,7 +431,7 @@ public sealed class PreflightCoordinator
 
 	private void CheckResolvers(PreflightReport report, NetworkUnderlay underlay)
 	{
-		UnderlayDefaultRoute? route = underlay.PreferredDefaultRoute(AddressFamily.IPv4);
+		UnderlayDefaultRoute? route = underlay.PreferredDefaultRoute(AddressFamily.Ipv4);
 		if (route == null)
 		{
 			return;

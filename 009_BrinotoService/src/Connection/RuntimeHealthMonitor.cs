@@ -5,24 +5,6 @@ using Brinoto.Diagnostics.Logging;
 
 namespace Brinoto.Service.Connection
 {
-    /// <summary>
-    /// Why the health check reported.
-    /// </summary>
-    public enum HealthTrigger
-    {
-        /// <summary>
-        /// Something the connected invariant depends on was lost, or connectivity
-        /// verification failed past its threshold. Whether this turns into an attempt is
-        /// the coordinator's decision.
-        /// </summary>
-        Critical,
-
-        /// <summary>
-        /// A periodic pass with everything still in place.
-        /// </summary>
-        Periodic
-    }
-
     public sealed class HealthEventArgs : EventArgs
     {
         public HealthEventArgs(HealthTrigger trigger, ConnectionFacts facts)

@@ -4,21 +4,6 @@ using Brinoto.Core.Network;
 namespace Brinoto.Service.Connection
 {
     /// <summary>
-    /// Where the tunnel is: not started, starting, ready to carry traffic, or gone.
-    /// </summary>
-    public enum TunnelState
-    {
-        /// <summary>
-        /// NotStarted is the first value, so a default TunnelState reads as not started.
-        /// </summary>
-        NotStarted,
-        Starting,
-        Ready,
-        Failed,
-        Stopped
-    }
-
-    /// <summary>
     /// A point-in-time view of the tunnel process and the interface it found.
     ///
     /// Immutable, so subscribers receive a snapshot and a late reader can never observe a

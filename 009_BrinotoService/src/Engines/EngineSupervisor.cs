@@ -306,9 +306,9 @@ namespace Brinoto.Service.Engines
             EngineCompatibilityResult compatibility = _engine.Evaluate(plan);
             if (!compatibility.IsUsable)
             {
-                // AppearsUnsupported maps to a feature error; every other unusable verdict means
+                // Unmeasured maps to a feature error; every other unusable verdict means
                 // the engine cannot run the profile.
-                ErrorCode code = compatibility.Verdict == EngineCompatibilityVerdict.AppearsUnsupported
+                ErrorCode code = compatibility.Verdict == EngineCompatibilityVerdict.Unmeasured
                     ? ErrorCode.ProfileFeatureUnsupported
                     : ErrorCode.ProfileUnsupportedByEngine;
                 return Fail(code, compatibility.TechnicalDetail);
@@ -348,7 +348,7 @@ namespace Brinoto.Service.Engines
                 {
                     request.StandardInput = document.Content.Reveal();
                     // Keeping stdin open lets StopCore close it later as the graceful stop signal.
-                    request.KeepStandardInputOpen = _engine.Descriptor.StopStrategy == EngineStopStrategy.GracefulStdin;
+                    request.KeepStandardInputOpen = _engine.Descriptor.StopStrategy == EngineStopStrategy.CloseStandardInput;
                 }
                 else
                 {
@@ -483,11 +483,11 @@ namespace Brinoto.Service.Engines
             {
                 if (process.IsRunning)
                 {
-                    // Only GracefulStdin engines get the stdin close; all others go straight to
+                    // Only CloseStandardInput engines get the stdin close; all others go straight to
                     // Terminate. With default options a stop can take up to 5 s graceful plus 5 s
                     // forced.
                     bool stoppedGracefully = false;
-                    if (_engine.Descriptor.StopStrategy == EngineStopStrategy.GracefulStdin)
+                    if (_engine.Descriptor.StopStrategy == EngineStopStrategy.CloseStandardInput)
                     {
                         process.CloseStandardInput();
                         stoppedGracefully = process.WaitForExit(_options.GracefulStopTimeout);

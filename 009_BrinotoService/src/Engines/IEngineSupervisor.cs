@@ -13,13 +13,4 @@ namespace Brinoto.Service.Engines
         Restarting,
         Failed,
     }
-
-    /// <summary>What the supervisor decided to do about an unexpected exit.</summary>
-    public enum CrashResponse
-    {
-        /// <summary>Respawn, subject to the restart-rate limit.</summary>
-        Restart = 1,
-        /// <summary>Give up and leave the engine in the Failed state.</summary>
-        GiveUp
-    }
 }

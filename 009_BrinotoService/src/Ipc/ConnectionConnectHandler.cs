@@ -42,7 +42,7 @@ namespace Brinoto.Service.Ipc
             if (profile == null)
                 return RequestResult.Failure(ErrorCode.ProfileNotFound, "No stored profile has that identifier.");
 
-            ConnectionResult result = _connections.ConnectAsync(profile, CompatibilityPolicy.Recommended, CancellationToken.None).GetAwaiter().GetResult();
+            ConnectionResult result = _connections.ConnectAsync(profile, CompatibilityPolicy.SecureOnly, CancellationToken.None).GetAwaiter().GetResult();
 
             if (!result.IsConnected)
                 return RequestResult.Failure(result.FailureCode == ErrorCode.None ? ErrorCode.PropagationTimeout : result.FailureCode, result.Detail);

@@ -1,4 +1,5 @@
 using System;
+using Brinoto.Contracts;
 using Brinoto.Contracts.Messages;
 using Brinoto.Core.Connection;
 using Brinoto.Core.Errors;
@@ -12,7 +13,7 @@ namespace Brinoto.Service.Ipc
     /// </summary>
     internal static class ConnectionStatusMapper
     {
-        internal static ConnectionStatusReport ToContract(ConnectionSnapshot snapshot, ReconnectCoordinator reconnect, string detail)
+        internal static ConnectionStatusReport ToContract(ConnectionSnapshot snapshot, ReconnectCoordinator reconnect, string detail = null)
         {
             // A null snapshot is reported as disconnected rather than refused, so every caller
             // gets a complete report.
@@ -20,7 +21,7 @@ namespace Brinoto.Service.Ipc
 
             ConnectionStatusReport report = new ConnectionStatusReport
             {
-                State = snapshot.Phase,
+                State = ToState(snapshot.Phase),
                 StateName = snapshot.Phase.ToString(),
                 AttemptId = snapshot.AttemptId,
                 ProfileId = snapshot.ProfileId,
@@ -39,7 +40,7 @@ namespace Brinoto.Service.Ipc
 
             // The lists are copied item by item into the report's own collections, so the report
             // shares no list with the snapshot.
-            foreach (DegradationReason reason in snapshot.Degradations) report.Degradations.Add(reason);
+            foreach (DegradationReason reason in snapshot.Degradations) report.Degradations.Add((DegradationCode)reason);
             foreach (string condition in snapshot.UnmetConditions) report.UnmetConditions.Add(condition);
             foreach (AnnouncementKind kind in snapshot.Announcements) report.Announcements.Add(new Announcement { Kind = kind });
 
@@ -71,6 +72,35 @@ namespace Brinoto.Service.Ipc
             return report;
         }
 
+        /// <summary>
+        /// The contract numbers Failed and RecoveryRequired the other way round from the core, so
+        /// each phase is mapped by name rather than cast.
+        /// </summary>
+        internal static ConnectionState ToState(ConnectionPhase phase)
+        {
+            switch (phase)
+            {
+                case ConnectionPhase.Disconnected: return ConnectionState.Disconnected;
+                case ConnectionPhase.Preparing: return ConnectionState.Preparing;
+                case ConnectionPhase.Preflighting: return ConnectionState.Preflighting;
+                case ConnectionPhase.StartingEngine: return ConnectionState.StartingEngine;
+                case ConnectionPhase.WaitingForEngine: return ConnectionState.WaitingForEngine;
+                case ConnectionPhase.PreparingNetwork: return ConnectionState.PreparingNetwork;
+                case ConnectionPhase.StartingTunnel: return ConnectionState.StartingTunnel;
+                case ConnectionPhase.ConfiguringRoutes: return ConnectionState.ConfiguringRoutes;
+                case ConnectionPhase.ConfiguringDns: return ConnectionState.ConfiguringDns;
+                case ConnectionPhase.Verifying: return ConnectionState.Verifying;
+                case ConnectionPhase.Connected: return ConnectionState.Connected;
+                case ConnectionPhase.Degraded: return ConnectionState.Degraded;
+                case ConnectionPhase.Reconnecting: return ConnectionState.Reconnecting;
+                case ConnectionPhase.Disconnecting: return ConnectionState.Disconnecting;
+                case ConnectionPhase.Recovering: return ConnectionState.Recovering;
+                case ConnectionPhase.RecoveryRequired: return ConnectionState.RecoveryRequired;
+                case ConnectionPhase.Failed: return ConnectionState.Failed;
+                default: throw new ArgumentOutOfRangeException(nameof(phase), phase, "A connection phase the contract has no state for.");
+            }
+        }
+
         /// <summary>A facts value and a contract value are the same lifecycle state; only the namespace differs.</summary>
         private static SubsystemReport Map(SubsystemState state)
         {
@@ -92,8 +122,8 @@ namespace Brinoto.Service.Ipc
                 CodeName = code.ToString(),
                 Category = verdict.Kind,
                 Retryable = verdict.MayReconnect,
-                UserActionRequired = verdict.Kind == FailureKind.UserAction,
-                Stage = phase,
+                UserActionRequired = verdict.Kind == FailureCategory.UserActionRequired,
+                Stage = ToState(phase),
                 Problem = (int)problem,
             };
         }

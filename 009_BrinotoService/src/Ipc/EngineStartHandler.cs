@@ -47,8 +47,8 @@ namespace Brinoto.Service.Ipc
             if (profile == null)
                 return RequestResult.Failure(ErrorCode.ProfileNotFound, "No stored profile has that identifier.");
 
-            // Deprecated ciphers only when the request asks for them; otherwise Recommended.
-            CompatibilityPolicy policy = request.AllowWeakCiphers ? CompatibilityPolicy.AllowDeprecatedCiphers : CompatibilityPolicy.Recommended;
+            // Deprecated ciphers only when the request asks for them; otherwise SecureOnly.
+            CompatibilityPolicy policy = request.AllowWeakCiphers ? CompatibilityPolicy.AllowWeakCiphers : CompatibilityPolicy.SecureOnly;
 
             // The recorded policy is what the engine-status window reads back, so it follows the choice the user made
             // on the way in — after the profile has resolved, so a request for an unknown profile records nothing.

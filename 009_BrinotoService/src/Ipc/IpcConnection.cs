@@ -309,8 +309,8 @@ namespace Brinoto.Service.Ipc
                 // A malformed envelope leaves the stream with no way to resync safely,
                 // and a client speaking another protocol version cannot go on either,
                 // so both end the session.
-                if (rejection == IpcRejectionReason.UnsupportedVersion
-                    || rejection == IpcRejectionReason.MalformedEnvelope)
+                if (rejection == IpcRejectionReason.ContractMajorMismatch
+                    || rejection == IpcRejectionReason.Malformed)
                 {
                     _closing = true;
                 }
@@ -451,9 +451,9 @@ namespace Brinoto.Service.Ipc
         {
             switch (reason)
             {
-                case IpcRejectionReason.UnsupportedVersion:
+                case IpcRejectionReason.ContractMajorMismatch:
                     return ErrorCode.IpcIncompatible;
-                case IpcRejectionReason.FrameTooLarge:
+                case IpcRejectionReason.PayloadTooLarge:
                     return ErrorCode.PayloadTooLarge;
                 default:
                     return ErrorCode.MalformedPayload;

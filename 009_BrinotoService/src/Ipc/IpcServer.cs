@@ -40,6 +40,7 @@ namespace Brinoto.Service.Ipc
         private readonly object _gate = new object();
         private readonly CountdownState _live = new CountdownState();
         private readonly List<IpcConnection> _connections = new List<IpcConnection>();
+        private readonly ManualResetEventSlim _listening = new ManualResetEventSlim(false);
         private Thread _listener;
         private Thread _watchdog;
         private NamedPipeServerStream _pending;
@@ -109,6 +110,15 @@ namespace Brinoto.Service.Ipc
             }
         }
 
+        /// <summary>
+        /// Waits until the first pipe instance exists, so a client can connect. False when it did
+        /// not come up within the timeout.
+        /// </summary>
+        public bool WaitUntilListening(TimeSpan timeout)
+        {
+            return _listening.Wait(timeout);
+        }
+
         /// <summary>Stops accepting and closes the open connections.</summary>
         public void Stop(TimeSpan timeout)
         {
@@ -173,6 +183,7 @@ namespace Brinoto.Service.Ipc
                         // WaitForConnection forever.
                         if (_stopping) { break; }
                         _pending = instance;
+                        _listening.Set();
                     }
 
                     instance.WaitForConnection();

@@ -156,29 +156,29 @@ namespace Brinoto.Service.Ipc
         {
             if (report == null) { throw new ArgumentNullException("report"); }
 
-            // For example, 3 restored with 1 unresolved is NotCompleted, not Restored.
+            // For example, 3 restored with 1 unresolved is Failed, not Restored.
             if (!report.SafeToProceed || report.Unresolved > 0 || report.JournalDamaged)
             {
-                return NetworkRepairOutcome.NotCompleted;
+                return NetworkRepairOutcome.Failed;
             }
 
             // A tunnel adapter that is still present means the conditions for a clean repair are not right.
             if (tunnelAdapterPresent)
             {
-                return NetworkRepairOutcome.ConditionsNotRight;
+                return NetworkRepairOutcome.SkippedOwnershipChanged;
             }
 
             // Conflicts with some steps restored is a partial result and is reported as
-            // ConditionsNotRight; conflicts with nothing restored are reported as Conflicts.
+            // SkippedOwnershipChanged; conflicts with nothing restored are reported as Conflict.
             if (report.Conflicts > 0)
             {
                 return report.StepsRestored > 0
-                    ? NetworkRepairOutcome.ConditionsNotRight
-                    : NetworkRepairOutcome.Conflicts;
+                    ? NetworkRepairOutcome.SkippedOwnershipChanged
+                    : NetworkRepairOutcome.Conflict;
             }
 
             // A clean report with zero steps means the journal held nothing to undo.
-            return report.StepsRestored > 0 ? NetworkRepairOutcome.Restored : NetworkRepairOutcome.NothingToRestore;
+            return report.StepsRestored > 0 ? NetworkRepairOutcome.Restored : NetworkRepairOutcome.AlreadyClean;
         }
     }
 }

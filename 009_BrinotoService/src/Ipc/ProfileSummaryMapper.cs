@@ -66,7 +66,7 @@ namespace Brinoto.Service.Ipc
 
             // 1080 is a fixed local port, and the most capable policy reports the best the engine
             // can do, so the verdict does not depend on user settings.
-            ConnectionPlan plan = new ConnectionPlan(profile, new LocalInboundSettings(1080, true), CompatibilityPolicy.MostCapable);
+            ConnectionPlan plan = new ConnectionPlan(profile, new LocalInboundSettings(1080, true), CompatibilityPolicy.AllowWeakCiphers);
             try
             {
                 return engine.Evaluate(plan);
@@ -86,21 +86,21 @@ namespace Brinoto.Service.Ipc
 
             switch (verdict.Verdict)
             {
-                case EngineCompatibilityVerdict.Exact:
+                case EngineCompatibilityVerdict.Supported:
                 {
-                    return ProfileCompatibility.Exact;
+                    return ProfileCompatibility.Supported;
                 }
-                case EngineCompatibilityVerdict.Degraded:
+                case EngineCompatibilityVerdict.SupportedUnderCompatibilityPolicy:
                 {
-                    return ProfileCompatibility.Degraded;
+                    return ProfileCompatibility.SupportedWithWarning;
                 }
                 // An entry that needs an external component is shown as degraded, not unsupported,
                 // because it can still work once that component is present.
                 case EngineCompatibilityVerdict.RequiresExternalComponent:
                 {
-                    return ProfileCompatibility.Degraded;
+                    return ProfileCompatibility.SupportedWithWarning;
                 }
-                case EngineCompatibilityVerdict.None:
+                case EngineCompatibilityVerdict.Unknown:
                 {
                     return ProfileCompatibility.Unknown;
                 }

@@ -222,7 +222,7 @@ namespace Brinoto.Service.Ipc
                 {
                     return RequestResult.Failure(ErrorCode.UnsupportedByEngine, "The installed engine does not implement that encryption method.");
                 }
-                if (classification == ShadowsocksMethodClass.None)
+                if (classification == ShadowsocksMethodClass.NoEncryption)
                 {
                     return RequestResult.Failure(ErrorCode.InsecureShadowsocksMethod, "That encryption method does not encrypt.");
                 }

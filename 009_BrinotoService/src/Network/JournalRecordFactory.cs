@@ -22,7 +22,7 @@ namespace Brinoto.Service.Network
 
         internal static JournalRecord Intent(string transactionId, string instanceId, IEnumerable<NetworkTransactionStep> steps)
         {
-            JournalRecord record = Base(JournalRecordType.Intent, transactionId, instanceId);
+            JournalRecord record = Base(JournalRecordType.IntentRecorded, transactionId, instanceId);
             // Steps are described in enumeration order, and that order is what the journal keeps
             // for the intent.
             foreach (NetworkTransactionStep step in steps)

@@ -225,7 +225,7 @@ namespace Brinoto.Service.Network
             // Ids are drawn only once the locks are held. A refused call therefore leaves no id
             // and returns an empty TransactionId.
             string transactionId = _newTransactionId();
-            var result = new TransactionResult(transactionId, TransactionState.None);
+            var result = new TransactionResult(transactionId, TransactionState.Unknown);
 
             _log.Information("Network transaction opening",
                 new LogField("transaction", transactionId), new LogField("kind", plan.Kind), new LogField("steps", plan.Steps.Count));
@@ -284,7 +284,7 @@ namespace Brinoto.Service.Network
                         "The state this step would overwrite could not be read, so there would be no way back from it.").ConfigureAwait(false);
                 }
 
-                // The Intent record below is what recovery reverses from. The before values
+                // The IntentRecorded record below is what recovery reverses from. The before values
                 // captured here must be complete, because no later read replaces them.
                 steps.Add(new NetworkTransactionStep(planned.StepId, planned.Key, planned.Operation, before, planned.Desired));
             }
@@ -297,13 +297,13 @@ namespace Brinoto.Service.Network
 
             // 4. The last point at which cancellation is honoured and nothing has changed. After this the
             //    transaction is committed to either proving or undoing the change.
-            if (!TryAppend(JournalRecordFactory.Milestone(JournalRecordType.ChangePointCrossed, transactionId, _instanceId), result))
+            if (!TryAppend(JournalRecordFactory.Milestone(JournalRecordType.Prepared, transactionId, _instanceId), result))
             {
                 return result;
             }
             result.State = TransactionState.Applying;
 
-            // Cancellation is checked only after ChangePointCrossed is durable. Abandoning here is
+            // Cancellation is checked only after Prepared is durable. Abandoning here is
             // still correct because no step has started.
             if (cancellationToken.IsCancellationRequested)
             {
@@ -347,7 +347,7 @@ namespace Brinoto.Service.Network
 
             // 6. Prove it. Only a plan that declared a verification can have proof withheld from it; an
             //    undeclared one is treated as proved.
-            if (!TryAppend(JournalRecordFactory.Milestone(JournalRecordType.VerificationStarted, transactionId, _instanceId), result))
+            if (!TryAppend(JournalRecordFactory.Milestone(JournalRecordType.Verifying, transactionId, _instanceId), result))
             {
                 Fill(result, steps);
                 result.RequiresRecovery = true;
@@ -398,9 +398,9 @@ namespace Brinoto.Service.Network
                 return await RollBackAsync(transactionId, result, steps, verificationCode, verificationDetail, CancellationToken.None).ConfigureAwait(false);
             }
 
-            // Verified is the only record that makes the change permanent. Committed is set only
+            // Committed is the only record that makes the change permanent. The state is set only
             // after it is durable.
-            if (!TryAppend(JournalRecordFactory.Milestone(JournalRecordType.Verified, transactionId, _instanceId), result))
+            if (!TryAppend(JournalRecordFactory.Milestone(JournalRecordType.Committed, transactionId, _instanceId), result))
             {
                 // The change is in effect but not recorded as proved, so recovery reverses it; say so
                 // rather than claiming success.
@@ -437,13 +437,13 @@ namespace Brinoto.Service.Network
                     }
                 }
 
-                // StepStarted is made durable before the provider call. A crash mid-apply then
+                // StepApplying is made durable before the provider call. A crash mid-apply then
                 // leaves a record saying this step may have changed.
-                if (!TryAppend(JournalRecordFactory.StepMark(JournalRecordType.StepStarted, transactionId, _instanceId, step.StepId), result))
+                if (!TryAppend(JournalRecordFactory.StepMark(JournalRecordType.StepApplying, transactionId, _instanceId, step.StepId), result))
                 {
                     return ApplyOutcome.JournalDead(result.FailureCode, result.Detail);
                 }
-                step.Progress = StepProgress.Started;
+                step.Progress = StepProgress.ApplyStarted;
 
                 try
                 {
@@ -452,7 +452,7 @@ namespace Brinoto.Service.Network
                 catch (OperationCanceledException)
                 {
                     // Cancellation and timeout do not write StepFailed, because the outcome is
-                    // unknown. The step stays Started, so the reverter treats it as possibly
+                    // unknown. The step stays ApplyStarted, so the reverter treats it as possibly
                     // applied.
                     return ApplyOutcome.Failed(ErrorCode.OperationCancelled,
                         "Cancelled while applying a change; its outcome is unknown.");
@@ -464,13 +464,15 @@ namespace Brinoto.Service.Network
                 }
                 catch (NetworkMutationException nme)
                 {
-                    if (!TryAppend(JournalRecordFactory.Failure(JournalRecordType.StepFailed, transactionId, _instanceId,
-                            nme.Code, new JournalNote("step", step.StepId)), result))
+                    JournalRecord failed = JournalRecordFactory.Failure(JournalRecordType.StepFailed, transactionId, _instanceId,
+                            nme.Code, new JournalNote("step", step.StepId));
+                    failed.StepId = step.StepId;
+                    if (!TryAppend(failed, result))
                     {
                         return ApplyOutcome.JournalDead(result.FailureCode, result.Detail);
                     }
                     // StepFailed is written only when the provider reports a definite failure.
-                    step.Progress = StepProgress.Failed;
+                    step.Progress = StepProgress.ApplyFailed;
                     return ApplyOutcome.Failed(nme.Code, nme.Message);
                 }
 
@@ -537,21 +539,21 @@ namespace Brinoto.Service.Network
             {
                 // The result of this append is ignored. The block and RollbackFailed state below
                 // hold either way.
-                TryAppend(JournalRecordFactory.Failure(JournalRecordType.RollbackFailed, transactionId, _instanceId,
+                TryAppend(JournalRecordFactory.Failure(JournalRecordType.RecoveryRequired, transactionId, _instanceId,
                     ErrorCode.NetRollbackFailed, new JournalNote("unresolved", summary.Unresolved.ToString(CultureInfo.InvariantCulture))), result);
-                result.State = TransactionState.RollbackFailed;
+                result.State = TransactionState.RecoveryRequired;
                 result.RequiresRecovery = true;
                 Block(ErrorCode.NetRollbackFailed, "A change could not be put back and needs recovery.");
                 return result;
             }
 
-            if (TryAppend(JournalRecordFactory.Milestone(JournalRecordType.RollbackCompleted, transactionId, _instanceId), result))
+            if (TryAppend(JournalRecordFactory.Milestone(JournalRecordType.RolledBack, transactionId, _instanceId), result))
             {
                 result.State = TransactionState.RolledBack;
             }
             else
             {
-                // Everything was reverted, but without RollbackCompleted recovery will examine
+                // Everything was reverted, but without RolledBack recovery will examine
                 // this transaction again. The state stays RollingBack.
                 result.RequiresRecovery = true;
             }
@@ -661,7 +663,7 @@ namespace Brinoto.Service.Network
 
         private TransactionResult Refuse(ErrorCode code, string detail)
         {
-            var result = new TransactionResult(string.Empty, TransactionState.None);
+            var result = new TransactionResult(string.Empty, TransactionState.Unknown);
             result.FailureCode = code;
             result.Detail = detail;
             result.HostStateChanged = false;

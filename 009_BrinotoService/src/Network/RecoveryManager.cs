@@ -271,12 +271,12 @@ namespace Brinoto.Service.Network
 
             if (reopened)
             {
-                // Only a real failure gets one. An aborted transaction that a person
-                // released is being finished, and recording it as failed would count a
-                // healthy, refused connection against whatever produced it.
-                if (transaction.State != TransactionState.Aborted)
+                // Only a transaction not yet marked as requiring recovery gets one. One
+                // already marked has its failure on record, and marking it again is a move
+                // the state machine forbids.
+                if (transaction.State != TransactionState.RecoveryRequired)
                 {
-                    if (!TryAppend(JournalRecordFactory.Failure(JournalRecordType.TransactionFailed, transaction.TransactionId,
+                    if (!TryAppend(JournalRecordFactory.Failure(JournalRecordType.RecoveryRequired, transaction.TransactionId,
                         _coordinator.ServiceInstanceId, ErrorCode.NetworkTransactionRecovered, new[]
                         {
                             new JournalNote("priorState", transaction.State.ToString())
@@ -286,7 +286,7 @@ namespace Brinoto.Service.Network
                     }
                 }
 
-                if (!TryAppend(JournalRecordFactory.Milestone(JournalRecordType.TransactionRecoveryStarted,
+                if (!TryAppend(JournalRecordFactory.Milestone(JournalRecordType.RecoveryStarted,
                     transaction.TransactionId, _coordinator.ServiceInstanceId)))
                 {
                     return new RevertSummary { JournalFailed = true };
@@ -303,7 +303,7 @@ namespace Brinoto.Service.Network
 
             if (reopened)
             {
-                TryAppend(JournalRecordFactory.Milestone(JournalRecordType.TransactionRecoveryCompleted,
+                TryAppend(JournalRecordFactory.Milestone(JournalRecordType.Recovered,
                     transaction.TransactionId, _coordinator.ServiceInstanceId));
             }
 
@@ -347,7 +347,7 @@ namespace Brinoto.Service.Network
             List<JournalRecord> retained = new List<JournalRecord>();
             foreach (JournalRecord record in read.Records)
             {
-                if (record.Type == JournalRecordType.ServiceInstanceStarted)
+                if (record.Type == JournalRecordType.Header)
                     continue;
 
                 if (keep.Contains(record.TransactionId))
@@ -466,9 +466,9 @@ namespace Brinoto.Service.Network
             switch (progress)
             {
                 case StepProgress.Pending:
-                case StepProgress.Applying:
-                case StepProgress.Reverting:
-                case StepProgress.Unknown:
+                case StepProgress.ApplyStarted:
+                case StepProgress.RevertStarted:
+                case StepProgress.RevertUndetermined:
                 case StepProgress.RevertFailed:
                     return true;
 

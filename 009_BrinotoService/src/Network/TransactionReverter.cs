@@ -59,13 +59,13 @@ namespace Brinoto.Service.Network
                 // durable thing, so the record of trying to take it back goes down first
                 // and a crash in the middle of the call is then visible to the next start
                 // rather than indistinguishable from no call having happened at all.
-                if (!WriteMark(journal, log, JournalRecordFactory.StepMark(JournalRecordType.StepRevertStarted, transactionId, instanceId, step.StepId)))
+                if (!WriteMark(journal, log, JournalRecordFactory.StepMark(JournalRecordType.StepReverting, transactionId, instanceId, step.StepId)))
                 {
                     summary.JournalFailed = true;
                     return summary;
                 }
 
-                step.Progress = StepProgress.Reverting;
+                step.Progress = StepProgress.RevertStarted;
 
                 NetworkStateValue observed = await ObserveQuietly(provider, step.Key, options.ObserveTimeout, cancellationToken).ConfigureAwait(false);
                 RecoveryDecision decision = RecoveryPolicy.Decide(step, observed);
@@ -140,16 +140,16 @@ namespace Brinoto.Service.Network
 
             switch (decision)
             {
-                case RecoveryDecision.Restored:
-                case RecoveryDecision.RevertedThenReverted:
+                case RecoveryDecision.NeedsRestore:
+                case RecoveryDecision.AlreadyRestored:
                     step.Progress = StepProgress.Reverted;
                     summary.Restored++;
                     log.Information("A network change was put back", new[] { new LogField("transaction", transactionId), new LogField("step", step.StepId),
                         new LogField("state", step.Key.Kind), new LogField("decision", decision) });
                     break;
 
-                case RecoveryDecision.ConflictExternalChange:
-                    step.Progress = StepProgress.RevertSkipped;
+                case RecoveryDecision.Conflict:
+                    step.Progress = StepProgress.RevertConflict;
                     summary.Conflicts++;
                     log.Warning("A network setting was changed outside Brinoto and was left alone", new[]
                     {
@@ -161,7 +161,7 @@ namespace Brinoto.Service.Network
                     // Left as it is rather than being counted as a restore. A setting
                     // that could not be read is not one that has been put back, and
                     // pretending it was would let a future attempt believe otherwise.
-                    step.Progress = StepProgress.Unknown;
+                    step.Progress = StepProgress.RevertUndetermined;
                     summary.Undetermined++;
                     log.Warning("A network setting could not be read, so nothing was overwritten", new[]
                     {

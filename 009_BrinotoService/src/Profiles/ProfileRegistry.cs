@@ -348,7 +348,7 @@ namespace Brinoto.Service.Profiles
             {
                 // Only profile items are counted, so a line number is the position among profile
                 // lines, not the line in the pasted text.
-                if (item.Kind != PastedItemKind.Profile) { continue; }
+                if (item.Kind != PastedItemKind.Configuration) { continue; }
                 string line = item.Text;
                 profileLines++;
                 if (line.Length > 8192)

@@ -185,7 +185,7 @@ namespace Brinoto.Service.Updates
         {
             lock (_gate)
             {
-                if (_disposed || Busy() || _stage != UpdateStage.Available || _offer == null)
+                if (_disposed || Busy() || _stage != UpdateStage.UpdateAvailable || _offer == null)
                 {
                     return false;
                 }
@@ -214,7 +214,7 @@ namespace Brinoto.Service.Updates
             {
                 // The token is not cancelled once an install has begun. Clearing the connection
                 // and launching the updater cannot be interrupted halfway.
-                if (_stage == UpdateStage.Installing || _stage == UpdateStage.RestartingInterface)
+                if (_stage == UpdateStage.Installing || _stage == UpdateStage.Restarting)
                 {
                     return false;
                 }
@@ -345,7 +345,7 @@ namespace Brinoto.Service.Updates
                     case UpdateEvaluationKind.NotNewer:
                         _offer = null;
                         _manifestDocument = null;
-                        Move(UpdateStage.NotAvailable, ErrorCode.None);
+                        Move(UpdateStage.UpToDate, ErrorCode.None);
                         break;
 
                     case UpdateEvaluationKind.Available:
@@ -363,7 +363,7 @@ namespace Brinoto.Service.Updates
                             _offer = evaluation.Offer;
                             _manifestDocument = fetched.Document;
                             _log.Information("An update is available", new LogField("version", evaluation.Offer.Version.Text));
-                            Move(UpdateStage.Available, ErrorCode.None);
+                            Move(UpdateStage.UpdateAvailable, ErrorCode.None);
                         }
 
                         break;
@@ -374,7 +374,7 @@ namespace Brinoto.Service.Updates
                         _log.Warning("An update was refused", new LogField("code", evaluation.Error.Code), new LogField("detail", evaluation.Error.TechnicalDetail));
                         _offer = null;
                         _manifestDocument = null;
-                        Move(UpdateStage.Error, evaluation.Error.Code);
+                        Move(UpdateStage.Failed, evaluation.Error.Code);
                         break;
                 }
             }
@@ -435,7 +435,7 @@ namespace Brinoto.Service.Updates
             if (!result.Succeeded)
             {
                 BrinotoError failure = result.Error;
-                if (failure.Code == ErrorCode.UpdateCancelled)
+                if (failure.Code == ErrorCode.OperationCancelled)
                 {
                     lock (_gate)
                     {
@@ -443,7 +443,7 @@ namespace Brinoto.Service.Updates
                         _total = null;
                         // A cancelled download returns to Available with no error. The offer is
                         // still held, so Download can be called again.
-                        Move(UpdateStage.Available, ErrorCode.None);
+                        Move(UpdateStage.UpdateAvailable, ErrorCode.None);
                     }
 
                     return;
@@ -455,7 +455,7 @@ namespace Brinoto.Service.Updates
                 {
                     _received = null;
                     _total = null;
-                    Move(UpdateStage.Error, code);
+                    Move(UpdateStage.Failed, code);
                 }
 
                 return;
@@ -497,7 +497,7 @@ namespace Brinoto.Service.Updates
                 _log.Warning("An update was not installed because the connection could not be cleared", new LogField("code", teardown));
                 lock (_gate)
                 {
-                    Move(UpdateStage.Error, teardown);
+                    Move(UpdateStage.Failed, teardown);
                 }
 
                 return;
@@ -523,7 +523,7 @@ namespace Brinoto.Service.Updates
                 _log.Warning("The updater could not be started", new LogField("code", launched.Code), new LogField("detail", launched.TechnicalDetail));
                 lock (_gate)
                 {
-                    Move(UpdateStage.Error, launched.Code);
+                    Move(UpdateStage.Failed, launched.Code);
                 }
 
                 return;
@@ -535,7 +535,7 @@ namespace Brinoto.Service.Updates
                 // Starts the UpdaterPatience clock. Three minutes from here, with no restart,
                 // Status turns this into an error.
                 _handedOver = _utcNow();
-                Move(UpdateStage.RestartingInterface, ErrorCode.None);
+                Move(UpdateStage.Restarting, ErrorCode.None);
             }
         }
 
@@ -564,7 +564,7 @@ namespace Brinoto.Service.Updates
 
         private ErrorCode Explain(ErrorCode code)
         {
-            if (code != ErrorCode.UpdateOriginUnreachable)
+            if (code != ErrorCode.UpdateOriginUnavailable)
             {
                 return code;
             }
@@ -664,7 +664,7 @@ namespace Brinoto.Service.Updates
         {
             lock (_gate)
             {
-                Move(UpdateStage.Error, code);
+                Move(UpdateStage.Failed, code);
             }
         }
 
@@ -769,25 +769,25 @@ namespace Brinoto.Service.Updates
             UpdateOutcome.TryDelete(path);
             switch (outcome.Kind)
             {
-                case UpdateOutcomeKind.Applied:
+                case UpdateOutcomeKind.Installed:
                     _justUpdated = true;
                     _updatedTo = outcome.Version;
-                    // Applied leaves no error and no offer. The next check decides whether
+                    // Installed leaves no error and no offer. The next check decides whether
                     // anything newer exists.
-                    _stage = UpdateStage.NotAvailable;
+                    _stage = UpdateStage.UpToDate;
                     _log.Information("An update was applied before this start", new LogField("version", outcome.Version));
                     break;
 
                 case UpdateOutcomeKind.RolledBack:
-                    _stage = UpdateStage.Error;
+                    _stage = UpdateStage.Failed;
                     _error = TranslateOutcomeError(outcome.ErrorCode);
                     _log.Warning("An update was attempted and the previous version was put back", new LogField("version", outcome.Version), new LogField("code", _error));
                     break;
 
-                // Anything other than Applied or RolledBack, including an unknown kind, is treated
+                // Anything other than Installed or RolledBack, including an unknown kind, is treated
                 // as the worst case: failed and not undone.
                 default:
-                    _stage = UpdateStage.Error;
+                    _stage = UpdateStage.Failed;
                     _error = ErrorCode.UpdateRollbackFailed;
                     _log.Error("An update failed and could not be undone", new LogField("version", outcome.Version));
                     break;
@@ -796,7 +796,7 @@ namespace Brinoto.Service.Updates
 
         private void NoticeIfTheUpdaterGaveUp()
         {
-            if (_stage != UpdateStage.RestartingInterface && _stage != UpdateStage.Installing)
+            if (_stage != UpdateStage.Restarting && _stage != UpdateStage.Installing)
             {
                 return;
             }
@@ -818,7 +818,7 @@ namespace Brinoto.Service.Updates
             _log.Warning("The updater did not take over, so the update did not happen", new LogField("code", error));
 
             _handedOver = null;
-            Move(UpdateStage.Error, error);
+            Move(UpdateStage.Failed, error);
         }
 
         private static ErrorCode TranslateOutcomeError(int code)

@@ -1,0 +1,83 @@
+using System;
+
+namespace Brinoto.Core.Updates
+{
+    /// <summary>
+    /// Which entry names an update package may hold: relative file paths that stay inside the
+    /// directory they are unpacked into.
+    /// </summary>
+    /// <remarks>
+    /// Refused: empty or overlong names, directory entries, rooted or drive-qualified paths, any
+    /// <c>.</c> or <c>..</c> segment, empty segments, characters Windows does not allow in a file
+    /// name (the colon of an alternate data stream among them), and segments ending in a dot or
+    /// a space, which Windows strips so that two names would land on one file.
+    /// </remarks>
+    public static class PackageEntryPolicy
+    {
+        /// <summary>Longest entry name accepted.</summary>
+        private const int MaximumNameLength = 260;
+
+        /// <param name="entryName">The entry name as the archive stores it.</param>
+        /// <param name="reason">Why the entry is refused; empty when it is accepted.</param>
+        public static bool IsAcceptable(string entryName, out string reason)
+        {
+            reason = string.Empty;
+
+            if (string.IsNullOrEmpty(entryName))
+            {
+                reason = "an entry has no name";
+                return false;
+            }
+
+            if (entryName.Length > MaximumNameLength)
+            {
+                reason = "an entry name is too long";
+                return false;
+            }
+
+            if (entryName[entryName.Length - 1] == '/' || entryName[entryName.Length - 1] == '\\')
+            {
+                reason = "a directory entry";
+                return false;
+            }
+
+            if (entryName[0] == '/' || entryName[0] == '\\')
+            {
+                reason = "an absolute path";
+                return false;
+            }
+
+            foreach (char character in entryName)
+            {
+                if (character < ' ' || "<>:\"|?*".IndexOf(character) >= 0)
+                {
+                    reason = "a character not allowed in a file name";
+                    return false;
+                }
+            }
+
+            foreach (string segment in entryName.Split('/', '\\'))
+            {
+                if (segment.Length == 0)
+                {
+                    reason = "an empty path segment";
+                    return false;
+                }
+
+                if (segment == "." || segment == "..")
+                {
+                    reason = "a relative path segment";
+                    return false;
+                }
+
+                if (segment.EndsWith(".", StringComparison.Ordinal) || segment.EndsWith(" ", StringComparison.Ordinal))
+                {
+                    reason = "a path segment ending in a dot or a space";
+                    return false;
+                }
+            }
+
+            return true;
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace Brinoto.Platform.Network
+{
+    /// <summary>
+    /// Tells its subscribers that the machine is going to sleep or has woken.
+    /// </summary>
+    public interface IPowerEventWatcher
+    {
+        event EventHandler<PowerEventArgs> PowerChanged;
+
+        /// <summary>True between a suspend and the next transition.</summary>
+        bool Suspended { get; }
+    }
+}

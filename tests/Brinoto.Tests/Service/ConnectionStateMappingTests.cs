@@ -1,0 +1,52 @@
+using System;
+using Brinoto.Contracts;
+using Brinoto.Contracts.Messages;
+using Brinoto.Core.Connection;
+using Brinoto.Core.Errors;
+using Brinoto.Service.Connection;
+using Brinoto.Service.Ipc;
+using Xunit;
+
+namespace Brinoto.Tests.Service;
+
+public sealed class ConnectionStateMappingTests
+{
+    [Fact]
+    public void EveryPhaseReachesTheWireAsTheStateOfTheSameName()
+    {
+        foreach (ConnectionPhase phase in Enum.GetValues(typeof(ConnectionPhase)))
+        {
+            Assert.Equal(phase.ToString(), ConnectionStatusMapper.ToState(phase).ToString());
+        }
+        Assert.Equal(ConnectionState.Failed, ConnectionStatusMapper.ToState(ConnectionPhase.Failed));
+        Assert.Equal(ConnectionState.RecoveryRequired, ConnectionStatusMapper.ToState(ConnectionPhase.RecoveryRequired));
+    }
+
+    [Theory]
+    [InlineData(ConnectionPhase.Failed, ConnectionPhase.Verifying, ConnectionState.Failed, ConnectionState.Verifying)]
+    [InlineData(ConnectionPhase.RecoveryRequired, ConnectionPhase.Recovering, ConnectionState.RecoveryRequired, ConnectionState.Recovering)]
+    [InlineData(ConnectionPhase.Failed, ConnectionPhase.RecoveryRequired, ConnectionState.Failed, ConnectionState.RecoveryRequired)]
+    public void StatusReportCarriesTheStateAndTheFailureStageByName(ConnectionPhase phase, ConnectionPhase stage, ConnectionState state, ConnectionState failureStage)
+    {
+        ConnectionFacts facts = new ConnectionFacts { Engine = SubsystemState.Running, Tunnel = SubsystemState.Failed, Verification = SubsystemState.Ready };
+        ConnectionSnapshot snapshot = new ConnectionSnapshot(phase, "attempt-1", "profile-1", facts, ErrorCode.NetworkRestoreFailed,
+            new[] { DegradationReason.NetworkDnsAllowed }, new[] { AnnouncementKind.RecoveryRequired }, null)
+        {
+            FailureStage = stage,
+            Problem = ProblemKind.NetworkSettingsBlocked,
+        };
+
+        ConnectionStatusReport report = ConnectionStatusMapper.ToContract(snapshot, null);
+
+        Assert.Equal(state, report.State);
+        Assert.Equal(state.ToString(), report.StateName);
+        Assert.Equal(failureStage, report.LastFailure.Stage);
+        Assert.Equal((int)ConnectionProblem.NetworkSettingsBlocked, report.LastFailure.Problem);
+        Assert.Equal(SubsystemReport.Healthy, report.Engine);
+        Assert.Equal(SubsystemReport.Failed, report.Tunnel);
+        Assert.True(report.TrafficVerified);
+        Assert.Equal(new[] { DegradationCode.NetworkDnsAllowed }, report.Degradations);
+        Assert.Equal(AnnouncementKind.RecoveryRequired, Assert.Single(report.Announcements).Kind);
+        Assert.Null(report.Reconnect);
+    }
+}
