@@ -61,7 +61,7 @@ namespace Brinoto.Updater
                 // failure whose version is empty and whose code is 1.
                 if (applier == null || !applier.OutcomeRecorded)
                 {
-                    new UpdateOutcome(UpdateOutcomeKind.Failed, string.Empty,
+                    new UpdateOutcome(UpdateOutcomeKind.RolledBack, string.Empty,
                                       1, UpdateOutcome.Now(DateTime.UtcNow))
                         .TrySave(UpdatePaths.OutcomePath(dataRoot));
                 }
@@ -125,7 +125,7 @@ namespace Brinoto.Updater
 
             switch (outcome.Kind)
             {
-                case UpdateOutcomeKind.Applied:
+                case UpdateOutcomeKind.Installed:
                     return ExitSuccess;
 
                 case UpdateOutcomeKind.RolledBack:

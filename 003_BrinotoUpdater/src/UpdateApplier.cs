@@ -95,7 +95,7 @@ namespace Brinoto.Updater
             {
                 // Refusals here leave the service running and the installation untouched.
                 _log.Write("Refused before anything was replaced: " + preparation);
-                return Record(new UpdateOutcome(UpdateOutcomeKind.Failed, version,
+                return Record(new UpdateOutcome(UpdateOutcomeKind.RolledBack, version,
                     (int)preparation, UpdateOutcome.Now(utcNow)));
             }
 
@@ -256,7 +256,7 @@ namespace Brinoto.Updater
                 return Rollback(validated, backup, ErrorCode.UpdateCopyFailed, utcNow);
             }
 
-            UpdateOutcome outcome = new UpdateOutcome(UpdateOutcomeKind.Applied, version,
+            UpdateOutcome outcome = new UpdateOutcome(UpdateOutcomeKind.Installed, version,
                 0, UpdateOutcome.Now(utcNow));
 
             // Recorded before anything that can fail, so the service is told
@@ -431,7 +431,7 @@ namespace Brinoto.Updater
 
         UpdateOutcome Failed(string version, ErrorCode cause, DateTime utcNow)
         {
-            return new UpdateOutcome(UpdateOutcomeKind.Failed, version,
+            return new UpdateOutcome(UpdateOutcomeKind.RolledBack, version,
                 (int)cause, UpdateOutcome.Now(utcNow));
         }
 

@@ -21,10 +21,10 @@ namespace Brinoto.Platform
     public sealed class NetworkSnapshotCollector
     {
         /// <summary>The snapshot format this collector writes.</summary>
-        public const int SchemaVersion = 1;
+        private const int SchemaVersion = 1;
 
         /// <summary>How long a time reference is waited for when the caller does not say.</summary>
-        public static readonly TimeSpan DefaultTimeReferenceTimeout = TimeSpan.FromSeconds(5);
+        private static readonly TimeSpan DefaultTimeReferenceTimeout = TimeSpan.FromSeconds(5);
 
         private const string DotNetSetupKey = @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full";
         private const string WindowsTimeServiceName = "W32Time";
@@ -174,7 +174,6 @@ namespace Brinoto.Platform
 
         private static void ReadAdapters(NetworkSnapshot snapshot)
         {
-            bool metricReadable = true;
             foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
             {
                 var entry = new AdapterSnapshot
@@ -236,24 +235,14 @@ namespace Brinoto.Platform
                         ex.Message));
                 }
 
-                if (metricReadable && entry.Ipv4InterfaceIndex.HasValue)
+                if (entry.Ipv4InterfaceIndex.HasValue)
                 {
-                    try
+                    NetworkInterfaceId id;
+                    int metric;
+                    if (WindowsInterfaceResolver.TryGetIdFromGuid(adapter.Id, out id)
+                        && WindowsInterfaceResolver.TryGetInterfaceMetric(id, Brinoto.Core.Network.AddressFamily.Ipv4, out metric))
                     {
-                        NetworkInterfaceId id;
-                        int metric;
-                        if (WindowsInterfaceResolver.TryGetIdFromGuid(adapter.Id, out id)
-                            && WindowsInterfaceResolver.TryGetInterfaceMetric(id, Brinoto.Core.Network.AddressFamily.Ipv4, out metric))
-                        {
-                            entry.Ipv4Metric = metric;
-                        }
-                    }
-                    catch (DllNotFoundException ex)
-                    {
-                        // The IP Helper library is missing altogether, so no adapter will have a
-                        // metric; one warning says so.
-                        metricReadable = false;
-                        snapshot.Warnings.Add("Interface metrics could not be read: " + ex.Message);
+                        entry.Ipv4Metric = metric;
                     }
                 }
 

@@ -51,13 +51,25 @@ namespace Brinoto.Service
         private RecoveryManager? _recovery;
         private RecoveryReport? _recoveryReport;
         private Brinoto.Service.Connection.TunnelSupervisor? _tunnel;
-        private WindowsUnderlayReader? _underlay;
+        private IUnderlayReader? _underlay;
         private Brinoto.Service.Connection.ConnectionManager? _connections;
         private WindowsNetworkChangeWatcher? _networkWatcher;
         private PushedPowerEventWatcher? _powerWatcher;
         private string? _stateRootOverride;
         private Brinoto.Service.Dns.DnsPreferenceRegistry? _dnsPreferences;
         private Brinoto.Service.Updates.UpdateCoordinator? _updates;
+        private IProfileStore? _profileStoreOverride;
+        private ISubscriptionStore? _subscriptionStoreOverride;
+        private IDnsPreferenceStore? _dnsStoreOverride;
+        private ISubscriptionFetcher? _fetcherOverride;
+        private IProcessLauncher? _launcherOverride;
+        private IUnderlayReader? _underlayOverride;
+        private IConnectivityProbe? _connectivityOverride;
+        private IResolverProbe? _resolverProbeOverride;
+        private IServerReachabilityProbe? _serverProbeOverride;
+        private ITrafficCounterReader? _trafficOverride;
+        private ILatencyProbe? _latencyOverride;
+        private IConnectionTester? _testerOverride;
 
         public ServiceHost()
             : this("Brinoto.Service", IpcSecurityPolicy.CreateDefault(), null)
@@ -148,6 +160,46 @@ namespace Brinoto.Service
             _mutationOverride = provider;
         }
 
+        /// <summary>
+        /// Replaces the profile, subscription and DNS stores and the subscription fetcher, so a
+        /// harness keeps its servers outside the real data root. Must be called before Start.
+        /// </summary>
+        public void UseStores(IProfileStore profiles, ISubscriptionStore subscriptions, IDnsPreferenceStore dnsPreferences,
+            ISubscriptionFetcher fetcher)
+        {
+            if (_server != null)
+            {
+                throw new InvalidOperationException("The host is already started.");
+            }
+            _profileStoreOverride = profiles;
+            _subscriptionStoreOverride = subscriptions;
+            _dnsStoreOverride = dnsPreferences;
+            _fetcherOverride = fetcher;
+        }
+
+        /// <summary>
+        /// Replaces the machine-facing parts the engine and connection work reach: process launches,
+        /// the interface list, the connectivity, resolver, server, traffic and latency probes, and
+        /// the connection tester. Must be called before Start.
+        /// </summary>
+        public void UseMachine(IProcessLauncher launcher, IUnderlayReader underlay, IConnectivityProbe connectivity,
+            IResolverProbe resolverProbe, IServerReachabilityProbe serverProbe, ITrafficCounterReader traffic,
+            ILatencyProbe latency, IConnectionTester tester)
+        {
+            if (_server != null)
+            {
+                throw new InvalidOperationException("The host is already started.");
+            }
+            _launcherOverride = launcher;
+            _underlayOverride = underlay;
+            _connectivityOverride = connectivity;
+            _resolverProbeOverride = resolverProbe;
+            _serverProbeOverride = serverProbe;
+            _trafficOverride = traffic;
+            _latencyOverride = latency;
+            _testerOverride = tester;
+        }
+
         public NetworkTransactionCoordinator? Coordinator => _coordinator;
 
         public RecoveryReport? Recovery => _recoveryReport;
@@ -169,7 +221,25 @@ namespace Brinoto.Service
             {
                 throw new InvalidOperationException("The host is already started.");
             }
+            RequestDispatcher dispatcher = Compose(withFileLog);
 
+            // The server is created last, after every handler exists, so no client request can
+            // reach a half-built host. The last argument caps concurrent pipe instances, but only
+            // IpcServer's code settles that; here it is 8.
+            _server = new IpcServer(_pipeName, dispatcher, _policy, _hub, _logger, 8);
+            _server.Start();
+            if (waitForPipe && !_server.WaitUntilListening(TimeSpan.FromSeconds(10)))
+            {
+                _logger.Warning("The IPC pipe did not come up in time", new LogField("pipe", _pipeName));
+            }
+        }
+
+        /// <summary>
+        /// Builds everything the pipe serves, up to the dispatcher with every handler registered;
+        /// Start then opens the pipe over it.
+        /// </summary>
+        internal RequestDispatcher Compose(bool withFileLog)
+        {
             _hub = new EventHub();
             if (withFileLog)
             {
@@ -202,7 +272,7 @@ namespace Brinoto.Service
             {
                 new PingHandler(),
                 new ServiceInfoHandler(_startedUtc, identity),
-                new StatusHandler(new IdleStatusSource()),
+                new StatusHandler(new ConnectionStatusSource(() => _connections)),
                 new SubscriptionHandler(true),
                 new SubscriptionHandler(false),
                 new SnapshotHandler(NetworkSnapshotCollector.CreateDefault(), "Brinoto.Service"),
@@ -213,7 +283,7 @@ namespace Brinoto.Service
                 new NetworkRepairHandler(() => _recovery, () => CurrentPhase(), () => TunnelAdapterPresent(), _logger),
                 new ConnectionStatusHandler(() => _connections),
                 new ConnectionDetailsHandler(() => _connections, _recent),
-                new ConnectionTestHandler(() => _connections, new HttpConnectionTester(), _logger),
+                new ConnectionTestHandler(() => _connections, _testerOverride ?? new HttpConnectionTester(), _logger),
                 new ProfilesListHandler(_profiles!, () => CurrentEngine(), _latency),
                 new ProfilesPreviewHandler(_profiles!, () => CurrentEngine()),
                 new ProfilesAddHandler(_profiles!, () => CurrentEngine()),
@@ -245,17 +315,7 @@ namespace Brinoto.Service
                 handlers.Add(new ConnectionConnectHandler(_connections, _profiles!));
                 handlers.Add(new ConnectionDisconnectHandler(_connections));
             }
-            RequestDispatcher dispatcher = new RequestDispatcher(handlers, _logger);
-
-            // The server is created last, after every handler exists, so no client request can
-            // reach a half-built host. The last argument caps concurrent pipe instances, but only
-            // IpcServer's code settles that; here it is 8.
-            _server = new IpcServer(_pipeName, dispatcher, _policy, _hub, _logger, 8);
-            _server.Start();
-            if (waitForPipe && !_server.WaitUntilListening(TimeSpan.FromSeconds(10)))
-            {
-                _logger.Warning("The IPC pipe did not come up in time", new LogField("pipe", _pipeName));
-            }
+            return new RequestDispatcher(handlers, _logger);
         }
 
         /// <summary>
@@ -286,7 +346,7 @@ namespace Brinoto.Service
         /// </summary>
         private bool TunnelAdapterPresent()
         {
-            WindowsUnderlayReader? reader = _underlay;
+            IUnderlayReader? reader = _underlay;
             if (reader == null)
             {
                 return false;
@@ -331,12 +391,13 @@ namespace Brinoto.Service
             IDnsPreferenceStore dnsStoreChoice = withPersistentState
                 ? new FileDnsPreferenceStore(ServicePaths.DnsPreferencePath)
                 : new InMemoryDnsPreferenceStore();
-            dnsPreferenceStore = dnsStoreChoice;
+            dnsPreferenceStore = _dnsStoreOverride ?? dnsStoreChoice;
             _dnsPreferences = new Brinoto.Service.Dns.DnsPreferenceRegistry(dnsPreferenceStore, logger);
             _dnsPreferences.Load();
-            _profiles = new ProfileRegistry(profileStore, logger);
+            _profiles = new ProfileRegistry(_profileStoreOverride ?? profileStore, logger);
             _profiles.Load();
-            _subscriptions = new SubscriptionService(subscriptionStore, new HttpSubscriptionFetcher(), _profiles, logger);
+            _subscriptions = new SubscriptionService(_subscriptionStoreOverride ?? subscriptionStore,
+                _fetcherOverride ?? new HttpSubscriptionFetcher(), _profiles, logger);
             _subscriptions.Load();
             // The handler is attached only after Load, so the initial load publishes no "profiles"
             // event.
@@ -443,7 +504,7 @@ namespace Brinoto.Service
                 _stateRootOverride ?? _journalRootOverride ?? ServicePaths.StateDirectory, withPersistentState);
             configFile.RemoveLeftovers();
 
-            WindowsUnderlayReader underlay = new WindowsUnderlayReader("Brinoto");
+            IUnderlayReader underlay = _underlayOverride ?? new WindowsUnderlayReader("Brinoto");
             _underlay = underlay;
             EngineBinaryResolver resolver = _engineRootOverride == null
                 ? EngineBinaryResolver.CreateDefault()
@@ -451,10 +512,10 @@ namespace Brinoto.Service
             Brinoto.Service.Connection.ConnectionOptions options = new Brinoto.Service.Connection.ConnectionOptions();
             options.DnsPreference = _dnsPreferences;
             _tunnel = new Brinoto.Service.Connection.TunnelSupervisor(new Brinoto.Engines.SingBox.SingBoxTunnelEngine(),
-                resolver, new WindowsProcessLauncher(), underlay, configFile, logger, options);
+                resolver, _launcherOverride ?? new WindowsProcessLauncher(), underlay, configFile, logger, options);
             _connections = new Brinoto.Service.Connection.ConnectionManager(_supervisor!, _tunnel, _coordinator,
-                _recovery, underlay, new BootstrapResolver(), new ConnectivityProbe(), options, logger,
-                new WindowsOsInformation(), null, null, null, null, null, null,
+                _recovery, underlay, new BootstrapResolver(), _connectivityOverride ?? new ConnectivityProbe(), options, logger,
+                new WindowsOsInformation(), null, null, _trafficOverride, _latencyOverride, _resolverProbeOverride, _serverProbeOverride,
                 StandingOf);
             _connections.StateChanged += OnConnectionStateChanged;
             _connections.Progress += OnConnectionProgress;
@@ -543,7 +604,7 @@ namespace Brinoto.Service
             EngineBinaryResolver resolver = _engineRootOverride == null
                 ? EngineBinaryResolver.CreateDefault()
                 : new EngineBinaryResolver(_engineRootOverride);
-            return new EngineSupervisor(engine, resolver, new WindowsProcessLauncher(),
+            return new EngineSupervisor(engine, resolver, _launcherOverride ?? new WindowsProcessLauncher(),
                 new LoopbackPortAllocator(), new LoopbackProbe(), logger);
         }
 

@@ -71,15 +71,7 @@ namespace Brinoto.App.Infrastructure
             }
             if (IsFirst)
             {
-                try
-                {
-                    _mutex.ReleaseMutex();
-                }
-                catch (ApplicationException)
-                {
-                    // Released from a thread that does not own it; closing the handle below frees
-                    // it when the process ends.
-                }
+                _mutex.ReleaseMutex();
             }
             _mutex.Dispose();
             _activate.Dispose();

@@ -19,7 +19,6 @@ namespace Brinoto.App.Localization
     public sealed class Loc : INotifyPropertyChanged
     {
         public const string English = "en-US";
-        public const string Persian = "fa-IR";
 
         private const string ResourcePrefix = "Brinoto.App.Localization.";
         private const string ResourceSuffix = ".txt";
@@ -58,12 +57,6 @@ namespace Brinoto.App.Localization
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        /// <summary>The culture name in use, "en-US" or "fa-IR".</summary>
-        public string Language
-        {
-            get { return _culture.Name; }
-        }
-
         public CultureInfo Culture
         {
             get { return _culture; }
@@ -79,15 +72,11 @@ namespace Brinoto.App.Localization
             get { return Get(key); }
         }
 
-        /// <summary>
-        /// Switches the language. Null or a language without a table picks the Windows display
-        /// language when there is a table for it, and English otherwise.
-        /// </summary>
+        /// <summary>Switches the language. Null or a language without a table gives English.</summary>
         public void Use(string culture)
         {
-            string chosen = Resolve(culture);
-            if (string.Equals(chosen, _culture.Name, StringComparison.OrdinalIgnoreCase)
-                && ReferenceEquals(_active, TableFor(chosen)))
+            string chosen = !string.IsNullOrEmpty(culture) && _tables.ContainsKey(culture) ? culture : English;
+            if (string.Equals(chosen, _culture.Name, StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
@@ -98,7 +87,6 @@ namespace Brinoto.App.Localization
             if (changed != null)
             {
                 changed(this, new PropertyChangedEventArgs("Item[]"));
-                changed(this, new PropertyChangedEventArgs("Language"));
                 changed(this, new PropertyChangedEventArgs("IsRightToLeft"));
             }
             EventHandler handler = LanguageChanged;
@@ -180,37 +168,6 @@ namespace Brinoto.App.Localization
             return _tables.TryGetValue(culture, out table) ? table : _fallback;
         }
 
-        private string Resolve(string culture)
-        {
-            if (!string.IsNullOrEmpty(culture) && _tables.ContainsKey(culture))
-            {
-                return Canonical(culture);
-            }
-            CultureInfo windows = CultureInfo.CurrentUICulture;
-            foreach (string name in _tables.Keys)
-            {
-                CultureInfo candidate = CultureInfo.GetCultureInfo(name);
-                if (string.Equals(candidate.TwoLetterISOLanguageName, windows.TwoLetterISOLanguageName,
-                        StringComparison.OrdinalIgnoreCase))
-                {
-                    return candidate.Name;
-                }
-            }
-            return English;
-        }
-
-        private string Canonical(string culture)
-        {
-            foreach (string name in _tables.Keys)
-            {
-                if (string.Equals(name, culture, StringComparison.OrdinalIgnoreCase))
-                {
-                    return name;
-                }
-            }
-            return English;
-        }
-
         /// <summary>
         /// Reads the tables shipped in the assembly, one per language, named
         /// <c>Brinoto.App.Localization.&lt;culture&gt;.txt</c>.
@@ -241,7 +198,7 @@ namespace Brinoto.App.Localization
         /// One <c>Key=Text</c> a line. Blank lines and lines starting with <c>#</c> are skipped;
         /// <c>\n</c> in a text is a line break.
         /// </summary>
-        public static IDictionary<string, string> Parse(TextReader reader)
+        private static IDictionary<string, string> Parse(TextReader reader)
         {
             var table = new Dictionary<string, string>(StringComparer.Ordinal);
             string line;

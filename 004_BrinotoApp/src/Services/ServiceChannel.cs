@@ -20,24 +20,15 @@ namespace Brinoto.App.Services
     {
         public static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(2);
         public static readonly TimeSpan RetryInterval = TimeSpan.FromSeconds(3);
-        public static readonly TimeSpan SubscribeTimeout = TimeSpan.FromSeconds(10);
 
         /// <summary>Well inside the service's five-minute idle limit.</summary>
         public static readonly TimeSpan KeepAliveInterval = TimeSpan.FromSeconds(60);
-
-        /// <summary>How long a call made before the first connect attempt has finished waits for it.</summary>
-        public static readonly TimeSpan FirstAttemptWait = TimeSpan.FromSeconds(10);
-
-        /// <summary>How often a call the service throttled is sent again before its refusal is returned.</summary>
-        public const int RateLimitRetries = 3;
 
         private static readonly string[] Topics =
         {
             IpcMethods.TopicConnection, IpcMethods.TopicProfiles, IpcMethods.TopicUpdate
         };
 
-        private readonly string _server;
-        private readonly string _pipeName;
         private readonly object _gate = new object();
         private readonly AutoResetEvent _wake = new AutoResetEvent(false);
         private readonly TaskCompletionSource<bool> _firstAttempt = new TaskCompletionSource<bool>();
@@ -46,19 +37,6 @@ namespace Brinoto.App.Services
         private volatile bool _disposed;
         private int _state = (int)ServiceLinkState.Connecting;
         private long _lastTrafficTicks;
-
-        public ServiceChannel()
-            : this(IpcEndpoint.LocalServer, IpcEndpoint.DefaultPipeName)
-        {
-        }
-
-        public ServiceChannel(string server, string pipeName)
-        {
-            if (string.IsNullOrEmpty(server)) { throw new ArgumentNullException("server"); }
-            if (string.IsNullOrEmpty(pipeName)) { throw new ArgumentNullException("pipeName"); }
-            _server = server;
-            _pipeName = pipeName;
-        }
 
         public ServiceLinkState LinkState
         {
@@ -98,65 +76,49 @@ namespace Brinoto.App.Services
         {
             // Calls made at start-up wait for the first attempt, so the first loads do not fail
             // merely because the pipe was still opening.
-            if (!_firstAttempt.Task.IsCompleted)
+            await _firstAttempt.Task.ConfigureAwait(false);
+
+            IpcClient client = Volatile.Read(ref _client);
+            if (client == null || !client.IsConnected)
             {
-                await Task.WhenAny(_firstAttempt.Task, Task.Delay(FirstAttemptWait)).ConfigureAwait(false);
+                RetryNow();
+                return ServiceCallResult<T>.Failure(LinkState == ServiceLinkState.Incompatible
+                    ? ErrorInfo.Incompatible()
+                    : ErrorInfo.Unavailable());
             }
 
-            for (int attempt = 0; ; attempt++)
+            IpcEnvelope reply;
+            try
             {
-                IpcClient client = Volatile.Read(ref _client);
-                if (client == null || !client.IsConnected)
-                {
-                    RetryNow();
-                    return ServiceCallResult<T>.Failure(LinkState == ServiceLinkState.Incompatible
-                        ? ErrorInfo.Incompatible()
-                        : ErrorInfo.Unavailable());
-                }
-
-                IpcEnvelope reply;
-                try
-                {
-                    reply = await Task.Run(() => client.Invoke(method, payload, timeout)).ConfigureAwait(false);
-                }
-                catch (TimeoutException)
-                {
-                    return ServiceCallResult<T>.Failure(ErrorInfo.TimedOut());
-                }
-                catch (IpcProtocolException)
-                {
-                    RetryNow();
-                    return ServiceCallResult<T>.Failure(ErrorInfo.Unavailable());
-                }
-                catch (IOException)
-                {
-                    RetryNow();
-                    return ServiceCallResult<T>.Failure(ErrorInfo.Unavailable());
-                }
-                catch (ObjectDisposedException)
-                {
-                    RetryNow();
-                    return ServiceCallResult<T>.Failure(ErrorInfo.Unavailable());
-                }
-                Touch();
-
-                ServiceCallResult<T> result = Interpret<T>(reply);
-                if (!result.Succeeded)
-                {
-                    // The service answers at most one expensive request per interval; a refusal
-                    // for that reason is waited out and the call sent again, a few times.
-                    if (IsRateLimited(result.Error) && attempt < RateLimitRetries)
-                    {
-                        await Task.Delay(IpcLimits.ExpensiveRequestInterval).ConfigureAwait(false);
-                        continue;
-                    }
-                    if (result.Error.Code == ErrorInfo.Incompatible().Code)
-                    {
-                        SetState(ServiceLinkState.Incompatible);
-                    }
-                }
-                return result;
+                reply = await Task.Run(() => client.Invoke(method, payload, timeout)).ConfigureAwait(false);
             }
+            catch (TimeoutException)
+            {
+                return ServiceCallResult<T>.Failure(ErrorInfo.TimedOut());
+            }
+            catch (IpcProtocolException)
+            {
+                RetryNow();
+                return ServiceCallResult<T>.Failure(ErrorInfo.Unavailable());
+            }
+            catch (IOException)
+            {
+                RetryNow();
+                return ServiceCallResult<T>.Failure(ErrorInfo.Unavailable());
+            }
+            catch (ObjectDisposedException)
+            {
+                RetryNow();
+                return ServiceCallResult<T>.Failure(ErrorInfo.Unavailable());
+            }
+            Touch();
+
+            ServiceCallResult<T> result = Interpret<T>(reply);
+            if (!result.Succeeded && result.Error.Code == ErrorInfo.Incompatible().Code)
+            {
+                SetState(ServiceLinkState.Incompatible);
+            }
+            return result;
         }
 
         /// <summary>
@@ -217,11 +179,6 @@ namespace Brinoto.App.Services
             return info;
         }
 
-        private static bool IsRateLimited(ErrorInfo error)
-        {
-            return error != null && string.Equals(error.CodeName, "RateLimited", StringComparison.Ordinal);
-        }
-
         private void Run()
         {
             while (!_disposed)
@@ -252,7 +209,7 @@ namespace Brinoto.App.Services
 
         private void Attempt()
         {
-            var client = new IpcClient(_server, _pipeName);
+            var client = new IpcClient();
             try
             {
                 client.Connect(ConnectTimeout);
@@ -266,7 +223,7 @@ namespace Brinoto.App.Services
                     request.Topics.Add(topic);
                 }
                 ServiceCallResult<SubscriptionResponse> subscribed =
-                    Interpret<SubscriptionResponse>(client.Invoke(IpcMethods.EventsSubscribe, request, SubscribeTimeout));
+                    Interpret<SubscriptionResponse>(client.Invoke(IpcMethods.EventsSubscribe, request));
                 if (!subscribed.Succeeded)
                 {
                     client.Dispose();
@@ -322,8 +279,7 @@ namespace Brinoto.App.Services
         {
             try
             {
-                client.Invoke(IpcMethods.Ping,
-                    new PingRequest { Nonce = Guid.NewGuid().ToString("N") }, SubscribeTimeout);
+                client.Invoke(IpcMethods.Ping, new PingRequest { Nonce = Guid.NewGuid().ToString("N") });
                 Touch();
             }
             catch (TimeoutException)

@@ -27,25 +27,10 @@ namespace Brinoto.App.Services
 
         public bool IsEnabled()
         {
-            try
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RunKeyPath))
             {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RunKeyPath))
-                {
-                    string command = key == null ? null : key.GetValue(ValueName) as string;
-                    return !string.IsNullOrEmpty(command);
-                }
-            }
-            catch (SecurityException)
-            {
-                return false;
-            }
-            catch (UnauthorizedAccessException)
-            {
-                return false;
-            }
-            catch (IOException)
-            {
-                return false;
+                string command = key == null ? null : key.GetValue(ValueName) as string;
+                return !string.IsNullOrEmpty(command);
             }
         }
 

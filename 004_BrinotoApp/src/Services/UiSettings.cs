@@ -9,7 +9,7 @@ namespace Brinoto.App.Services
             AutomaticUpdateChecks = true;
         }
 
-        /// <summary>"en-US" or "fa-IR"; null until chosen, when the Windows language decides.</summary>
+        /// <summary>"en-US" or "fa-IR"; null until chosen, which gives English.</summary>
         public string Language { get; set; }
 
         public ThemePreference Theme { get; set; }

@@ -14,12 +14,7 @@ namespace Brinoto.App.Services
     {
         public const string FileName = "ui-settings.json";
 
-        private static readonly JsonSerializerSettings Json = new JsonSerializerSettings
-        {
-            TypeNameHandling = TypeNameHandling.None,
-            MissingMemberHandling = MissingMemberHandling.Ignore,
-            Formatting = Formatting.Indented
-        };
+        private static readonly JsonSerializerSettings Json = new JsonSerializerSettings { Formatting = Formatting.Indented };
 
         private readonly string _path;
 

@@ -26,25 +26,10 @@ namespace Brinoto.App.Services
 
         public bool IsEnabled()
         {
-            try
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(KeyPath))
             {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(KeyPath))
-                {
-                    object value = key == null ? null : key.GetValue(ValueName);
-                    return value is int && (int)value != 0;
-                }
-            }
-            catch (SecurityException)
-            {
-                return false;
-            }
-            catch (UnauthorizedAccessException)
-            {
-                return false;
-            }
-            catch (IOException)
-            {
-                return false;
+                object value = key == null ? null : key.GetValue(ValueName);
+                return value is int && (int)value != 0;
             }
         }
 

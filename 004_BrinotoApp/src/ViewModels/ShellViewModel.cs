@@ -63,12 +63,6 @@ namespace Brinoto.App.ViewModels
         private int _statusStale = 1;
         private int _profilesStale = 1;
 
-        /// <summary>
-        /// Set when the service links up, so the lists only InitializeAsync loads (subscriptions,
-        /// DNS, update status) are loaded again when the service came up after start-up.
-        /// </summary>
-        private int _listsStale;
-
         private ServiceLinkState _lastLink;
         private bool _disposed;
 
@@ -336,13 +330,6 @@ namespace Brinoto.App.ViewModels
             // first pump after it links.
             if (!IsLinked) { return; }
 
-            // Subscriptions come before profiles, whose headings are built from them.
-            if (Interlocked.Exchange(ref _listsStale, 0) != 0)
-            {
-                await Subscriptions.ReloadAsync().ConfigureAwait(true);
-                await Settings.Dns.ReloadAsync().ConfigureAwait(true);
-                await Update.RefreshAsync().ConfigureAwait(true);
-            }
             // Exchange reads and clears the flag in one step, so a mark set during the reload
             // survives until the next tick.
             if (Interlocked.Exchange(ref _profilesStale, 0) != 0)
@@ -612,7 +599,6 @@ namespace Brinoto.App.ViewModels
             {
                 // The reconnected service may have new profiles or a different status.
                 Interlocked.Exchange(ref _profilesStale, 1);
-                Interlocked.Exchange(ref _listsStale, 1);
                 MarkStatusStale();
             }
             _lastLink = state;

@@ -6,14 +6,11 @@ namespace Brinoto.App.Views
 {
     public partial class AddSubscriptionDialog : Window
     {
-        private readonly SubscriptionsViewModel _model;
-
         public AddSubscriptionDialog(SubscriptionsViewModel model)
         {
             if (model == null) { throw new ArgumentNullException("model"); }
 
             InitializeComponent();
-            _model = model;
             // The page's model is shared, so the form starts empty whatever was typed last time.
             model.ClearEntry();
             DataContext = model;

@@ -6,14 +6,11 @@ namespace Brinoto.App.Views
 {
     public partial class ImportPasteDialog : Window
     {
-        private readonly ImportPasteViewModel _model;
-
         public ImportPasteDialog(ImportPasteViewModel model)
         {
             if (model == null) { throw new ArgumentNullException("model"); }
 
             InitializeComponent();
-            _model = model;
             DataContext = model;
             model.Completed += OnCompleted;
             Closed += delegate { model.Completed -= OnCompleted; };

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Brinoto.App.Presentation;
 using Brinoto.App.ViewModels;
 
 namespace Brinoto.App.Views

@@ -6,7 +6,7 @@ namespace Brinoto.Core.Compatibility
     public static class SupportTierPolicy
     {
         /// <summary>The first build of Windows 7 with Service Pack 1.</summary>
-        public const int Windows7ServicePack1Build = 7601;
+        private const int Windows7ServicePack1Build = 7601;
 
         /// <summary>
         /// Resolves a version to its tier: 10.0 and above is supported, 6.1 from build 7601 up to 6.3

@@ -3,8 +3,7 @@ namespace Brinoto.Core.Connection
     /// <summary>The state of one part of a connection, as the connected invariant reads it.</summary>
     /// <remarks>
     /// The numbers are those of the contract's <c>SubsystemReport</c>, which the status report is
-    /// given by number. Running and Ready are the names the service writes for a healthy part, and
-    /// StateMismatch its name for a part that works but not as it was set up.
+    /// given by number.
     /// </remarks>
     public enum SubsystemState
     {
@@ -24,15 +23,6 @@ namespace Brinoto.Core.Connection
         Failed = 4,
 
         /// <summary>The part's state could not be read.</summary>
-        Unknown = 5,
-
-        /// <summary>The same value as <see cref="Healthy"/>.</summary>
-        Running = Healthy,
-
-        /// <summary>The same value as <see cref="Healthy"/>.</summary>
-        Ready = Healthy,
-
-        /// <summary>The same value as <see cref="Impaired"/>.</summary>
-        StateMismatch = Impaired
+        Unknown = 5
     }
 }

@@ -74,7 +74,6 @@ namespace Brinoto.Core.Errors
         // Subscriptions (400 and up)
         SubscriptionCertificateInvalid = 400,
         SubscriptionContentInvalid = 401,
-        SubscriptionDestinationDisallowed = 402,
         SubscriptionDnsFailure = 403,
         SubscriptionFetchFailed = 404,
         SubscriptionHttpStatus = 405,
@@ -194,7 +193,6 @@ namespace Brinoto.Core.Errors
         // Updates (1000 and up)
         UpdateApplyFailed = 1000,
         UpdateBlockedByUserProcess = 1001,
-        UpdateCancelled = 1002,
         UpdateCheckFailed = 1003,
         UpdateCopyFailed = 1004,
         UpdateExtractionFailed = 1005,
@@ -203,7 +201,6 @@ namespace Brinoto.Core.Errors
         UpdateManifestRejected = 1008,
         UpdateNotReady = 1009,
         UpdateOriginUnavailable = 1010,
-        UpdateOriginUnreachable = 1011,
         UpdateOriginUnreachableWhileConnected = 1012,
         UpdatePackageMoveFailed = 1013,
         UpdatePackageRejected = 1014,

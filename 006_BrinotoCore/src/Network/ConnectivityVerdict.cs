@@ -10,8 +10,6 @@ namespace Brinoto.Core.Network
     {
         private readonly List<ConnectivitySignal> _signals = new List<ConnectivitySignal>();
 
-        public IList<ConnectivitySignal> Signals { get { return _signals.AsReadOnly(); } }
-
         public void Add(ConnectivitySignal signal)
         {
             if (signal == null) throw new ArgumentNullException("signal");

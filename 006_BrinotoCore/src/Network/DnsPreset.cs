@@ -8,10 +8,6 @@ namespace Brinoto.Core.Network
     {
         public DnsPreset(DnsMode mode, string name, NetworkAddress primary, NetworkAddress secondary)
         {
-            if (string.IsNullOrEmpty(name)) throw new ArgumentException("A preset needs a name.", "name");
-            if (primary == null) throw new ArgumentNullException("primary");
-            if (secondary == null) throw new ArgumentNullException("secondary");
-
             Mode = mode;
             Name = name;
             Primary = primary;

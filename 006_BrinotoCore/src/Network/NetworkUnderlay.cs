@@ -32,9 +32,6 @@ namespace Brinoto.Core.Network
         /// <summary>Every adapter that was enumerated.</summary>
         public IList<UnderlayInterface> Interfaces { get { return _interfaces.AsReadOnly(); } }
 
-        /// <summary>Every default route that was read, of both families.</summary>
-        public IList<UnderlayDefaultRoute> DefaultRoutes { get { return _defaultRoutes.AsReadOnly(); } }
-
         /// <summary>The enumerated adapter with the identity, or null when it was not enumerated.</summary>
         public UnderlayInterface Find(NetworkInterfaceId id)
         {

@@ -7,16 +7,13 @@ namespace Brinoto.Core.Updates
     /// directory they are unpacked into.
     /// </summary>
     /// <remarks>
-    /// Refused: empty or overlong names, directory entries, rooted or drive-qualified paths, any
+    /// Refused: empty names, directory entries, rooted or drive-qualified paths, any
     /// <c>.</c> or <c>..</c> segment, empty segments, characters Windows does not allow in a file
     /// name (the colon of an alternate data stream among them), and segments ending in a dot or
     /// a space, which Windows strips so that two names would land on one file.
     /// </remarks>
     public static class PackageEntryPolicy
     {
-        /// <summary>Longest entry name accepted.</summary>
-        private const int MaximumNameLength = 260;
-
         /// <param name="entryName">The entry name as the archive stores it.</param>
         /// <param name="reason">Why the entry is refused; empty when it is accepted.</param>
         public static bool IsAcceptable(string entryName, out string reason)
@@ -26,12 +23,6 @@ namespace Brinoto.Core.Updates
             if (string.IsNullOrEmpty(entryName))
             {
                 reason = "an entry has no name";
-                return false;
-            }
-
-            if (entryName.Length > MaximumNameLength)
-            {
-                reason = "an entry name is too long";
                 return false;
             }
 

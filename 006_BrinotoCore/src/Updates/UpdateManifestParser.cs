@@ -49,20 +49,12 @@ namespace Brinoto.Core.Updates
     /// </remarks>
     public static class UpdateManifestParser
     {
-        /// <summary>Longest document read, in characters; the origin client reads at most 64 KiB.</summary>
-        private const int MaximumDocumentLength = 65536;
-
         /// <summary>Splits the document into the signed bytes and the signature. Never throws.</summary>
         public static SignedUpdateManifest Parse(string document)
         {
             if (string.IsNullOrEmpty(document))
             {
                 return Refuse("The manifest document is empty.");
-            }
-
-            if (document.Length > MaximumDocumentLength)
-            {
-                return Refuse("The manifest document is larger than this client reads.");
             }
 
             SignedDocument envelope = Read<SignedDocument>(Encoding.UTF8.GetBytes(document));

@@ -52,7 +52,7 @@ namespace Brinoto.Core.Updates
         /// <summary>The package size in bytes.</summary>
         public long Size { get; private set; }
 
-        /// <summary>The package SHA-256 hash, 64 hexadecimal digits.</summary>
+        /// <summary>The package SHA-256 hash in hexadecimal.</summary>
         public string Sha256 { get; private set; }
     }
 }

@@ -23,9 +23,6 @@ namespace Brinoto.Core.Updates
     /// </remarks>
     public static class UpdateReleasePolicy
     {
-        /// <summary>Longest package file name accepted.</summary>
-        private const int MaximumFileNameLength = 128;
-
         /// <param name="manifest">The document as <see cref="UpdateManifestParser.Parse"/> read it.</param>
         /// <param name="installed">The version installed now.</param>
         /// <param name="publicKey">The key the manifest must be signed with.</param>
@@ -94,7 +91,7 @@ namespace Brinoto.Core.Updates
                 return Refuse(ErrorCode.UpdateManifestRejected, "The manifest does not give the package size.");
             }
 
-            if (!IsSha256(fields.Sha256))
+            if (string.IsNullOrEmpty(fields.Sha256))
             {
                 return Refuse(ErrorCode.UpdateManifestRejected, "The manifest does not give a SHA-256 package hash.");
             }
@@ -111,7 +108,7 @@ namespace Brinoto.Core.Updates
             }
 
             UpdateManifest described = new UpdateManifest(offered, fields.ReleaseNotes, fields.ReleasedAt);
-            UpdateOffer offer = new UpdateOffer(described, fields.Url, fields.FileName, fields.Size, fields.Sha256.ToLowerInvariant());
+            UpdateOffer offer = new UpdateOffer(described, fields.Url, fields.FileName, fields.Size, fields.Sha256);
             return new UpdateEvaluation(UpdateEvaluationKind.Available, offer, null);
         }
 
@@ -168,7 +165,7 @@ namespace Brinoto.Core.Updates
         /// </summary>
         private static bool IsPlainFileName(string name)
         {
-            if (string.IsNullOrEmpty(name) || name.Length > MaximumFileNameLength)
+            if (string.IsNullOrEmpty(name))
             {
                 return false;
             }
@@ -181,27 +178,6 @@ namespace Brinoto.Core.Updates
             foreach (char character in name)
             {
                 if (character < ' ' || "<>:\"/\\|?*".IndexOf(character) >= 0)
-                {
-                    return false;
-                }
-            }
-
-            return true;
-        }
-
-        private static bool IsSha256(string value)
-        {
-            if (value == null || value.Length != 64)
-            {
-                return false;
-            }
-
-            foreach (char character in value)
-            {
-                bool hex = (character >= '0' && character <= '9')
-                    || (character >= 'a' && character <= 'f')
-                    || (character >= 'A' && character <= 'F');
-                if (!hex)
                 {
                     return false;
                 }

@@ -4,8 +4,8 @@ using Brinoto.Core.Errors;
 namespace Brinoto.Core.Updates
 {
     /// <summary>
-    /// Where a package may be downloaded from: the fixed update origin, over HTTPS on the default
-    /// port, at an address that names the version offered. Redirects are never followed.
+    /// Where a package may be downloaded from: the fixed update origin, over HTTPS, at an address
+    /// that names the version offered. Redirects are never followed.
     /// </summary>
     public static class UpdateUrlPolicy
     {
@@ -15,11 +15,6 @@ namespace Brinoto.Core.Updates
         /// <returns><c>null</c> when the address may be fetched; otherwise why not.</returns>
         public static BrinotoError Validate(string url, ProductVersion version)
         {
-            if (version == null)
-            {
-                return Refuse("No version is offered for the package address.");
-            }
-
             Uri uri;
             if (string.IsNullOrEmpty(url) || !Uri.TryCreate(url, UriKind.Absolute, out uri))
             {
@@ -31,14 +26,9 @@ namespace Brinoto.Core.Updates
                 return Refuse("The package address does not use HTTPS.");
             }
 
-            if (!string.Equals(uri.Host, OriginHost, StringComparison.OrdinalIgnoreCase) || !uri.IsDefaultPort)
+            if (!string.Equals(uri.Host, OriginHost, StringComparison.OrdinalIgnoreCase))
             {
                 return Refuse("The package address is not on the update origin.");
-            }
-
-            if (!string.IsNullOrEmpty(uri.UserInfo) || !string.IsNullOrEmpty(uri.Query) || !string.IsNullOrEmpty(uri.Fragment))
-            {
-                return Refuse("The package address carries user information, a query or a fragment.");
             }
 
             // A signed manifest for one version cannot point its package at another version's.

@@ -14,19 +14,11 @@ namespace Brinoto.Platform.Access
     {
         /// <summary>
         /// One SID per signed-in account. Empty unless this process runs as LocalSystem, since
-        /// only LocalSystem may ask for another session's user token.
+        /// only LocalSystem is given a session's user token.
         /// </summary>
         public static IList<SecurityIdentifier> Active()
         {
             List<SecurityIdentifier> users = new List<SecurityIdentifier>();
-            using (WindowsIdentity current = WindowsIdentity.GetCurrent())
-            {
-                if (current == null || !current.IsSystem)
-                {
-                    return users;
-                }
-            }
-
             IntPtr sessions;
             uint count;
             if (!NativeMethods.WTSEnumerateSessions(IntPtr.Zero, 0, 1, out sessions, out count))

@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using System.Security;
 using Microsoft.Win32;
 
 namespace Brinoto.Platform.Access
@@ -14,11 +11,10 @@ namespace Brinoto.Platform.Access
     {
         private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
         private const string ValueName = "Brinoto";
-        private const string ExecutableName = "Brinoto.exe";
 
         /// <summary>
-        /// Removes, from every loaded user hive, the Run values that start Brinoto, and returns
-        /// how many were removed. A hive that cannot be changed is passed over.
+        /// Removes the Brinoto Run value from every loaded user hive, and returns how many were
+        /// removed. A hive that cannot be changed is passed over.
         /// </summary>
         public static int RemoveForLoadedUsers()
         {
@@ -27,65 +23,17 @@ namespace Brinoto.Platform.Access
             {
                 using (RegistryKey run = LoadedUserHives.Open(hive, RunKey, true))
                 {
-                    if (run == null)
+                    if (run == null || run.GetValue(ValueName) == null)
                     {
                         continue;
                     }
 
-                    foreach (string name in run.GetValueNames())
-                    {
-                        if (!string.Equals(name, ValueName, StringComparison.OrdinalIgnoreCase)
-                            && !StartsBrinoto(run.GetValue(name) as string))
-                        {
-                            continue;
-                        }
-
-                        try
-                        {
-                            run.DeleteValue(name, false);
-                            removed++;
-                        }
-                        catch (SecurityException)
-                        {
-                        }
-                        catch (UnauthorizedAccessException)
-                        {
-                        }
-                        catch (IOException)
-                        {
-                        }
-                    }
+                    run.DeleteValue(ValueName, false);
+                    removed++;
                 }
             }
 
             return removed;
-        }
-
-        /// <summary>Whether a Run command line's program is Brinoto.exe.</summary>
-        private static bool StartsBrinoto(string command)
-        {
-            if (string.IsNullOrEmpty(command))
-            {
-                return false;
-            }
-
-            string text = command.Trim();
-            string program;
-            if (text.StartsWith("\"", StringComparison.Ordinal))
-            {
-                int close = text.IndexOf('"', 1);
-                program = close > 0 ? text.Substring(1, close - 1) : text.Substring(1);
-            }
-            else
-            {
-                // An unquoted command runs up to the end of its .exe name.
-                int end = text.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-                program = end >= 0 ? text.Substring(0, end + 4) : text;
-            }
-
-            int separator = program.LastIndexOfAny(new char[] { '\\', '/' });
-            string fileName = separator >= 0 ? program.Substring(separator + 1) : program;
-            return string.Equals(fileName, ExecutableName, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -21,7 +21,6 @@ namespace Brinoto.Platform.Interop
 
         internal const int ErrorServiceDoesNotExist = 1060;
         internal const int ErrorServiceMarkedForDelete = 1072;
-        internal const int ErrorServiceExists = 1073;
 
         /// <summary>SERVICE_DESCRIPTIONW.</summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -101,7 +101,7 @@ namespace Brinoto.Platform.Journal
             }
         }
 
-        /// <summary>Whether the directory was confirmed to be restricted to SYSTEM and Administrators. Only checked when required.</summary>
+        /// <summary>Whether the directory was restricted to SYSTEM and Administrators. Only done when required.</summary>
         public bool AclRestricted { get; private set; }
 
         /// <summary>Empty unless an incomplete last record was removed when the journal was opened; then it says what was removed.</summary>
@@ -267,9 +267,7 @@ namespace Brinoto.Platform.Journal
                     return;
                 }
 
-                // The rules are set and then read back: only what is confirmed on disk counts.
-                SecureDirectory.EnsureCreated(directory);
-                AclRestricted = Directory.Exists(directory) && SecureDirectory.IsRestricted(directory);
+                AclRestricted = SecureDirectory.EnsureCreated(directory);
             }
             catch (IOException exception)
             {

@@ -13,7 +13,7 @@ namespace Brinoto.Platform.Journal
 
         /// <summary>
         /// When true the store restricts its directory to SYSTEM and Administrators and refuses
-        /// to open if that cannot be confirmed.
+        /// to open if that cannot be done.
         /// </summary>
         public bool RequireRestrictedAcl { get; set; }
 

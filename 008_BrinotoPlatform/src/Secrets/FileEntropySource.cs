@@ -74,15 +74,11 @@ namespace Brinoto.Platform.Secrets
 
         /// <summary>
         /// Writes the bytes to a temporary file and moves it into place, so the file is either
-        /// absent or complete. If another process created it first, its file is kept.
+        /// absent or complete.
         /// </summary>
         private void Create()
         {
-            string directory = Path.GetDirectoryName(Path.GetFullPath(_path));
-            if (!string.IsNullOrEmpty(directory))
-            {
-                Directory.CreateDirectory(directory);
-            }
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)));
 
             byte[] entropy = new byte[EntropyLength];
             using (RandomNumberGenerator random = RandomNumberGenerator.Create())
@@ -90,32 +86,14 @@ namespace Brinoto.Platform.Secrets
                 random.GetBytes(entropy);
             }
 
-            string temporary = _path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            using (FileStream stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
+            string temporary = _path + ".tmp";
+            using (FileStream stream = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
             {
                 stream.Write(entropy, 0, entropy.Length);
                 stream.Flush(true);
             }
 
-            try
-            {
-                File.Move(temporary, _path);
-            }
-            catch (IOException)
-            {
-                // The file appeared in the meantime; the one already there wins.
-                if (!File.Exists(_path))
-                {
-                    throw;
-                }
-            }
-            finally
-            {
-                if (File.Exists(temporary))
-                {
-                    File.Delete(temporary);
-                }
-            }
+            File.Move(temporary, _path);
         }
     }
 }

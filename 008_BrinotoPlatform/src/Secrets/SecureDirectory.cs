@@ -11,12 +11,6 @@ namespace Brinoto.Platform.Secrets
     /// </summary>
     public static class SecureDirectory
     {
-        /// <summary>Rights that let a principal change what is in a directory or who may.</summary>
-        private const FileSystemRights ModifyingRights =
-            FileSystemRights.WriteData | FileSystemRights.AppendData | FileSystemRights.WriteExtendedAttributes
-            | FileSystemRights.WriteAttributes | FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.Delete
-            | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership;
-
         /// <summary>
         /// Creates the directory if needed and replaces its access rules with full control
         /// for SYSTEM and Administrators only. False when the rules could not be set; the
@@ -54,39 +48,6 @@ namespace Brinoto.Platform.Secrets
             {
                 return false;
             }
-        }
-
-        /// <summary>
-        /// True when no principal other than SYSTEM and Administrators is allowed to change the
-        /// directory's contents or its rules.
-        /// </summary>
-        internal static bool IsRestricted(string path)
-        {
-            SecurityIdentifier system = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-            SecurityIdentifier administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-
-            DirectorySecurity access = new DirectoryInfo(path).GetAccessControl(AccessControlSections.Access);
-            AuthorizationRuleCollection rules = access.GetAccessRules(true, true, typeof(SecurityIdentifier));
-            foreach (FileSystemAccessRule rule in rules)
-            {
-                if (rule.AccessControlType != AccessControlType.Allow)
-                {
-                    continue;
-                }
-
-                SecurityIdentifier who = rule.IdentityReference as SecurityIdentifier;
-                if (who != null && (who.Equals(system) || who.Equals(administrators)))
-                {
-                    continue;
-                }
-
-                if ((rule.FileSystemRights & ModifyingRights) != 0)
-                {
-                    return false;
-                }
-            }
-
-            return true;
         }
 
         private static FileSystemAccessRule InheritedFullControl(WellKnownSidType sid)

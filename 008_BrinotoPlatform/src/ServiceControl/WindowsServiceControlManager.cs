@@ -36,33 +36,22 @@ namespace Brinoto.Platform.ServiceControl
                 string commandLine = "\"" + options.ExecutablePath + "\" --run-service";
                 // No account name means LocalSystem.
                 IntPtr service = NativeMethods.CreateService(manager, options.ServiceName, options.DisplayName,
-                    NativeMethods.ServiceChangeConfig | NativeMethods.ServiceStart | NativeMethods.ServiceQueryStatus,
+                    NativeMethods.ServiceQueryStatus,
                     NativeMethods.ServiceWin32OwnProcess, NativeMethods.ServiceAutoStart, NativeMethods.ServiceErrorNormal,
                     commandLine, null, IntPtr.Zero, null, null, null);
                 if (service == IntPtr.Zero)
                 {
-                    int error = Marshal.GetLastWin32Error();
-                    if (error == NativeMethods.ErrorServiceExists)
-                    {
-                        throw new PlatformQueryException("The service " + options.ServiceName + " is already installed.");
-                    }
-
-                    throw Refused("The service " + options.ServiceName + " could not be installed", error);
+                    throw Refused("The service " + options.ServiceName + " could not be installed", Marshal.GetLastWin32Error());
                 }
 
-                try
-                {
-                    ApplyConfiguration(service, options);
-                }
-                finally
-                {
-                    NativeMethods.CloseServiceHandle(service);
-                }
+                NativeMethods.CloseServiceHandle(service);
             }
             finally
             {
                 NativeMethods.CloseServiceHandle(manager);
             }
+
+            Configure(options);
         }
 
         /// <summary>
@@ -158,79 +147,63 @@ namespace Brinoto.Platform.ServiceControl
         /// <inheritdoc />
         public void Start(string serviceName, TimeSpan timeout)
         {
-            RequireName(serviceName);
-
-            using (ServiceController controller = new ServiceController(serviceName))
-            {
-                try
-                {
-                    ServiceControllerStatus status = controller.Status;
-                    if (status == ServiceControllerStatus.Running)
-                    {
-                        return;
-                    }
-
-                    // A service still stopping cannot be started until it has stopped.
-                    if (status == ServiceControllerStatus.StopPending)
-                    {
-                        controller.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
-                    }
-
-                    if (status != ServiceControllerStatus.StartPending)
-                    {
-                        controller.Start();
-                    }
-
-                    controller.WaitForStatus(ServiceControllerStatus.Running, timeout);
-                }
-                catch (System.ServiceProcess.TimeoutException exception)
-                {
-                    throw new PlatformQueryException(string.Format(CultureInfo.InvariantCulture,
-                        "The service {0} did not start within {1} seconds.", serviceName, (int)timeout.TotalSeconds), exception);
-                }
-                catch (InvalidOperationException exception)
-                {
-                    throw Failed("The service " + serviceName + " could not be started", exception);
-                }
-            }
+            Change(serviceName, timeout, true);
         }
 
         /// <inheritdoc />
         public void Stop(string serviceName, TimeSpan timeout)
         {
+            Change(serviceName, timeout, false);
+        }
+
+        /// <summary>
+        /// Starts or stops the service and waits for it to get there. A service still in the
+        /// opposite transition (stopping when it is to start, starting when it is to stop) does
+        /// not accept the request until that transition has finished.
+        /// </summary>
+        private static void Change(string serviceName, TimeSpan timeout, bool start)
+        {
             RequireName(serviceName);
 
+            ServiceControllerStatus target = start ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
             using (ServiceController controller = new ServiceController(serviceName))
             {
                 try
                 {
                     ServiceControllerStatus status = controller.Status;
-                    if (status == ServiceControllerStatus.Stopped)
+                    if (status == target)
                     {
                         return;
                     }
 
-                    // A service still starting does not accept a stop until it has started.
-                    if (status == ServiceControllerStatus.StartPending)
+                    if (status == (start ? ServiceControllerStatus.StopPending : ServiceControllerStatus.StartPending))
                     {
-                        controller.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                        controller.WaitForStatus(start ? ServiceControllerStatus.Stopped : ServiceControllerStatus.Running, timeout);
                     }
 
-                    if (status != ServiceControllerStatus.StopPending)
+                    if (status != (start ? ServiceControllerStatus.StartPending : ServiceControllerStatus.StopPending))
                     {
-                        controller.Stop();
+                        if (start)
+                        {
+                            controller.Start();
+                        }
+                        else
+                        {
+                            controller.Stop();
+                        }
                     }
 
-                    controller.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    controller.WaitForStatus(target, timeout);
                 }
                 catch (System.ServiceProcess.TimeoutException exception)
                 {
                     throw new PlatformQueryException(string.Format(CultureInfo.InvariantCulture,
-                        "The service {0} did not stop within {1} seconds.", serviceName, (int)timeout.TotalSeconds), exception);
+                        "The service {0} did not {1} within {2} seconds.", serviceName, start ? "start" : "stop",
+                        (int)timeout.TotalSeconds), exception);
                 }
                 catch (InvalidOperationException exception)
                 {
-                    throw Failed("The service " + serviceName + " could not be stopped", exception);
+                    throw Failed("The service " + serviceName + " could not be " + (start ? "started" : "stopped"), exception);
                 }
             }
         }
@@ -293,13 +266,7 @@ namespace Brinoto.Platform.ServiceControl
             IntPtr service = NativeMethods.OpenService(manager, serviceName, access);
             if (service == IntPtr.Zero)
             {
-                int error = Marshal.GetLastWin32Error();
-                if (error == NativeMethods.ErrorServiceDoesNotExist)
-                {
-                    throw new PlatformQueryException("The service " + serviceName + " is not installed.");
-                }
-
-                throw Refused("The service " + serviceName + " could not be opened", error);
+                throw Refused("The service " + serviceName + " could not be opened", Marshal.GetLastWin32Error());
             }
 
             return service;
@@ -331,11 +298,6 @@ namespace Brinoto.Platform.ServiceControl
 
         private static PlatformQueryException Failed(string what, InvalidOperationException exception)
         {
-            if (IsMissing(exception))
-            {
-                return new PlatformQueryException(what + ": it is not installed.", exception);
-            }
-
             Win32Exception inner = exception.InnerException as Win32Exception;
             return new PlatformQueryException(what + ": " + (inner != null ? inner.Message : exception.Message), exception);
         }

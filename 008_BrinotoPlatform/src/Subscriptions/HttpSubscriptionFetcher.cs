@@ -29,6 +29,7 @@ namespace Brinoto.Platform.Subscriptions
 
         private readonly TimeSpan _timeout;
         private readonly string _userAgent;
+        private readonly IWebProxy _proxy;
 
         /// <summary>
         /// Creates a fetcher.
@@ -37,6 +38,16 @@ namespace Brinoto.Platform.Subscriptions
         {
             _timeout = timeout ?? DefaultTimeout;
             _userAgent = userAgent ?? "Brinoto";
+        }
+
+        /// <summary>
+        /// Creates a fetcher whose requests go through the given proxy rather than the system's.
+        /// Every address is still vetted here before the request leaves.
+        /// </summary>
+        public HttpSubscriptionFetcher(TimeSpan? timeout, string userAgent, IWebProxy proxy)
+            : this(timeout, userAgent)
+        {
+            _proxy = proxy;
         }
 
         /// <summary>
@@ -199,6 +210,10 @@ namespace Brinoto.Platform.Subscriptions
             request.Timeout = (int)_timeout.TotalMilliseconds;
             request.ReadWriteTimeout = (int)_timeout.TotalMilliseconds;
             request.UserAgent = _userAgent;
+            if (_proxy != null)
+            {
+                request.Proxy = _proxy;
+            }
             // Automatic redirects would bypass the per-hop destination check in Fetch.
             request.AllowAutoRedirect = false;
             request.KeepAlive = false;

@@ -166,20 +166,17 @@ namespace Brinoto.Platform.Updates
         }
 
         /// <summary>
-        /// Matching is exact and case-sensitive, and each kind is read under both of its names,
-        /// since TrySave writes whichever name the enum gives the value. On failure the out value
-        /// is only a placeholder, and Load discards it.
+        /// Matching is exact and case-sensitive. On failure the out value is only a placeholder,
+        /// and Load discards it.
         /// </summary>
         private static bool TryParseKind(string text, out UpdateOutcomeKind kind)
         {
             switch (text)
             {
                 case "Installed":
-                case "Applied":
                     kind = UpdateOutcomeKind.Installed;
                     return true;
                 case "RolledBack":
-                case "Failed":
                     kind = UpdateOutcomeKind.RolledBack;
                     return true;
                 case "Broken":

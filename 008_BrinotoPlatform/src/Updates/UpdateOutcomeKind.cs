@@ -8,14 +8,5 @@ namespace Brinoto.Platform.Updates
         Installed,
         RolledBack,
         Broken,
-
-        /// <summary>The updater's name for <see cref="Installed"/>.</summary>
-        Applied = Installed,
-
-        /// <summary>
-        /// The updater's name for <see cref="RolledBack"/>: the update did not install and the
-        /// previous version is the one in place.
-        /// </summary>
-        Failed = RolledBack,
     }
 }

@@ -537,7 +537,7 @@ namespace Brinoto.Service.Connection
                 return await FailAsync(start.Error == null ? ErrorCode.EngineStartTimeout : start.Error.Code,
                                                           start.Error == null ? "The engine did not start." : start.Error.TechnicalDetail).ConfigureAwait(false);
             }
-            Report(attempt, engineKind, SubsystemState.Running);
+            Report(attempt, engineKind, SubsystemState.Healthy);
             steps.Mark("engineStart");
 
             // A successful start is not enough: without a local port there is nothing for the
@@ -555,7 +555,7 @@ namespace Brinoto.Service.Connection
                 Report(attempt, SubsystemKind.LocalProxy, SubsystemState.Failed);
                 return await FailAsync(ErrorCode.ProtocolEngineUnusable, "The engine's local listener never accepted a connection.").ConfigureAwait(false);
             }
-            Report(attempt, SubsystemKind.LocalProxy, SubsystemState.Running);
+            Report(attempt, SubsystemKind.LocalProxy, SubsystemState.Healthy);
             steps.Mark("socksReady");
 
             if ((await AdvanceAsync(attempt, ConnectionPhase.PreparingNetwork, metrics).ConfigureAwait(false)) is ConnectionResult dnsVerifyingPhase) return dnsVerifyingPhase;
@@ -584,14 +584,14 @@ namespace Brinoto.Service.Connection
             }
 
             // Exactly one DNS announcement is made per attempt, and an accepted leak takes
-            // precedence over the routing decision.
+            // precedence over whether the host's resolvers are replaced.
             if (resolvers.LeakAccepted)
             {
                 Announce(AnnouncementKind.NetworkDnsInUse);
             }
             else
             {
-                Announce(resolvers.Decision == ResolverDecision.BootstrapRouted ? AnnouncementKind.ResolversReplaced : AnnouncementKind.ResolversKept);
+                Announce(resolvers.RequiresChange ? AnnouncementKind.ResolversReplaced : AnnouncementKind.ResolversKept);
             }
             lock (_stateGate) _facts.NetworkDnsAccepted = resolvers.LeakAccepted;
 
@@ -618,7 +618,7 @@ namespace Brinoto.Service.Connection
                 // happened before this attempt began.
                 _trafficBaseline = _traffic.Read(tunnelInterface);
             }
-            Report(attempt, SubsystemKind.Tunnel, SubsystemState.Running);
+            Report(attempt, SubsystemKind.Tunnel, SubsystemState.Healthy);
 
             var request = new TunnelPlanRequest(underlay, tunnelInterface, NetworkAddress.Parse("100.87.0.1"))
             {
@@ -669,7 +669,7 @@ namespace Brinoto.Service.Connection
                     phaseRefused[0] = true;
                     return;
                 }
-                Report(attempt, SubsystemKind.Routes, SubsystemState.Running);
+                Report(attempt, SubsystemKind.Routes, SubsystemState.Healthy);
                 Report(attempt, SubsystemKind.Dns, SubsystemState.Starting);
             };
             planned.Plan.Verification = async token =>
@@ -682,8 +682,8 @@ namespace Brinoto.Service.Connection
                     _log.Error("The connection could not enter Verifying, so the transaction will be rolled back", new LogField("attempt", attempt.Id), new LogField("phase", Phase));
                     return false;
                 }
-                Report(attempt, SubsystemKind.Routes, SubsystemState.Running);
-                Report(attempt, SubsystemKind.Dns, SubsystemState.Running);
+                Report(attempt, SubsystemKind.Routes, SubsystemState.Healthy);
+                Report(attempt, SubsystemKind.Dns, SubsystemState.Healthy);
                 Report(attempt, SubsystemKind.Verification, SubsystemState.Starting);
                 var probeStarted = _options.Clock.Elapsed;
                 steps.Mark("applyNetwork");
@@ -726,11 +726,11 @@ namespace Brinoto.Service.Connection
             ConnectivityVerdict verdict = verdictHolder[0];
             lock (_stateGate)
             {
-                _facts.Routes = SubsystemState.Running;
-                _facts.Dns = SubsystemState.Running;
+                _facts.Routes = SubsystemState.Healthy;
+                _facts.Dns = SubsystemState.Healthy;
                 _facts.TransactionCommitted = true;
                 // A null verdict means verification never ran, and that counts as failed.
-                _facts.Verification = verdict != null && verdict.IsOnline ? SubsystemState.Running : SubsystemState.Failed;
+                _facts.Verification = verdict != null && verdict.IsOnline ? SubsystemState.Healthy : SubsystemState.Failed;
             }
 
             // The state is derived from the facts at the end instead of asserted.
@@ -1328,10 +1328,10 @@ namespace Brinoto.Service.Connection
             // An engine that has exited and a tunnel adapter that is gone are exactly the facts
             // the invariant has to be able to see.
             var engine = _engine.GetStatus();
-            copy.Engine = engine.State == EngineRunState.Running ? SubsystemState.Running : SubsystemState.Failed;
+            copy.Engine = engine.State == EngineRunState.Running ? SubsystemState.Healthy : SubsystemState.Failed;
             // Only the adapter's presence is checked here; the tunnel process itself is not
             // consulted.
-            copy.Tunnel = _tunnel.IsAdapterStillPresent() ? SubsystemState.Running : SubsystemState.Failed;
+            copy.Tunnel = _tunnel.IsAdapterStillPresent() ? SubsystemState.Healthy : SubsystemState.Failed;
             return copy;
         }
 

@@ -187,7 +187,7 @@ namespace Brinoto.Service.Connection
             }
 
             if (facts.Verification == SubsystemState.Failed
-                || facts.Verification == SubsystemState.StateMismatch)
+                || facts.Verification == SubsystemState.Impaired)
             {
                 int consecutive = Interlocked.Increment(ref _consecutiveConnectivityFailures);
 

@@ -380,8 +380,10 @@ namespace Brinoto.Service.Engines
             if (!readiness.Succeeded)
             {
                 // The launched process is stopped and cleared before the failure is returned, so
-                // no half-started engine is left behind.
+                // no half-started engine is left behind. The stop passes through Stopping, so the
+                // failure is set again afterwards.
                 StopCore(true);
+                SetState(EngineRunState.Failed, readiness.Error.Code, readiness.Error.TechnicalDetail);
                 return readiness;
             }
 

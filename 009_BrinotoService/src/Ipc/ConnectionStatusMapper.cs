@@ -35,7 +35,7 @@ namespace Brinoto.Service.Ipc
                 Verification = Map(snapshot.Facts.Verification),
                 Ipv6Outcome = (int)snapshot.Facts.Ipv6,
                 // TrafficVerified is kept for a reader that predates the named record, and agrees with it.
-                TrafficVerified = snapshot.Facts.Verification == SubsystemState.Ready,
+                TrafficVerified = snapshot.Facts.Verification == SubsystemState.Healthy,
             };
 
             // The lists are copied item by item into the report's own collections, so the report

@@ -447,7 +447,7 @@ namespace Brinoto.Service.Ipc
             }
         }
 
-        private static ErrorCode MapRejection(IpcRejectionReason reason)
+        internal static ErrorCode MapRejection(IpcRejectionReason reason)
         {
             switch (reason)
             {

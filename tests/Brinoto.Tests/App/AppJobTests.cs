@@ -216,7 +216,12 @@ public class AppJobTests : IDisposable
         Assert.Equal("Subscription updated: 3 server(s).", model.Message);
         Assert.Null(model.Url);
 
+        // The heading's spinner follows the refresh while it runs.
+        var group = new ProfileGroupViewModel(model.Items.Single(), _loc);
+        bool spinning = false;
+        group.PropertyChanged += (s, e) => spinning |= e.PropertyName == "IsRefreshing" && group.IsRefreshing;
         await model.RefreshAsync("s1");
+        Assert.True(spinning);
         Assert.Equal("s1", ((SubscriptionIdRequest)channel.Sent("subscriptions.refresh")).SubscriptionId);
         Assert.Equal("Subscription updated: 2 server(s); 1 could not be read.", model.Message);
 
@@ -252,7 +257,7 @@ public class AppJobTests : IDisposable
         var channel = new FakeServiceChannel()
             .On("update.check", _ => new UpdateAcceptedPayload { Accepted = true, Stage = UpdateStage.Checking })
             .On("update.status", _ => new UpdateStatusPayload { Stage = UpdateStage.UpdateAvailable, InstalledVersion = "1.0.0", AvailableVersion = "1.1.0" })
-            .On("update.download", _ => new ErrorInfo(700, "UpdateOriginUnreachable"));
+            .On("update.download", _ => new ErrorInfo(700, "UpdateOriginUnreachableWhileConnected"));
         var model = new UpdateViewModel(channel, _loc);
 
         await model.Check.ExecuteAsync(null);
@@ -263,6 +268,6 @@ public class AppJobTests : IDisposable
 
         await model.Download.ExecuteAsync(null);
         Assert.True(model.HasProblem);
-        Assert.Equal("The update server cannot be reached.", model.Headline);
+        Assert.Equal("The update server cannot be reached through the current connection.", model.Headline);
     }
 }

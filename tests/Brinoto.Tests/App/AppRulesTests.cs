@@ -36,7 +36,8 @@ public class AppRulesTests
         Assert.Equal("x {1}", loc.Format("Broken", 1));
 
         loc.Use("de-DE");
-        Assert.Equal("en-US", loc.Language);
+        Assert.False(loc.IsRightToLeft);
+        Assert.Equal("a", loc["A"]);
         Assert.Equal(2, changes);
     }
 
@@ -44,7 +45,7 @@ public class AppRulesTests
     public void EveryValueTheServiceSendsHasTextInBothLanguages()
     {
         var missing = new List<string>();
-        foreach (string language in new[] { Loc.English, Loc.Persian })
+        foreach (string language in new[] { Loc.English, "fa-IR" })
         {
             Loc.Current.Use(language);
             void Check(string key) { if (!Loc.Current.Has(key)) { missing.Add(language + ":" + key); } }

@@ -1,11 +1,22 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Brinoto.Tests.Cli;
 
+/// <summary>
+/// The CLI writes to the process's console, which these tests redirect; other tests (the updater's
+/// log among them) write there too, so these run when nothing else does.
+/// </summary>
+[CollectionDefinition(nameof(SnapshotNetworkCommandTests), DisableParallelization = true)]
+public sealed class ConsoleCollection
+{
+}
+
+[Collection(nameof(SnapshotNetworkCommandTests))]
 public sealed class SnapshotNetworkCommandTests : IDisposable
 {
     private readonly string _path = Path.Combine(Path.GetTempPath(), "brinoto-snapshot-" + Guid.NewGuid().ToString("N") + ".json");
@@ -23,9 +34,10 @@ public sealed class SnapshotNetworkCommandTests : IDisposable
         Assert.Equal(0, exit);
         Assert.Equal(string.Empty, output);
         Assert.Contains("Snapshot written to " + _path, error);
-        string json = File.ReadAllText(_path);
+        byte[] written = File.ReadAllBytes(_path);
+        Assert.Equal((byte)'{', written[0]);
+        string json = Encoding.UTF8.GetString(written);
         Assert.DoesNotContain("\n", json);
-        Assert.NotEqual(0xFEFF, json[0]);
         JObject snapshot = JObject.Parse(json);
         Assert.Equal(1, (int)snapshot["schemaVersion"]!);
         Assert.StartsWith("Brinoto.Cli ", (string)snapshot["toolVersion"]!);

@@ -28,7 +28,7 @@ public sealed class ConnectionStateMappingTests
     [InlineData(ConnectionPhase.Failed, ConnectionPhase.RecoveryRequired, ConnectionState.Failed, ConnectionState.RecoveryRequired)]
     public void StatusReportCarriesTheStateAndTheFailureStageByName(ConnectionPhase phase, ConnectionPhase stage, ConnectionState state, ConnectionState failureStage)
     {
-        ConnectionFacts facts = new ConnectionFacts { Engine = SubsystemState.Running, Tunnel = SubsystemState.Failed, Verification = SubsystemState.Ready };
+        ConnectionFacts facts = new ConnectionFacts { Engine = SubsystemState.Healthy, Tunnel = SubsystemState.Failed, Verification = SubsystemState.Healthy };
         ConnectionSnapshot snapshot = new ConnectionSnapshot(phase, "attempt-1", "profile-1", facts, ErrorCode.NetworkRestoreFailed,
             new[] { DegradationReason.NetworkDnsAllowed }, new[] { AnnouncementKind.RecoveryRequired }, null)
         {

@@ -77,21 +77,18 @@ public sealed class UpdateScene : IDisposable
 
     public string Read(string relative) => File.ReadAllText(Path.Combine(Install, relative));
 
-    /// <summary>A manifest document as the origin serves it, signed with the test key unless told otherwise.</summary>
-    public static string Manifest(string version, string fileName, long size, string sha256, bool signed = true, bool tampered = false)
+    /// <summary>A manifest document as the origin serves it, signed with the test key.</summary>
+    public static string Manifest(string version, string fileName, long size, string sha256, bool tampered = false)
     {
         string fields = "{\"version\":\"" + version + "\",\"releasedAt\":\"2026-02-28T00:00:00Z\",\"releaseNotes\":\"Fixes\","
             + "\"url\":\"https://downloads.example/" + version + "/" + fileName + "\",\"fileName\":\"" + fileName + "\","
             + "\"size\":" + size + ",\"sha256\":\"" + sha256 + "\"}";
         byte[] content = Encoding.UTF8.GetBytes(fields);
-        string signature = string.Empty;
-        if (signed)
+        string signature;
+        using (RSA rsa = RSA.Create())
         {
-            using (RSA rsa = RSA.Create())
-            {
-                rsa.ImportParameters(PrivateKey);
-                signature = Convert.ToBase64String(rsa.SignData(content, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-            }
+            rsa.ImportParameters(PrivateKey);
+            signature = Convert.ToBase64String(rsa.SignData(content, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
         }
         if (tampered)
         {

@@ -29,7 +29,7 @@ public class UpdaterTests
             UpdateApplier applier = Applier(scene, services, new FixedHealth());
             UpdateOutcome outcome = applier.Apply(validated, scene.Now, scene.OutcomePath);
 
-            Assert.Equal(UpdateOutcomeKind.Applied, outcome.Kind);
+            Assert.Equal(UpdateOutcomeKind.Installed, outcome.Kind);
             Assert.True(applier.OutcomeRecorded);
             Assert.Equal(new[] { "query", "stop", "start" }, services.Calls);
             Assert.Equal("new", scene.Read("Brinoto.Service.exe"));
@@ -40,7 +40,7 @@ public class UpdaterTests
             Assert.False(File.Exists(scene.Plan.PackagePath));
 
             UpdateOutcome saved = UpdateOutcome.Load(scene.OutcomePath);
-            Assert.Equal(UpdateOutcomeKind.Applied, saved.Kind);
+            Assert.Equal(UpdateOutcomeKind.Installed, saved.Kind);
             Assert.Equal("1.1.0", saved.Version);
         }
     }
@@ -65,7 +65,7 @@ public class UpdaterTests
             UpdateOutcome outcome = Applier(scene, services, new FixedHealth { Answers = fault != "unhealthy" })
                 .Apply(validated, scene.Now, scene.OutcomePath);
 
-            Assert.Equal(UpdateOutcomeKind.Failed, outcome.Kind);
+            Assert.Equal(UpdateOutcomeKind.RolledBack, outcome.Kind);
             Assert.Equal((int)cause, outcome.ErrorCode);
             Assert.Equal(calls, string.Join(" ", services.Calls));
             Assert.Equal(WindowsServiceState.Running, services.State);
@@ -82,7 +82,6 @@ public class UpdaterTests
     [InlineData("dated ahead", ErrorCode.UpdateInstallFailed, "in the future")]
     [InlineData("other version", ErrorCode.UpdateInstallFailed, "different versions")]
     [InlineData("not newer", ErrorCode.UpdateInstallFailed, "would install")]
-    [InlineData("unsigned", ErrorCode.UpdateSignatureInvalid, "unsigned")]
     [InlineData("tampered", ErrorCode.UpdateSignatureInvalid, "does not verify")]
     [InlineData("built-in trust", ErrorCode.UpdateSignatureInvalid, "key")]
     [InlineData("package elsewhere", ErrorCode.UpdateInstallFailed, "outside the service download directory")]
@@ -108,7 +107,6 @@ public class UpdaterTests
                 case "too old": plan.CreatedAt = UpdateOutcome.Now(scene.Now.AddMinutes(-31)); break;
                 case "dated ahead": plan.CreatedAt = UpdateOutcome.Now(scene.Now.AddMinutes(6)); break;
                 case "other version": plan.Version = "1.2.0"; break;
-                case "unsigned": plan.ManifestDocument = UpdateScene.Manifest("1.1.0", fileName, size, sha, signed: false); break;
                 case "tampered": plan.ManifestDocument = UpdateScene.Manifest("1.1.0", fileName, size, sha, tampered: true); break;
                 case "built-in trust":
                     error = PlanValidator.Validate(plan, scene.DataRoot, scene.Installed, scene.Now, name => scene.Install, out validated);

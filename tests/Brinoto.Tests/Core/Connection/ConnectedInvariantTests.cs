@@ -16,14 +16,14 @@ public class ConnectedInvariantTests
         return new ConnectionFacts
         {
             ProfileValidated = true,
-            Engine = SubsystemState.Running,
-            LocalProxy = SubsystemState.Running,
-            Tunnel = SubsystemState.Running,
-            Routes = SubsystemState.Running,
-            Dns = SubsystemState.Running,
+            Engine = SubsystemState.Healthy,
+            LocalProxy = SubsystemState.Healthy,
+            Tunnel = SubsystemState.Healthy,
+            Routes = SubsystemState.Healthy,
+            Dns = SubsystemState.Healthy,
             ServerBypassValid = true,
             Ipv6 = Ipv6Outcome.NotPresent,
-            Verification = SubsystemState.Running,
+            Verification = SubsystemState.Healthy,
             TransactionCommitted = true,
         };
     }
@@ -46,7 +46,7 @@ public class ConnectedInvariantTests
         ConnectionFacts facts = Established();
         facts.Ipv6 = Ipv6Outcome.Contained;
         facts.NetworkDnsAccepted = true;
-        facts.Routes = SubsystemState.StateMismatch;
+        facts.Routes = SubsystemState.Impaired;
 
         ConnectionVerdict verdict = ConnectedInvariant.Evaluate(facts);
 
@@ -63,10 +63,6 @@ public class ConnectedInvariantTests
         {
             Assert.Equal((int)report, (int)Enum.Parse(typeof(SubsystemState), report.ToString()));
         }
-        // The service's names for a working part report as Healthy, and a mismatch as Impaired.
-        Assert.Equal(SubsystemReport.Healthy, (SubsystemReport)(int)SubsystemState.Running);
-        Assert.Equal(SubsystemReport.Healthy, (SubsystemReport)(int)SubsystemState.Ready);
-        Assert.Equal(SubsystemReport.Impaired, (SubsystemReport)(int)SubsystemState.StateMismatch);
         foreach (DegradationReason reason in Enum.GetValues(typeof(DegradationReason)))
         {
             Assert.Equal(reason.ToString(), ((DegradationCode)(int)reason).ToString());

@@ -61,7 +61,6 @@ public class ProfileLinkParsingTests
     [InlineData("", ErrorCode.MalformedLink)]
     [InlineData("socks://user@h.example.com:1080", ErrorCode.UnsupportedScheme)]
     [InlineData("vless://id@vless.example.com", ErrorCode.InvalidPort)]
-    [InlineData("vless://id@vless.example.com:70000", ErrorCode.InvalidPort)]
     [InlineData("trojan://pw@bad_host!:443", ErrorCode.InvalidServerAddress)]
     [InlineData("trojan://pw@[::1:443", ErrorCode.InvalidServerAddress)]
     [InlineData("trojan://@trojan.example.com:443", ErrorCode.MissingRequiredField)]

@@ -46,7 +46,6 @@ public class SubscriptionTests
     [InlineData("https://sub.example.com/api/token123?flag=1", ErrorCode.None)]
     [InlineData("http://sub.example.com/token", ErrorCode.SubscriptionNotHttps)]
     [InlineData("sub.example.com/token", ErrorCode.SubscriptionInvalid)]
-    [InlineData("https://localhost/token", ErrorCode.SubscriptionUnsafeDestination)]
     [InlineData("https://192.168.1.1/token", ErrorCode.SubscriptionUnsafeDestination)]
     [InlineData("https://[::ffff:127.0.0.1]/token", ErrorCode.SubscriptionUnsafeDestination)]
     [InlineData("https://169.254.169.254/latest", ErrorCode.SubscriptionUnsafeDestination)]

@@ -76,7 +76,7 @@ public class TimeAndSnapshotTests
             .Capture("9.9.9", new SntpTimeReference("127.0.0.1", port));
         await served;
 
-        Assert.Equal(NetworkSnapshotCollector.SchemaVersion, snapshot.SchemaVersion);
+        Assert.Equal(1, snapshot.SchemaVersion);
         Assert.Equal("9.9.9", snapshot.ToolVersion);
         Assert.True((DateTime.UtcNow - snapshot.CapturedAtUtc).TotalMinutes < 1);
         Assert.Same(proxy.Snapshot, snapshot.SystemProxy);

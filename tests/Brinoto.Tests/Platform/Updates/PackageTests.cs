@@ -83,28 +83,20 @@ public class PackageTests : IDisposable
         Assert.False(File.Exists(Path.Combine(_root, "escaped.txt")));
     }
 
-    [Theory]
-    [InlineData(UpdateOutcomeKind.Applied, "Installed Applied", UpdateOutcomeKind.Installed)]
-    [InlineData(UpdateOutcomeKind.Failed, "RolledBack Failed", UpdateOutcomeKind.RolledBack)]
-    [InlineData(UpdateOutcomeKind.Broken, "Broken", UpdateOutcomeKind.Broken)]
-    public void TheOutcomeTheUpdaterWritesIsTheOneTheServiceReads(UpdateOutcomeKind written, string namesOnDisk, UpdateOutcomeKind read)
+    [Fact]
+    public void TheOutcomeTheUpdaterWritesIsTheOneTheServiceReads()
     {
         string path = Path.Combine(_root, "last-update.json");
-        new UpdateOutcome(written, "1.2.3", 7, UpdateOutcome.Now(new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc))).TrySave(path);
+        new UpdateOutcome(UpdateOutcomeKind.RolledBack, "1.2.3", 7, UpdateOutcome.Now(new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc))).TrySave(path);
 
         UpdateOutcome loaded = UpdateOutcome.Load(path);
 
-        Assert.Equal(read, loaded.Kind);
+        Assert.Equal(UpdateOutcomeKind.RolledBack, loaded.Kind);
         Assert.Equal("1.2.3", loaded.Version);
         Assert.Equal(7, loaded.ErrorCode);
         Assert.Equal("2026-01-02T03:04:05Z", loaded.FinishedAt);
 
-        // Whichever of a value's names is on disk, it is read as that value; an unknown one is no record.
-        foreach (string name in namesOnDisk.Split(' '))
-        {
-            File.WriteAllText(path, "{\"schema\":1,\"kind\":\"" + name + "\",\"version\":\"1.2.3\"}");
-            Assert.Equal(read, UpdateOutcome.Load(path).Kind);
-        }
+        // An unknown kind is no record rather than a guess.
         File.WriteAllText(path, "{\"schema\":1,\"kind\":\"Done\",\"version\":\"1.2.3\"}");
         Assert.Null(UpdateOutcome.Load(path));
     }

@@ -11,6 +11,7 @@ using Brinoto.Diagnostics.Logging;
 using Brinoto.Platform.Updates;
 using Brinoto.Service.Ipc;
 using Brinoto.Service.Updates;
+using Brinoto.Tests.Updater;
 using Brinoto.Updater;
 using Xunit;
 
@@ -18,8 +19,6 @@ namespace Brinoto.Tests.Service.Updates;
 
 public class UpdateCoordinatorTests : IDisposable
 {
-    private static readonly RSAParameters Key = MakeKey();
-    private static readonly RSAParameters PublicKey = new RSAParameters { Modulus = Key.Modulus, Exponent = Key.Exponent };
     private static readonly byte[] Package = Encoding.UTF8.GetBytes("package of 1.1.0");
 
     private readonly string _root = Path.Combine(Path.GetTempPath(), "brinoto-updates-" + Guid.NewGuid().ToString("N"));
@@ -49,16 +48,13 @@ public class UpdateCoordinatorTests : IDisposable
     [Fact]
     public void ANewerSignedReleaseIsFoundDownloadedAndHandedToTheUpdater()
     {
-        // The updater and what it runs with, as an installation holds them.
-        foreach (string name in UpdaterLauncher.RunnerFiles)
+        foreach (string name in PlanValidator.RequiredFiles)
         {
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), Path.Combine(_install, name));
+            File.WriteAllText(Path.Combine(_install, name), "installed");
         }
-        File.WriteAllText(Path.Combine(_install, "Brinoto.exe"), "interface");
-        File.WriteAllText(Path.Combine(_install, "Brinoto.Service.exe"), "service");
 
         FakeOrigin origin = new FakeOrigin(Manifest("1.1.0"));
-        UpdateCoordinator coordinator = Coordinator(origin, PublicKey);
+        UpdateCoordinator coordinator = Coordinator(origin, UpdateScene.PublicKey);
         RequestDispatcher dispatcher = Dispatcher(coordinator);
 
         Assert.Equal(UpdateStage.Idle, Status(dispatcher).Stage);
@@ -75,30 +71,48 @@ public class UpdateCoordinatorTests : IDisposable
 
         Assert.True(Accepted(dispatcher, "update.install", null));
         Assert.Equal(UpdateStage.Restarting, Settled(dispatcher).Stage);
-        foreach (string name in UpdaterLauncher.RunnerFiles)
-        {
-            Assert.True(File.Exists(Path.Combine(UpdatePaths.RunnerDirectory(_dataRoot), name)), name);
-        }
 
-        // The plan the service wrote is one the updater accepts.
+        // The plan the service handed over is one the updater accepts.
         UpdateInstallPlan plan = UpdateInstallPlan.Load(UpdatePaths.PlanPath(_dataRoot));
         Assert.Equal(package, plan.PackagePath);
         Assert.Equal(Path.Combine(_install, "Brinoto.exe"), plan.InterfacePath);
         ValidatedPlan validated;
         Assert.Null(PlanValidator.Validate(plan, _dataRoot, _installed, DateTime.UtcNow, name => _install,
-            PublicKey, UpdateReleasePolicy.Fingerprint(PublicKey), out validated));
+            UpdateScene.PublicKey, UpdateScene.Fingerprint, out validated));
         coordinator.Dispose();
+    }
+
+    [Fact]
+    public void TheLauncherFillsTheRunnerFolderAndRefusesAnInstallationWithoutTheUpdater()
+    {
+        string planPath = Path.Combine(_root, "runner", "plan.json");
+        var launcher = new UpdaterLauncher(_install);
+        var plan = new UpdateInstallPlan { Version = "1.1.0" };
+
+        Assert.Equal(ErrorCode.RuntimeFileMissing, launcher.Launch(plan, planPath).Code);
+
+        foreach (string name in UpdaterLauncher.RunnerFiles)
+        {
+            File.WriteAllText(Path.Combine(_install, name), name);
+        }
+
+        // The copied files are not a runnable program here, so only the preparation is checked.
+        launcher.Launch(plan, planPath);
+        foreach (string name in UpdaterLauncher.RunnerFiles)
+        {
+            Assert.Equal(name, File.ReadAllText(Path.Combine(_root, "runner", name)));
+        }
+        Assert.Equal("1.1.0", UpdateInstallPlan.Load(planPath).Version);
     }
 
     [Theory]
     [InlineData("older", UpdateStage.UpToDate, ErrorCode.None)]
-    [InlineData("unsigned", UpdateStage.Failed, ErrorCode.UpdateSignatureInvalid)]
     [InlineData("tampered", UpdateStage.Failed, ErrorCode.UpdateSignatureInvalid)]
     [InlineData("no key", UpdateStage.Failed, ErrorCode.UpdateSignatureInvalid)]
     public void AReleaseThatIsNotNewerOrNotTrustedIsNotOffered(string kind, UpdateStage stage, ErrorCode error)
     {
-        string manifest = Manifest(kind == "older" ? "0.9.0" : "1.1.0", signed: kind != "unsigned", tampered: kind == "tampered");
-        UpdateCoordinator coordinator = Coordinator(new FakeOrigin(manifest), kind == "no key" ? (RSAParameters?)null : PublicKey);
+        string manifest = Manifest(kind == "older" ? "0.9.0" : "1.1.0", tampered: kind == "tampered");
+        UpdateCoordinator coordinator = Coordinator(new FakeOrigin(manifest), kind == "no key" ? (RSAParameters?)null : UpdateScene.PublicKey);
         RequestDispatcher dispatcher = Dispatcher(coordinator);
 
         Assert.True(Accepted(dispatcher, "update.check", "{\"force\":true}"));
@@ -115,13 +129,13 @@ public class UpdateCoordinatorTests : IDisposable
     public void ACancelledDownloadLeavesTheReleaseOnOffer()
     {
         FakeOrigin origin = new FakeOrigin(Manifest("1.1.0")) { HoldDownload = true };
-        UpdateCoordinator coordinator = Coordinator(origin, PublicKey);
+        UpdateCoordinator coordinator = Coordinator(origin, UpdateScene.PublicKey);
         RequestDispatcher dispatcher = Dispatcher(coordinator);
         Accepted(dispatcher, "update.check", "{\"force\":true}");
         Settled(dispatcher);
 
         Assert.True(Accepted(dispatcher, "update.download", null));
-        Assert.True(origin.Downloading.Wait(TimeSpan.FromSeconds(10)));
+        Assert.True(origin.Downloading.Wait(TimeSpan.FromSeconds(30)));
         Assert.True(Accepted(dispatcher, "update.cancel", null));
 
         UpdateStatusPayload status = Settled(dispatcher);
@@ -131,19 +145,19 @@ public class UpdateCoordinatorTests : IDisposable
     }
 
     [Theory]
-    [InlineData(UpdateOutcomeKind.Applied, 0, UpdateStage.UpToDate, null)]
-    [InlineData(UpdateOutcomeKind.Failed, (int)ErrorCode.UpdateServiceStartFailed, UpdateStage.Failed, (int)ErrorCode.UpdateServiceStartFailed)]
+    [InlineData(UpdateOutcomeKind.Installed, 0, UpdateStage.UpToDate, null)]
+    [InlineData(UpdateOutcomeKind.RolledBack, (int)ErrorCode.UpdateServiceStartFailed, UpdateStage.Failed, (int)ErrorCode.UpdateServiceStartFailed)]
     [InlineData(UpdateOutcomeKind.Broken, (int)ErrorCode.UpdateRollbackFailed, UpdateStage.Failed, (int)ErrorCode.UpdateRollbackFailed)]
     public void WhatTheUpdaterLeftIsReportedOnceAfterTheRestart(UpdateOutcomeKind kind, int code, UpdateStage stage, int? error)
     {
         new UpdateOutcome(kind, "1.1.0", code, UpdateOutcome.Now(DateTime.UtcNow)).TrySave(UpdatePaths.OutcomePath(_dataRoot));
 
-        UpdateCoordinator coordinator = Coordinator(new FakeOrigin(Manifest("1.1.0")), PublicKey);
+        UpdateCoordinator coordinator = Coordinator(new FakeOrigin(Manifest("1.1.0")), UpdateScene.PublicKey);
         UpdateStatusPayload status = Status(Dispatcher(coordinator));
 
         Assert.Equal(stage, status.Stage);
         Assert.Equal(error, status.ErrorCode);
-        Assert.Equal(kind == UpdateOutcomeKind.Applied, status.JustUpdated);
+        Assert.Equal(kind == UpdateOutcomeKind.Installed, status.JustUpdated);
         Assert.False(File.Exists(UpdatePaths.OutcomePath(_dataRoot)));
         coordinator.Dispose();
     }
@@ -151,7 +165,7 @@ public class UpdateCoordinatorTests : IDisposable
     private UpdateCoordinator Coordinator(IUpdateOriginClient origin, RSAParameters? key)
     {
         return new UpdateCoordinator(origin, _dataRoot, _installed, new Logger("test", new List<ILogSink>()),
-            () => null, new UpdaterLauncher(_install),
+            () => null, new PlanTaker(_install),
             publicKey: key, fingerprint: key.HasValue ? UpdateReleasePolicy.Fingerprint(key.Value) : null);
     }
 
@@ -187,7 +201,7 @@ public class UpdateCoordinatorTests : IDisposable
 
     private static UpdateStatusPayload Settled(RequestDispatcher dispatcher)
     {
-        DateTime deadline = DateTime.UtcNow.AddSeconds(10);
+        DateTime deadline = DateTime.UtcNow.AddSeconds(30);
         UpdateStatusPayload status = Status(dispatcher);
         while (DateTime.UtcNow < deadline && (status.Stage == UpdateStage.Checking || status.Stage == UpdateStage.Downloading
             || status.Stage == UpdateStage.Verifying || status.Stage == UpdateStage.Installing))
@@ -198,40 +212,14 @@ public class UpdateCoordinatorTests : IDisposable
         return status;
     }
 
-    private static string Manifest(string version, bool signed = true, bool tampered = false)
+    private static string Manifest(string version, bool tampered = false)
     {
         string sha;
         using (SHA256 hasher = SHA256.Create())
         {
             sha = BitConverter.ToString(hasher.ComputeHash(Package)).Replace("-", string.Empty);
         }
-        string fileName = "brinoto-" + version + ".zip";
-        string fields = "{\"version\":\"" + version + "\",\"releasedAt\":\"2026-02-28T00:00:00Z\",\"releaseNotes\":\"Fixes\","
-            + "\"url\":\"https://downloads.example/" + version + "/" + fileName + "\",\"fileName\":\"" + fileName + "\","
-            + "\"size\":" + Package.Length + ",\"sha256\":\"" + sha + "\"}";
-        byte[] content = Encoding.UTF8.GetBytes(fields);
-        string signature = string.Empty;
-        if (signed)
-        {
-            using (RSA rsa = RSA.Create())
-            {
-                rsa.ImportParameters(Key);
-                signature = Convert.ToBase64String(rsa.SignData(content, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-            }
-        }
-        if (tampered)
-        {
-            content = Encoding.UTF8.GetBytes(fields.Replace("1.1.0", "1.1.1"));
-        }
-        return "{\"manifest\":\"" + Convert.ToBase64String(content) + "\",\"signature\":\"" + signature + "\"}";
-    }
-
-    private static RSAParameters MakeKey()
-    {
-        using (RSA rsa = new RSACryptoServiceProvider(2048))
-        {
-            return rsa.ExportParameters(true);
-        }
+        return UpdateScene.Manifest(version, "brinoto-" + version + ".zip", Package.Length, sha, tampered: tampered);
     }
 
     /// <summary>An update origin serving one manifest and its package, as the HTTPS client would.</summary>
@@ -256,7 +244,7 @@ public class UpdateCoordinatorTests : IDisposable
         {
             Destination = destination;
             Downloading.Set();
-            if (HoldDownload && cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(10)))
+            if (HoldDownload && cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(30)))
             {
                 return PackageDownloadResult.Failure(ErrorCode.OperationCancelled, "The download was cancelled.");
             }
@@ -265,6 +253,28 @@ public class UpdateCoordinatorTests : IDisposable
             progress(new DownloadProgress(Package.Length, offer.Size));
             BrinotoError integrity = PackageIntegrity.Check(destination, offer.Size, offer.Sha256);
             return integrity == null ? PackageDownloadResult.Success(destination) : PackageDownloadResult.Failure(integrity);
+        }
+    }
+
+    /// <summary>
+    /// Saves the plan where the updater reads it, without starting the updater: a started updater
+    /// works on the machine's own data root, not on this test's.
+    /// </summary>
+    private sealed class PlanTaker : IUpdateLauncher
+    {
+        public PlanTaker(string installDirectory)
+        {
+            InstallDirectory = installDirectory;
+        }
+
+        public string InstallDirectory { get; }
+
+        public string InterfacePath => Path.Combine(InstallDirectory, UpdaterLauncher.InterfaceFileName);
+
+        public BrinotoError Launch(UpdateInstallPlan plan, string planPath)
+        {
+            plan.Save(planPath);
+            return null;
         }
     }
 

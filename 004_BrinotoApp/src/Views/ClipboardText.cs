@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
 
-namespace Brinoto.App.Presentation
+namespace Brinoto.App.Views
 {
     /// <summary>
     /// Plain text on the Windows clipboard. Another program may hold the clipboard open for a

@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Brinoto.Contracts.Messages;
+using Brinoto.Core.Errors;
+using Brinoto.Core.Profiles;
+using Brinoto.Diagnostics.Logging;
+using Brinoto.Engines;
+using Brinoto.Engines.Xray;
+using Brinoto.Platform.Network;
+using Brinoto.Platform.Storage;
+using Brinoto.Service.Engines;
+using Brinoto.Service.Ipc;
+using Brinoto.Service.Profiles;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Brinoto.Tests.Service.Jobs;
+
+// The engines these services start take the lowest free port of one loopback range, so the
+// services run one at a time.
+[Collection("Service jobs")]
+public sealed class EngineJobsTests
+{
+    [Fact]
+    public void TheEngineStartsOnALoopbackPortReportsRunningAndStops()
+    {
+        using (ServiceUnderTest service = new ServiceUnderTest())
+        {
+            string profileId = service.AddServer();
+
+            EngineStatusResponse started = service.Answer<EngineStatusResponse>("engine.start", new EngineStartRequest { ProfileId = profileId });
+
+            Assert.Equal("Running", started.State);
+            Assert.Equal("127.0.0.1", started.SocksAddress);
+            Assert.Equal(profileId, started.ProfileId);
+            // The configuration Xray was given: a SOCKS inbound on the reported loopback port and
+            // the server as its outbound.
+            JObject config = JObject.Parse(Assert.Single(service.Machine.Launches).StandardInput);
+            Assert.Equal("socks", (string)config["inbounds"][0]["protocol"]);
+            Assert.Equal(started.SocksPort, (int)config["inbounds"][0]["port"]);
+            Assert.Equal("shadowsocks", (string)config["outbounds"][0]["protocol"]);
+            Assert.Contains("203.0.113.10", config["outbounds"][0].ToString());
+
+            Assert.Equal(started.SocksPort, service.Answer<EngineStatusResponse>("engine.status").SocksPort);
+
+            EngineStatusResponse stopped = service.Answer<EngineStatusResponse>("engine.stop");
+            Assert.Equal("Stopped", stopped.State);
+            Assert.Null(stopped.SocksPort);
+            Assert.False(service.Machine.Processes[0].IsRunning);
+        }
+    }
+
+    [Fact]
+    public void AStartIsRefusedWithoutAKnownProfile()
+    {
+        using (ServiceUnderTest service = new ServiceUnderTest())
+        {
+            Assert.Equal(ErrorCode.CommandRejected, service.Call("engine.start").Error.Code);
+            Assert.Equal(ErrorCode.ProfileNotFound, service.Call("engine.start", new EngineStartRequest { ProfileId = "missing" }).Error.Code);
+            Assert.Empty(service.Machine.Launches);
+        }
+    }
+
+    [Fact]
+    public void AnEngineThatExitsAtOnceFailsTheStartWithItsExitCodeAndLastOutput()
+    {
+        using (ServiceUnderTest service = new ServiceUnderTest())
+        {
+            string profileId = service.AddServer();
+            service.Machine.ExitAtOnce = 23;
+
+            RequestResult result = service.Call("engine.start", new EngineStartRequest { ProfileId = profileId });
+
+            Assert.Equal(ErrorCode.EngineExitedEarly, result.Error.Code);
+            Assert.Contains("Exit code 23.", result.Error.TechnicalDetail);
+            Assert.Contains("failed to load config", result.Error.TechnicalDetail);
+            EngineStatusResponse status = service.Answer<EngineStatusResponse>("engine.status");
+            Assert.Equal("Failed", status.State);
+            Assert.Equal((int)ErrorCode.EngineExitedEarly, status.LastErrorCode);
+            Assert.Null(status.SocksPort);
+        }
+    }
+
+    [Fact]
+    public void AnEngineThatKeepsCrashingIsRestartedUntilTheLoopLimitThenFailed()
+    {
+        // The supervisor as ServiceHost builds it, with a crash-loop policy of two restarts and
+        // short delays.
+        FakeMachine machine = new FakeMachine { CrashAfter = TimeSpan.FromMilliseconds(300) };
+        string root = Scratch.NewDirectory();
+        EngineDescriptor descriptor = new XrayEngine().Descriptor;
+        Directory.CreateDirectory(Path.Combine(root, descriptor.DirectoryName, descriptor.Version));
+        File.WriteAllText(Path.Combine(root, descriptor.DirectoryName, descriptor.Version, descriptor.ExecutableFileName), "engine");
+        List<EngineStatus> seen = new List<EngineStatus>();
+        CrashLoopPolicy policy = new CrashLoopPolicy(2, TimeSpan.FromMinutes(1), TimeSpan.FromMilliseconds(10),
+            TimeSpan.FromMilliseconds(20), TimeSpan.FromMinutes(1), null);
+        using (EngineSupervisor supervisor = new EngineSupervisor(new XrayEngine(), new EngineBinaryResolver(root), machine,
+            new LoopbackPortAllocator(), new LoopbackProbe(), new Logger("test", new List<ILogSink>()), null, policy))
+        {
+            supervisor.StateChanged += (sender, status) => { lock (seen) seen.Add(status); };
+            Profile profile = new ProfileRegistry(new InMemoryProfileStore(), new Logger("test", new List<ILogSink>()))
+                .Preview(ServiceUnderTest.ServerLink).Outcomes[0].Profile;
+
+            Assert.True(supervisor.Start(profile, CompatibilityPolicy.SecureOnly).Succeeded);
+
+            Assert.True(Scratch.Until(() => supervisor.GetStatus().State == EngineRunState.Failed));
+            EngineStatus failed = supervisor.GetStatus();
+            Assert.Equal(ErrorCode.EngineCrashLoop, failed.LastError);
+            Assert.Equal(3, failed.RestartCount);
+            Assert.Equal(3, machine.Launches.Count);
+            lock (seen) Assert.Equal(2, seen.FindAll(s => s.State == EngineRunState.Restarting && s.LastError == ErrorCode.EngineCrashed).Count);
+        }
+        Scratch.Delete(root);
+    }
+}
