@@ -272,7 +272,7 @@ namespace Brinoto.Service
             {
                 new PingHandler(),
                 new ServiceInfoHandler(_startedUtc, identity),
-                new StatusHandler(new ConnectionStatusSource(() => _connections)),
+                new StatusHandler(new IdleStatusSource()),
                 new SubscriptionHandler(true),
                 new SubscriptionHandler(false),
                 new SnapshotHandler(NetworkSnapshotCollector.CreateDefault(), "Brinoto.Service"),

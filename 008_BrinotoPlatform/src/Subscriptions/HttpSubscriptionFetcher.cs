@@ -44,8 +44,8 @@ namespace Brinoto.Platform.Subscriptions
         /// Creates a fetcher whose requests go through the given proxy rather than the system's.
         /// Every address is still vetted here before the request leaves.
         /// </summary>
-        public HttpSubscriptionFetcher(TimeSpan? timeout, string userAgent, IWebProxy proxy)
-            : this(timeout, userAgent)
+        public HttpSubscriptionFetcher(IWebProxy proxy)
+            : this()
         {
             _proxy = proxy;
         }

@@ -187,11 +187,6 @@ public sealed class ReconnectPolicy
 	/// </param>
 	public ReconnectVerdict Decide(ErrorCode failure, ReconnectBudget budget, bool networkAvailable, bool cancelled, double jitter0to1, bool established)
 	{
-		if (budget == null)
-		{
-			throw new ArgumentNullException(nameof(budget));
-		}
-
 		int spent = budget.AttemptsWithin(BudgetWindow);
 		if (cancelled)
 		{
@@ -220,8 +215,7 @@ public sealed class ReconnectPolicy
 	/// <summary>The initial delay doubled once per attempt already spent, capped, then jittered.</summary>
 	private TimeSpan Backoff(int spent, double jitter0to1)
 	{
-		double jitter = double.IsNaN(jitter0to1) ? 0.5 : Math.Max(0.0, Math.Min(1.0, jitter0to1));
 		double ticks = Math.Min(InitialDelay.Ticks * Math.Pow(2, spent), MaximumDelay.Ticks);
-		return TimeSpan.FromTicks((long)(ticks * (0.8 + (0.4 * jitter))));
+		return TimeSpan.FromTicks((long)(ticks * (0.8 + (0.4 * jitter0to1))));
 	}
 }

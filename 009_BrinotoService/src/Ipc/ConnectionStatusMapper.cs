@@ -78,27 +78,7 @@ namespace Brinoto.Service.Ipc
         /// </summary>
         internal static ConnectionState ToState(ConnectionPhase phase)
         {
-            switch (phase)
-            {
-                case ConnectionPhase.Disconnected: return ConnectionState.Disconnected;
-                case ConnectionPhase.Preparing: return ConnectionState.Preparing;
-                case ConnectionPhase.Preflighting: return ConnectionState.Preflighting;
-                case ConnectionPhase.StartingEngine: return ConnectionState.StartingEngine;
-                case ConnectionPhase.WaitingForEngine: return ConnectionState.WaitingForEngine;
-                case ConnectionPhase.PreparingNetwork: return ConnectionState.PreparingNetwork;
-                case ConnectionPhase.StartingTunnel: return ConnectionState.StartingTunnel;
-                case ConnectionPhase.ConfiguringRoutes: return ConnectionState.ConfiguringRoutes;
-                case ConnectionPhase.ConfiguringDns: return ConnectionState.ConfiguringDns;
-                case ConnectionPhase.Verifying: return ConnectionState.Verifying;
-                case ConnectionPhase.Connected: return ConnectionState.Connected;
-                case ConnectionPhase.Degraded: return ConnectionState.Degraded;
-                case ConnectionPhase.Reconnecting: return ConnectionState.Reconnecting;
-                case ConnectionPhase.Disconnecting: return ConnectionState.Disconnecting;
-                case ConnectionPhase.Recovering: return ConnectionState.Recovering;
-                case ConnectionPhase.RecoveryRequired: return ConnectionState.RecoveryRequired;
-                case ConnectionPhase.Failed: return ConnectionState.Failed;
-                default: throw new ArgumentOutOfRangeException(nameof(phase), phase, "A connection phase the contract has no state for.");
-            }
+            return (ConnectionState)Enum.Parse(typeof(ConnectionState), phase.ToString());
         }
 
         /// <summary>A facts value and a contract value are the same lifecycle state; only the namespace differs.</summary>

@@ -447,7 +447,7 @@ namespace Brinoto.Service.Ipc
             }
         }
 
-        internal static ErrorCode MapRejection(IpcRejectionReason reason)
+        private static ErrorCode MapRejection(IpcRejectionReason reason)
         {
             switch (reason)
             {

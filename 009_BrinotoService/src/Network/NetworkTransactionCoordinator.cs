@@ -537,7 +537,7 @@ namespace Brinoto.Service.Network
 
             if (summary.Unresolved > 0)
             {
-                // The result of this append is ignored. The block and RollbackFailed state below
+                // The result of this append is ignored. The block and RecoveryRequired state below
                 // hold either way.
                 TryAppend(JournalRecordFactory.Failure(JournalRecordType.RecoveryRequired, transactionId, _instanceId,
                     ErrorCode.NetRollbackFailed, new JournalNote("unresolved", summary.Unresolved.ToString(CultureInfo.InvariantCulture))), result);

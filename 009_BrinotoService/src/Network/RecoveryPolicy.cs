@@ -15,8 +15,7 @@ namespace Brinoto.Service.Network
         {
             // Without a readable before image there is nothing to put back, and without a readable
             // observation there is no telling whose value the host holds.
-            if (step == null || step.Before == null || step.Before.IsUnreadable
-                || observed == null || observed.IsUnreadable)
+            if (step.Before.IsUnreadable || observed.IsUnreadable)
             {
                 return RecoveryDecision.CannotDetermine;
             }
@@ -26,7 +25,7 @@ namespace Brinoto.Service.Network
                 return RecoveryDecision.AlreadyRestored;
             }
 
-            if (step.After != null && observed.Matches(step.After))
+            if (observed.Matches(step.After))
             {
                 return RecoveryDecision.NeedsRestore;
             }

@@ -19,7 +19,7 @@ namespace Brinoto.Service.Network
         private const string FileName = "network-transaction.lock";
         private static readonly TimeSpan RetryInterval = TimeSpan.FromMilliseconds(50);
 
-        private FileStream _stream;
+        private readonly FileStream _stream;
 
         private TransactionLock(FileStream stream)
         {
@@ -33,8 +33,6 @@ namespace Brinoto.Service.Network
         /// </summary>
         public static bool TryAcquire(string directory, string holderId, TimeSpan timeout, out TransactionLock acquired, out string holder)
         {
-            if (string.IsNullOrEmpty(directory)) throw new ArgumentException("A directory is required.", "directory");
-
             string path = Path.Combine(directory, FileName);
             Stopwatch waited = Stopwatch.StartNew();
             while (true)
@@ -45,7 +43,7 @@ namespace Brinoto.Service.Network
                     // Others may read the holder's name, but nobody else may open it for writing
                     // while it is held.
                     stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
-                    byte[] name = Encoding.UTF8.GetBytes(holderId ?? string.Empty);
+                    byte[] name = Encoding.UTF8.GetBytes(holderId);
                     stream.SetLength(0);
                     stream.Write(name, 0, name.Length);
                     stream.Flush(true);
@@ -71,16 +69,7 @@ namespace Brinoto.Service.Network
 
         public void Dispose()
         {
-            FileStream stream = Interlocked.Exchange(ref _stream, null);
-            if (stream == null) return;
-            try
-            {
-                stream.SetLength(0);
-            }
-            catch (IOException)
-            {
-            }
-            stream.Dispose();
+            _stream.Dispose();
         }
 
         private static string ReadHolder(string path)

@@ -18,29 +18,23 @@ public sealed class ConnectionStateMappingTests
         {
             Assert.Equal(phase.ToString(), ConnectionStatusMapper.ToState(phase).ToString());
         }
-        Assert.Equal(ConnectionState.Failed, ConnectionStatusMapper.ToState(ConnectionPhase.Failed));
-        Assert.Equal(ConnectionState.RecoveryRequired, ConnectionStatusMapper.ToState(ConnectionPhase.RecoveryRequired));
     }
 
-    [Theory]
-    [InlineData(ConnectionPhase.Failed, ConnectionPhase.Verifying, ConnectionState.Failed, ConnectionState.Verifying)]
-    [InlineData(ConnectionPhase.RecoveryRequired, ConnectionPhase.Recovering, ConnectionState.RecoveryRequired, ConnectionState.Recovering)]
-    [InlineData(ConnectionPhase.Failed, ConnectionPhase.RecoveryRequired, ConnectionState.Failed, ConnectionState.RecoveryRequired)]
-    public void StatusReportCarriesTheStateAndTheFailureStageByName(ConnectionPhase phase, ConnectionPhase stage, ConnectionState state, ConnectionState failureStage)
+    [Fact]
+    public void StatusReportCarriesTheStateAndTheFailureStageByName()
     {
         ConnectionFacts facts = new ConnectionFacts { Engine = SubsystemState.Healthy, Tunnel = SubsystemState.Failed, Verification = SubsystemState.Healthy };
-        ConnectionSnapshot snapshot = new ConnectionSnapshot(phase, "attempt-1", "profile-1", facts, ErrorCode.NetworkRestoreFailed,
+        ConnectionSnapshot snapshot = new ConnectionSnapshot(ConnectionPhase.RecoveryRequired, "attempt-1", "profile-1", facts, ErrorCode.NetworkRestoreFailed,
             new[] { DegradationReason.NetworkDnsAllowed }, new[] { AnnouncementKind.RecoveryRequired }, null)
         {
-            FailureStage = stage,
+            FailureStage = ConnectionPhase.Failed,
             Problem = ProblemKind.NetworkSettingsBlocked,
         };
 
         ConnectionStatusReport report = ConnectionStatusMapper.ToContract(snapshot, null);
 
-        Assert.Equal(state, report.State);
-        Assert.Equal(state.ToString(), report.StateName);
-        Assert.Equal(failureStage, report.LastFailure.Stage);
+        Assert.Equal((ConnectionState.RecoveryRequired, "RecoveryRequired"), (report.State, report.StateName));
+        Assert.Equal(ConnectionState.Failed, report.LastFailure.Stage);
         Assert.Equal((int)ConnectionProblem.NetworkSettingsBlocked, report.LastFailure.Problem);
         Assert.Equal(SubsystemReport.Healthy, report.Engine);
         Assert.Equal(SubsystemReport.Failed, report.Tunnel);

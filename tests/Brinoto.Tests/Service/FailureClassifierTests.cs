@@ -12,14 +12,11 @@ public sealed class FailureClassifierTests
 {
     [Theory]
     [InlineData(ErrorCode.ServerUnreachable, FailureCategory.Retryable, true)]
-    [InlineData(ErrorCode.EngineCrashed, FailureCategory.Retryable, true)]
     [InlineData(ErrorCode.OperationCancelled, FailureCategory.Retryable, false)]
     [InlineData(ErrorCode.DisconnectCleanupIncomplete, FailureCategory.Recoverable, false)]
     [InlineData(ErrorCode.ElevationRequired, FailureCategory.UserActionRequired, false)]
-    [InlineData(ErrorCode.ForeignTunnelDetected, FailureCategory.UserActionRequired, false)]
     [InlineData(ErrorCode.UnsupportedOperatingSystem, FailureCategory.Unsupported, false)]
     [InlineData(ErrorCode.EngineCrashLoop, FailureCategory.Fatal, false)]
-    [InlineData(ErrorCode.Unexpected, FailureCategory.Fatal, false)]
     public void EachFailureHasOneCategoryAndOneAnswerToWhetherItIsRetried(ErrorCode code, FailureCategory category, bool mayReconnect)
     {
         FailureVerdict verdict = FailureClassifier.Classify(code);

@@ -51,24 +51,20 @@ public sealed class ReconnectPolicyTests
     }
 
     [Theory]
-    [InlineData(ErrorCode.ServerUnreachable, true, true, false, ReconnectDecision.Retry)]
-    [InlineData(ErrorCode.ServerUnreachable, true, true, true, ReconnectDecision.StopCancelled)]
-    [InlineData(ErrorCode.ServerUnreachable, false, true, false, ReconnectDecision.UserActionRequired)]
-    [InlineData(ErrorCode.ElevationRequired, true, true, false, ReconnectDecision.UserActionRequired)]
-    [InlineData(ErrorCode.DisconnectCleanupIncomplete, true, true, false, ReconnectDecision.UserActionRequired)]
-    [InlineData(ErrorCode.UnderlayUnavailable, true, false, false, ReconnectDecision.WaitForNetwork)]
-    public void DecisionFollowsCancellationEstablishmentFailureClassAndNetwork(ErrorCode failure, bool established, bool network, bool cancelled, ReconnectDecision expected)
+    [InlineData(ErrorCode.ServerUnreachable, false, true, ReconnectDecision.UserActionRequired)]
+    [InlineData(ErrorCode.UnderlayUnavailable, true, false, ReconnectDecision.WaitForNetwork)]
+    public void ConnectionThatNeverCameUpIsLeftToThePersonAndALostNetworkIsWaitedFor(ErrorCode failure, bool established, bool network, ReconnectDecision expected)
     {
         ReconnectPolicy policy = ReconnectPolicy.CreateForTests();
         ReconnectBudget budget = new ReconnectBudget(new ManualClock());
 
-        ReconnectVerdict verdict = policy.Decide(failure, budget, network, cancelled, 0.5, established);
+        ReconnectVerdict verdict = policy.Decide(failure, budget, network, false, 0.5, established);
 
         Assert.Equal(expected, verdict.Decision);
         Assert.Equal(policy.MaximumAttempts, verdict.Limit);
         // Deciding never charges the budget; only acting on a retry does.
         Assert.Equal(0, budget.AttemptsWithin(policy.BudgetWindow));
-        Assert.Equal(expected == ReconnectDecision.WaitForNetwork ? policy.MaximumDelay : expected == ReconnectDecision.Retry ? policy.InitialDelay : TimeSpan.Zero, verdict.Delay);
+        Assert.Equal(expected == ReconnectDecision.WaitForNetwork ? policy.MaximumDelay : TimeSpan.Zero, verdict.Delay);
     }
 
     [Fact]

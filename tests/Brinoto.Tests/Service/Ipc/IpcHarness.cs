@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Brinoto.Contracts.Messages;
 using Brinoto.Contracts.Transport;
 using Brinoto.Core.Errors;
 using Brinoto.Platform.Secrets;
@@ -15,8 +14,8 @@ namespace Brinoto.Tests.Service.Ipc;
 
 /// <summary>
 /// The handlers and dispatcher as <see cref="ServiceHost"/> composes them (without the pipe), fed
-/// frames the way an IPC connection feeds them: decode and validate the envelope, draw from the
-/// connection's limiter, dispatch, and wrap the result in a response envelope.
+/// requests the way an IPC connection feeds them: draw from the connection's limiter, dispatch,
+/// and read the reply back as the client reads it.
 /// </summary>
 internal sealed class IpcHarness : IDisposable
 {
@@ -50,42 +49,29 @@ internal sealed class IpcHarness : IDisposable
             new FileDnsPreferenceStore(Path.Combine(root, "dns.json")), fetcher);
     }
 
-    public IpcEnvelope Send(string method, object? payload = null) =>
-        SendFrame(IpcJson.Serialize(IpcEnvelope.CreateRequest(method,
-            payload == null ? null : payload as string ?? IpcJson.Serialize(payload))));
-
-    public IpcEnvelope SendFrame(string frame)
+    public RequestResult Send(string method, object? payload = null)
     {
         if (!ClockFrozen) _now += TimeSpan.FromSeconds(3);
-        IpcEnvelope envelope = IpcJson.TryDeserialize<IpcEnvelope>(frame);
-        IpcRejectionReason rejection = IpcEnvelopeValidator.ValidateRequest(envelope, out string detail);
-        if (rejection != IpcRejectionReason.None)
-            return Error(envelope?.MessageId, IpcConnection.MapRejection(rejection));
-        if (!_limiter.TryAcquire(Dispatcher.IsExpensive(envelope.Method)))
-            return Error(envelope.MessageId, ErrorCode.RateLimited);
-        RequestResult result = Dispatcher.Dispatch(envelope.Method, envelope.Payload, new RequestContext("c1", "tester", Client));
-        return result.Succeeded
-            ? IpcEnvelope.CreateResponse(envelope.MessageId, envelope.Method, IpcJson.Serialize(result.Payload))
-            : Error(envelope.MessageId, result.Error.Code);
+        if (!_limiter.TryAcquire(Dispatcher.IsExpensive(method)))
+            return RequestResult.Failure(ErrorCode.RateLimited, "throttled");
+        return Dispatcher.Dispatch(method, payload == null ? null : payload as string ?? IpcJson.Serialize(payload),
+            new RequestContext("c1", "tester", Client));
     }
-
-    private static IpcEnvelope Error(string? id, ErrorCode code) =>
-        IpcEnvelope.CreateResponse(id, IpcMethods.Error, IpcJson.Serialize(new ErrorPayload { Code = (int)code }));
 
     /// <summary>Sends and expects a success, read back strictly as the client reads it.</summary>
     public T Ok<T>(string method, object? payload = null) where T : class
     {
-        IpcEnvelope reply = Send(method, payload);
-        Assert.True(reply.Method == method, "Expected " + method + " but got " + reply.Method + " " + reply.Payload);
-        return IpcJson.TryDeserialize<T>(reply.Payload) ?? throw new InvalidOperationException("Reply did not decode: " + reply.Payload);
+        RequestResult result = Send(method, payload);
+        Assert.True(result.Succeeded, "Expected " + method + " to succeed but got " + result.Error?.Code);
+        return IpcJson.TryDeserialize<T>(IpcJson.Serialize(result.Payload)) ?? throw new InvalidOperationException("Reply did not decode");
     }
 
     /// <summary>Sends and expects an error reply; returns its code.</summary>
     public ErrorCode Fail(string method, object? payload = null)
     {
-        IpcEnvelope reply = Send(method, payload);
-        Assert.Equal(IpcMethods.Error, reply.Method);
-        return (ErrorCode)IpcJson.TryDeserialize<ErrorPayload>(reply.Payload)!.Code;
+        RequestResult result = Send(method, payload);
+        Assert.False(result.Succeeded);
+        return result.Error.Code;
     }
 
     public void Dispose() => Host.Dispose();

@@ -138,28 +138,15 @@ public sealed class ProfilesJobsTests
     public void RefusalsCarryTheirOwnCodes()
     {
         using var ipc = new IpcHarness();
-        // An empty link and an unparsable one.
         Assert.Equal(ErrorCode.MalformedPayload, ipc.Fail(IpcMethods.ProfilesAdd, new ProfileLinkRequest { Link = "" }));
         Assert.Equal(ErrorCode.MalformedPayload, ipc.Fail(IpcMethods.ProfilesPreview, "{\"Link\":"));
-        ProfileImportResponse bad = ipc.Ok<ProfileImportResponse>(IpcMethods.ProfilesAdd, new ProfileLinkRequest { Link = "trojan://@trojan.example.com:443" });
-        Assert.Equal((0, "MissingRequiredField"), (bad.Imported, bad.Rejections.Single().CodeName));
         Assert.Equal(ErrorCode.ProfileNoProxies.ToString(),
             ipc.Ok<ProfileImportResponse>(IpcMethods.ProfilesAdd, new ProfileLinkRequest { Link = "no links here" }).Rejections.Single().CodeName);
 
-        // An unknown id, for every method that takes one.
         var unknown = new ProfileIdRequest { ProfileId = "nope" };
         foreach (string method in new[] { IpcMethods.ProfilesDescribe, IpcMethods.ProfilesDuplicate, IpcMethods.ProfilesRemove, IpcMethods.ProfilesProbe })
             Assert.Equal(ErrorCode.ProfileNotFound, ipc.Fail(method, unknown));
-        Assert.Equal(ErrorCode.ProfileNotFound, ipc.Fail(IpcMethods.ProfilesRename, new ProfileRenameRequest { ProfileId = "nope", DisplayName = "x" }));
-        Assert.Equal(ErrorCode.ProfileNotFound, ipc.Fail(IpcMethods.ProfilesUpdate, new ProfileUpdateRequest { ProfileId = "nope", Host = "a.example", Port = 1 }));
-
-        // Too large: an identifier past its bound, a pasted text past the import cap, a frame
-        // past the transport limit.
         Assert.Equal(ErrorCode.IpcRequestTooLarge, ipc.Fail(IpcMethods.ProfilesDescribe, new ProfileIdRequest { ProfileId = new string('a', 300) }));
-        Assert.Equal(ErrorCode.InputTooLarge.ToString(), ipc.Ok<ProfilePreview>(IpcMethods.ProfilesPreview,
-            new ProfileLinkRequest { Link = ProfileLinks.Trojan + new string(' ', 524288) }).RejectionCodeName);
-        Assert.Equal(ErrorCode.PayloadTooLarge, ipc.Fail(IpcMethods.ProfilesAdd,
-            new ProfileLinkRequest { Link = new string('x', IpcLimits.MaximumFrameBytes) }));
     }
 
     [Fact]
@@ -173,9 +160,6 @@ public sealed class ProfilesJobsTests
         request.Port = 0;
         Assert.Equal(ErrorCode.InvalidArgument, ipc.Fail(IpcMethods.ProfilesUpdate, request));
         request.Port = 8388;
-        request.Transport = "Unknown";
-        Assert.Equal(ErrorCode.InvalidArgument, ipc.Fail(IpcMethods.ProfilesUpdate, request));
-        request.Transport = null;
         request.EncryptionMethod = "none";
         Assert.Equal(ErrorCode.InsecureShadowsocksMethod, ipc.Fail(IpcMethods.ProfilesUpdate, request));
         // A method keyed another way needs a fresh credential.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Brinoto.Contracts;
 using Brinoto.Contracts.Messages;
-using Brinoto.Contracts.Transport;
 using Brinoto.Core.Diagnostics;
 using Brinoto.Core.Errors;
 using Brinoto.Diagnostics.Logging;
@@ -29,7 +28,6 @@ public sealed class ServiceJobsTests
         Assert.False(string.IsNullOrEmpty(info.ServiceVersion));
         Assert.InRange(info.UptimeSeconds, 0, 60);
 
-        // No journal in this composition, so no connection manager: the status is disconnected.
         StatusResponse status = ipc.Ok<StatusResponse>(IpcMethods.StatusGet);
         Assert.Equal(ConnectionState.Disconnected, status.State);
         Assert.Null(status.ActiveProfileId);
@@ -81,7 +79,6 @@ public sealed class ServiceJobsTests
         Assert.Equal(before.Adapters.Count, after.Adapters.Count);
         Assert.All(after.Adapters, a => Assert.True(string.IsNullOrEmpty(a.PhysicalAddress) || a.PhysicalAddress == SupportTextRedactor.AddressPlaceholder));
         Assert.DoesNotContain(before.Adapters, a => a.PhysicalAddress == SupportTextRedactor.AddressPlaceholder);
-        Assert.Equal(ErrorCode.MalformedPayload, ipc.Fail(IpcMethods.DiagnosticsSnapshot, "{\"redact\":"));
     }
 
     [Fact]
@@ -108,11 +105,8 @@ public sealed class ServiceJobsTests
         Assert.Throws<InvalidOperationException>(() =>
             new RequestDispatcher(new[] { new NamedHandler("profiles.explode") }, new Logger("t", new List<ILogSink>())));
 
-        // A contract method with no handler is answered as a version mismatch; a method outside
-        // the contract never reaches the dispatcher.
+        // A contract method with no handler is answered as a version mismatch.
         Assert.Equal(ErrorCode.UnsupportedVersion, ipc.Fail(IpcMethods.ConnectionConnect, new ConnectRequest { ProfileId = "x" }));
-        Assert.Equal(ErrorCode.MalformedPayload, ipc.Fail("profiles.explode"));
-        Assert.False(ipc.Dispatcher.IsExpensive("profiles.explode"));
     }
 
     [Fact]

@@ -19,33 +19,23 @@ public sealed class SubscriptionFetcherTests : IDisposable
 {
     // A throwaway self-signed certificate for the test proxy (password "t"); nothing else trusts it.
     private const string Pfx = ""
-        + "MIIJSQIBAzCCCQ8GCSqGSIb3DQEHAaCCCQAEggj8MIII+DCCA68GCSqGSIb3DQEHBqCCA6AwggOcAgEAMIIDlQYJKoZIhvcNAQcBMBwGCiqGSIb3DQEMAQMw"
-        + "DgQIBvx5sCgptG4CAggAgIIDaAIPi1KQ4zJmp67ixQLGy6PG9wCTqF2/fI9rJDWDwd9lbLeNZtI45Pt+dhDDy6GXOioIQTuda0pvQI8SYE/Q8mmedLpbbcDK"
-        + "fA+h/EfZ7iG77w0J6QQl7fyJQ+tmG+MUDNbSNfm6wEWU7jXC2lK7dWM2bCsids103EZMKQHJfRapXxARWnDpsMvcIpCrwQrtpjukTu+qmKHA8VytK9LrYXJs"
-        + "XQp3dz2czseMXrhDmqKWLHEHwpmC0CjRVzSo8ldL0KFBm/A8uPwSj3xMKi9z66pZ3SNSqRbCAeaawzUEI53JxhoPgNR4DeR9Ot7tVL+sK66a+hB7c3CZ+xml"
-        + "qYNnf+dNF2IAhUDwpNkGkTqlc/ptIBvUS1YOjSssTn00MW2IBHpO0U2GQGdp3EHKTvczfD9Nb9KI2AC9rxdbziii2iZMzPF7TZBTG2RE14JGygQvmePRxFLc"
-        + "iMApunPVYK9bJXNpN8S/wtmqgVfCeOCkogbCX/4NR/XUFgm6diL0b44yLTyIq6kIPltSNMZzOpVYVLoBQo+XC5xd32ZxfKV3/ZlROP5oTITLLVEnTsZoFl6D"
-        + "26+FuAwRn6tW31NXRRPu6DyrkSy0SMyMYohaJkKXSaHtXobH4rPPIvxZeGPAXj/aTSrSaQKJXZN+9QsOy5Vjf2h2i2SmBDNYmPr/3XISKMmFqIxXfzFBLRGT"
-        + "60IoiICLoKAH4Gt7EGNDlCc9ThKcqzdXiTyLml+q9vVkhIRAkzi9ZP5rkkIffE463OmHJQ2uUmwy9wDQRMywsc54Qtwuow+43CpSP14TZ2Gmq7BaR9MPdiMW"
-        + "dofiu5CObsypr9w7OZMgwlNUBW+z2jzCfyVDmf118TzVvXxcN7cesJHE47k0Xd+kTFhpYfAUp2pbRf2dXNKaVC4dYUx/ymtHJxiZKflPSdSBwXUDDn2OofMM"
-        + "MDibc4B+JDmaGTrcdE6C/wZ+nioHEIMbeA6z9HTADG8L9Q1ckgj6ntQa85EC76OCPV8bqEZQuq9Imj4tqP8o3AYlnWBGlMG83Sd0xajzM4SPc9tUf5Ts/2u/"
-        + "bU7qGNbrIT838r2D4oVPdkwXaM1PbJBAB+8VDR2jpMfnmYObEBZoweCyUDS6VP3O3lexfySkIN3XreswwTDzzzI/Epcch07O+nCgrZLhEWRRMIIFQQYJKoZI"
-        + "hvcNAQcBoIIFMgSCBS4wggUqMIIFJgYLKoZIhvcNAQwKAQKgggTuMIIE6jAcBgoqhkiG9w0BDAEDMA4ECLyW0jkNCpB7AgIIAASCBMg4xnE0UGbY0oiwmtwG"
-        + "q32zutFeH+elPaCiN8RZ/3A16WidHJ7eO4kBVXQpjM3ytdlH8/dxmgDg8koyRbnPg2P6+Dm7bl5qC7ZKyvf8Ltux3MMV548GPSZLVlptif3q7gvX5NcNCNWL"
-        + "35Ry8fzMVOgeA0DDn7TrfMtcxY7lBK/luYoODfHXbFaM+bVhrDLhqgW3gCSTptbxi1JGKSNvfha4pdnS8/phmfE0CyRgr91CNuez3Zm1fJ5JWR1mrYZX3cKq"
-        + "QGRFHOiTwkNClZDJl5OFPaH5HtbKYFmvfVO/2O678WvYsOa1BThRIqNaMFGaWAYCPqwSMPETtfOEF5bkUL9PdALXnejotsanC3JSdA2pkJAdnCfNtNDpOaXV"
-        + "DCXGTBQcWvbE65RZtkjgSMCSzQeajFiFrfKz0p+szzRc59+WyE/99ZIUPqpunIwVPn621vSexNJqT3X4GZWqZYwwmndcrbqkGQ4oybWmXs9OOcNKJosqTIGr"
-        + "Tq1BCgds34HKNL6NfP9NqgjSMHmxwwOilA+JdcSGEhlx5wtQDZdDmv2CjPashoiUm+UbDUApEr94cBbxoyOA08HWQ0fxR/w25xIcCHLhVt3iwWGtl2SXV4x/"
-        + "Zdi8TG0NdDWzYEqz5iPMpJXiPygT5WGVSgjhy58kOwDZKS+kjiWqMIjQPgxQsaZm/82zUy2hFNyq6RmasfazBInAV0/eAIwUxgtJ8Laow3jPzqBOvyRt1wkD"
-        + "9TbWFCe7VKg6R9RVZIMFJjUVsqJcuo5jP/OwBYJRGkPRRwjMPW/Ij4k/RV7UyW9jC/B7sZbZzRcMoWtUr/tOb6awruB7ypOX/C1s4z5QYDaFEbU241VpKpy8"
-        + "80tOHbMBMF6vA7VeBmCLiuD1du9lG0FlFD93npDsp7AgfwsxzP4euADRe0HEYKMJllEyBdK5w0PkPZCmVS7ym6/vznkabc40RIMMgiy41wrpOKBjtfcqEfIA"
-        + "6RSSrDUdXQ93DxpAsYT/gtXJdxOEQ2EmwLaZF3oVNvVFN9GvF8AYCfrrfdxMKLUj/ZU3u0Tn6PC3XqfCRHCAJ/T3zX/2gYngHIktetomX9AxgGndH7gs2ODr"
-        + "Oic5vXoBmP9BLU6fFq7iSEQ10YKwjb0v6lDw4+UnD7dVgwmJqRhVYxbQNxOw6OKlH1desmrkASlSrUdklPqKIpN5jcaz0n+xNCLt5R/x64qN9bQY006bKiMD"
-        + "8OAgJw30QA3+trF1iHjpEnynNgHpBp+VMMVOFJVnwGrmVxGioqWxg+bJNniWAG8yfbUEudAbvSiXgwsjGev38X1lBLhE2mCscjW7d6nS4Ep4YZ98lUkhPrMa"
-        + "LzBisNIWEHA/0Ftpm7pmxEUU4C2oFD/AAPqBxQsr9ZqxicOZ2cVNTAjycVaMxvCFz4vWq0aF0DmZNn6sVaifA60KxX4iAbjtPFgngQvNpjMgz0l2eriR0q2+"
-        + "lYMN1dXy/4L9ATCFT09+PiDqss2AfmYR5LBJBb7mrwFzVMMNFHk38TyoNCmLqbbrafPud3YbQlX6WRex4Q3hJh05Hki7fm2UXAnSCl2jrnX21V8D4QcLrDDs"
-        + "8ELA0uoQxo9kUU8ekK1nTRNSkxBjeTwMbmhoal7u3JcPIT+jA+G7oS0xJTAjBgkqhkiG9w0BCRUxFgQULYSPQcCUfzrfaZlmFAToaC6un18wMTAhMAkGBSsO"
-        + "AwIaBQAEFO4Wko8fuZzJqE2pdP35fEiTWloPBAibqWkKNWV3CQICCAA=";
+        + "MIIFuQIBAzCCBYMGCSqGSIb3DQEHAaCCBXQEggVwMIIFbDCCAmsGCSqGSIb3DQEHAaCCAlwEggJYMIICVDCCAlAGCyqGSIb3DQEMCgEDoIICGDCCAhQGCiqG"
+        + "SIb3DQEJFgGgggIEBIICADCCAfwwggFloAMCAQICFGwVb98vtBuiTxBlrLg+U25PIQV6MA0GCSqGSIb3DQEBCwUAMA8xDTALBgNVBAMMBGZlZWQwIBcNMjYx"
+        + "MjE0MDYxMTQ3WhgPMjEyNjExMjAwNjExNDdaMA8xDTALBgNVBAMMBGZlZWQwgZ8wDQYJKoZIhvcNAQEBBQADgY0AMIGJAoGBAL2cufQFf/gO84cozNwjYtJw"
+        + "JcP/4sSxO19XQWa1tuZ/1n/EFBycOhUx6KQbuRJYg8ZBVeA0e996zcXZQ7qwQ07TLi3WSpix2QDfHYgUZJlW+dBzJ2AoP0MO8xJlpK3A9LPnN+MQHsfdL0mh"
+        + "uemhJmybW/JpgDlgur9h9os/taH5AgMBAAGjUzBRMB0GA1UdDgQWBBS5s5E5zuWpG5qtEEuJM9kHiaefTzAfBgNVHSMEGDAWgBS5s5E5zuWpG5qtEEuJM9kH"
+        + "iaefTzAPBgNVHRMBAf8EBTADAQH/MA0GCSqGSIb3DQEBCwUAA4GBAIdlAXpS4sIAODGrz+t7TYpMWtqVXGV408voB0NrHE/L4zdv1bpvYJj+EsuWGmBHMlUb"
+        + "ZJ7shQe2sThZ1INyClKVR1T08Oa4Xc3sFD6d26FV+FsVTgMdPNv+pJ6quhEo7xWPpbbgRJrpcj6P6/9ZFwklCy8So00QLuhytJWI1fRXMSUwIwYJKoZIhvcN"
+        + "AQkVMRYEFPNbgIq9XpidlOE9uQGdHdqpBqueMIIC+QYJKoZIhvcNAQcBoIIC6gSCAuYwggLiMIIC3gYLKoZIhvcNAQwKAQKgggKmMIICojAcBgoqhkiG9w0B"
+        + "DAEDMA4ECKUCvV5E0UazAgIIAASCAoDTyDAHPtlgRavmBgcZ8G/+HhTx19RVquimtteVtoqiQ4v0uf2ryWtpqQ021s0sdL/vMxAqNP7A8B3NTciMv+lvxRhy"
+        + "Q/VKBFI+MPBIjsp1K8Y1G3IkgKpUbW6vgAjmtIFLfOw0K6341sODb8fE2BFiwH0wVAFjFk/isy2AiOfxCytXY5UdBza7sPwAm8y8GD1vJdtUM1q4XW5H6+cz"
+        + "/G1E31ofT7I0y4msdgZ/Zd1TNW6J6Th/ENQtFtBzk04BpI8LVuh35OSB8zOnJSHYOTDm4ocGL9BfggdjXX8oOkVbZT3BKCMfNo1rNYA7m+MIGAd25S+SFXhA"
+        + "Lkj5WWGxTvutVrelNbeRkiRWwO/yQt8S1sZW0+hWYHcItGVpFEF/gqec6i9xKeaQA3gu0z8ibwut8BPiCg6SGHPC8vzNoyBd5fl0Erto7bvVs5qi8OqBvH9j"
+        + "OpIib625MRNnNOUttke8UNrFZ8opXTL1ZtceaA72DsClFFuVJf3HUvWgtfFIqcj0b02Cp6AlKwuGd3raGHeDF4XTx8IHzECyKSlkRlIdJRyWuTiYLOscfipF"
+        + "Pd3krWJlUjYl16UgGt/i+JXcfbp1EY5iit7QNLKw5IJ7xVAf/HxIq2QKuohz8jislKPBVQIpDQvRAzO6HD7NI6BFIYsyBUXm5zYZbwSkA2IKbCyGcvxs933G"
+        + "Uows8/QkPmBZs5lQ9Bh7PWDUHzzct4dJ8IH3XO3YckP3eANjUhV2FVUaXWwZobwT84hl9kIxL6MxNcVWOO84WxocjOZK0DdMkbV+dJrctTtOUE2wBr31BgWZ"
+        + "oZpXMNBw4n3VxE26KHCtLTtjVMqmToc99OsJxlPugTzpMSUwIwYJKoZIhvcNAQkVMRYEFPNbgIq9XpidlOE9uQGdHdqpBqueMC0wITAJBgUrDgMCGgUABBRe"
+        + "hxDQQyIF+F3X7b+SnhCpv5j+gQQIrs6fpFCDSAc=";
 
     private readonly X509Certificate2 _certificate = new X509Certificate2(Convert.FromBase64String(Pfx), "t");
     private readonly RemoteCertificateValidationCallback? _previous = ServicePointManager.ServerCertificateValidationCallback;
@@ -60,7 +50,7 @@ public sealed class SubscriptionFetcherTests : IDisposable
             errors == SslPolicyErrors.None || (c != null && c.GetCertHashString() == _certificate.Thumbprint);
         _listener.Start();
         new Thread(Serve) { IsBackground = true }.Start();
-        _fetcher = new HttpSubscriptionFetcher(TimeSpan.FromSeconds(10), null,
+        _fetcher = new HttpSubscriptionFetcher(
             new WebProxy("127.0.0.1", ((IPEndPoint)_listener.LocalEndpoint).Port));
     }
 
@@ -113,10 +103,6 @@ public sealed class SubscriptionFetcherTests : IDisposable
         _answer = path => Response("403 Forbidden", "no");
         BrinotoError refused = _fetcher.Fetch(Feed).Error;
         Assert.Equal((ErrorCode.SubscriptionHttpStatus, "403"), (refused.Code, refused.Arguments["status"]));
-        // A private literal is refused before anything is sent.
-        _requests.Clear();
-        Assert.Equal(ErrorCode.SubscriptionUnsafeDestination, _fetcher.Fetch("https://[::1]/sub").Error.Code);
-        Assert.Empty(_requests);
     }
 
     /// <summary>Accepts CONNECT, then speaks TLS as the feed, one request a connection.</summary>

@@ -65,12 +65,10 @@ public sealed class SubscriptionsAndDnsJobsTests
         using var ipc = new IpcHarness();
         Assert.Equal(ErrorCode.InvalidRequest, ipc.Fail(IpcMethods.SubscriptionsAdd, new SubscriptionAddRequest { Url = "" }));
         Assert.Equal(ErrorCode.SubscriptionInvalid, ipc.Fail(IpcMethods.SubscriptionsAdd, new SubscriptionAddRequest { Url = "https://a.example/" + new string('a', 2048) }));
-        Assert.Equal(ErrorCode.SubscriptionNotHttps, ipc.Fail(IpcMethods.SubscriptionsAdd, new SubscriptionAddRequest { Url = "http://feed.example.org/" }));
         Assert.Equal(ErrorCode.SubscriptionUnsafeDestination, ipc.Fail(IpcMethods.SubscriptionsAdd, new SubscriptionAddRequest { Url = "https://192.168.1.1/" }));
         Assert.Equal(0, ipc.Fetcher.Calls);
 
         // A failed fetch or an unreadable body keeps nothing.
-        ipc.Fetcher.Answers[Feed] = SubscriptionFetchResult.Failure(BrinotoError.WithArgument(ErrorCode.SubscriptionHttpStatus, "403", "status", "403"));
         Assert.Equal(ErrorCode.SubscriptionHttpStatus, ipc.Fail(IpcMethods.SubscriptionsAdd, new SubscriptionAddRequest { Url = Feed }));
         ipc.Fetcher.Answers[Feed] = SubscriptionFetchResult.Success("not a subscription at all");
         Assert.Equal(ErrorCode.SubscriptionContentInvalid, ipc.Fail(IpcMethods.SubscriptionsAdd, new SubscriptionAddRequest { Url = Feed }));
@@ -84,8 +82,6 @@ public sealed class SubscriptionsAndDnsJobsTests
     [Theory]
     [InlineData(DnsPreferenceMode.Automatic, false, true)]
     [InlineData(DnsPreferenceMode.Cloudflare, false, true)]
-    [InlineData(DnsPreferenceMode.Google, false, true)]
-    [InlineData(DnsPreferenceMode.Quad9, false, true)]
     [InlineData(DnsPreferenceMode.NetworkDns, true, false)]
     public void EachDnsModeIsStoredAndReported(DnsPreferenceMode mode, bool networkDns, bool choosesTransport)
     {

@@ -60,6 +60,25 @@ public sealed class ConnectionJobsTests
     }
 
     [Fact]
+    public void WithTheNetworksOwnNameServersChosenTheConnectionIsDegradedAndSaysSo()
+    {
+        using (ServiceUnderTest service = new ServiceUnderTest())
+        {
+            string profileId = service.AddServer();
+            service.Answer<DnsPreferenceReport>("dns.set", new DnsPreferenceRequest { ManualEnabled = true, Mode = DnsPreferenceMode.NetworkDns });
+
+            ConnectionStatusReport connected = service.Connect(profileId);
+
+            Assert.Equal(ConnectionState.Degraded, connected.State);
+            Assert.Equal(AnnouncementKind.NetworkDnsInUse, Assert.Single(connected.Announcements).Kind);
+            Assert.Equal(DegradationCode.NetworkDnsAllowed, Assert.Single(connected.Degradations));
+            Assert.Equal(3, service.Network.Count);
+            Assert.Equal(ConnectionState.Disconnected, service.Answer<ConnectionStatusReport>("connection.disconnect").State);
+            Assert.Equal(0, service.Network.Count);
+        }
+    }
+
+    [Fact]
     public void ATestFetchesItsTargetThroughTheConnectionOnlyAndReadsTheExitOnlyWhenItPasses()
     {
         using (ServiceUnderTest service = new ServiceUnderTest())

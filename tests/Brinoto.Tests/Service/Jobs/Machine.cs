@@ -263,7 +263,7 @@ internal sealed class FakeMachine : IProcessLauncher, IUnderlayReader, IConnecti
     /// <summary>Engines exit at once with this code, after writing one line.</summary>
     public int? ExitAtOnce { get; set; }
 
-    /// <summary>Running engines exit with code 2 this long after they start listening.</summary>
+    /// <summary>Running engines exit with code 2 this long after their listener is first reached.</summary>
     public TimeSpan? CrashAfter { get; set; }
 
     public bool Online { get; set; } = true;
@@ -379,7 +379,8 @@ internal sealed class FakeProcess : ILaunchedProcess
         FakeProcess process = new FakeProcess(listener, null, null);
         if (crashAfter is TimeSpan delay)
         {
-            process._crash = new Timer(_ => process.Exit(2), null, delay, Timeout.InfiniteTimeSpan);
+            // Counted from the supervisor's readiness check, so a slow start is never taken for a crash.
+            listener.BeginAcceptTcpClient(_ => process._crash = new Timer(__ => process.Exit(2), null, delay, Timeout.InfiniteTimeSpan), null);
         }
         return process;
     }
