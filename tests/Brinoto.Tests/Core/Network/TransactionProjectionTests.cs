@@ -2,16 +2,21 @@ using System.Collections.Generic;
 using System.Linq;
 using Brinoto.Core.Errors;
 using Brinoto.Core.Network;
+using Brinoto.Service.Network;
 using Xunit;
 
 namespace Brinoto.Tests.Core.Network;
 
+// Every record comes from the service's own JournalRecordFactory, in the order the service writes
+// it, so a record Core does not fold the way the service means it fails here.
 public class TransactionProjectionTests
 {
     private const string Id = "3f2a9c";
+    private const string Svc = "svc";
     private static readonly NetworkInterfaceId Ethernet = new NetworkInterfaceId(0x10, null);
 
-    // The records NetworkTransactionCoordinator writes, in its order, up to Committed.
+    // The records NetworkTransactionCoordinator writes, in its order, up to Committed, after the
+    // store's header.
     private static List<JournalRecord> CommittedJournal(out NetworkTransactionStep bypass, out NetworkTransactionStep dns)
     {
         NetworkAddress server = NetworkAddress.Parse("203.0.113.10");
@@ -27,20 +32,18 @@ public class TransactionProjectionTests
         var records = new List<JournalRecord>
         {
             new JournalRecord { Type = JournalRecordType.Header, SchemaVersion = 1, Generation = 3 },
-            Record(JournalRecordType.TransactionCreated),
-            Intent(bypass, dns),
-            Record(JournalRecordType.Prepared),
+            JournalRecordFactory.Created(Id, NetworkTransactionKind.Connect, Svc),
+            JournalRecordFactory.Intent(Id, Svc, new[] { bypass, dns }),
+            JournalRecordFactory.Milestone(JournalRecordType.Prepared, Id, Svc),
         };
         foreach (NetworkTransactionStep step in new[] { bypass, dns })
         {
-            records.Add(Record(JournalRecordType.StepApplying, step.StepId));
-            JournalRecord applied = Record(JournalRecordType.StepApplied, step.StepId);
-            applied.ObservedFingerprint = step.After.Fingerprint;
-            records.Add(applied);
+            records.Add(JournalRecordFactory.StepMark(JournalRecordType.StepApplying, Id, Svc, step.StepId));
+            records.Add(JournalRecordFactory.StepApplied(Id, Svc, step.StepId, step.After.Fingerprint));
         }
-        records.Add(Record(JournalRecordType.Applied));
-        records.Add(Record(JournalRecordType.Verifying));
-        records.Add(Record(JournalRecordType.Committed));
+        records.Add(JournalRecordFactory.Milestone(JournalRecordType.Applied, Id, Svc));
+        records.Add(JournalRecordFactory.Milestone(JournalRecordType.Verifying, Id, Svc));
+        records.Add(JournalRecordFactory.Milestone(JournalRecordType.Committed, Id, Svc));
         return records;
     }
 
@@ -63,11 +66,9 @@ public class TransactionProjectionTests
         Assert.True(transaction.FindStep("dns.underlay.0").Before.Matches(dns.Before));
         Assert.True(transaction.FindStep("bypass.0").After.Matches(bypass.After));
 
-        // Disconnect: the reverter, last step first.
-        journal.Add(Record(JournalRecordType.StepReverting, dns.StepId));
-        journal.Add(Reverted(dns.StepId, RecoveryDecision.NeedsRestore));
-        journal.Add(Record(JournalRecordType.StepReverting, bypass.StepId));
-        journal.Add(Reverted(bypass.StepId, RecoveryDecision.AlreadyRestored));
+        // Disconnect: RecoveryManager's release hands the steps to the reverter, last step first.
+        Revert(journal, dns, RecoveryDecision.NeedsRestore);
+        Revert(journal, bypass, RecoveryDecision.AlreadyRestored);
 
         JournalProjection released = TransactionProjection.Project(Sequenced(journal));
         Assert.Empty(released.Faults);
@@ -95,16 +96,12 @@ public class TransactionProjectionTests
         Assert.True(transaction.Steps.All(s => s.MayOwnHostState && s.IsIntact));
 
         // What RecoveryManager writes for an unfinished transaction.
-        JournalRecord failure = Record(JournalRecordType.RecoveryRequired);
-        failure.FailureCode = ErrorCode.NetworkTransactionRecovered;
-        failure.Notes.Add(new JournalNote("priorState", transaction.State.ToString()));
-        journal.Add(failure);
-        journal.Add(Record(JournalRecordType.RecoveryStarted));
-        journal.Add(Record(JournalRecordType.StepReverting, dns.StepId));
-        journal.Add(Reverted(dns.StepId, RecoveryDecision.AlreadyRestored));
-        journal.Add(Record(JournalRecordType.StepReverting, bypass.StepId));
-        journal.Add(Reverted(bypass.StepId, RecoveryDecision.NeedsRestore));
-        journal.Add(Record(JournalRecordType.Recovered));
+        journal.Add(JournalRecordFactory.Failure(JournalRecordType.RecoveryRequired, Id, Svc,
+            ErrorCode.NetworkTransactionRecovered, new JournalNote("priorState", transaction.State.ToString())));
+        journal.Add(JournalRecordFactory.Milestone(JournalRecordType.RecoveryStarted, Id, Svc));
+        Revert(journal, dns, RecoveryDecision.AlreadyRestored);
+        Revert(journal, bypass, RecoveryDecision.NeedsRestore);
+        journal.Add(JournalRecordFactory.Milestone(JournalRecordType.Recovered, Id, Svc));
 
         JournalProjection recovered = TransactionProjection.Project(Sequenced(journal));
         Assert.Empty(recovered.Faults);
@@ -122,16 +119,11 @@ public class TransactionProjectionTests
         List<JournalRecord> journal = CommittedJournal(out NetworkTransactionStep bypass, out NetworkTransactionStep dns)
             .Take(10).ToList();
         // Verification failed: the coordinator rolls back, and one step cannot be put back.
-        journal.Add(Record(JournalRecordType.RollbackStarted));
-        journal.Add(Record(JournalRecordType.StepReverting, dns.StepId));
-        JournalRecord failedRevert = Reverted(dns.StepId, RecoveryDecision.RestoreFailed);
-        failedRevert.FailureCode = ErrorCode.NetworkRestoreFailed;
-        journal.Add(failedRevert);
-        journal.Add(Record(JournalRecordType.StepReverting, bypass.StepId));
-        journal.Add(Reverted(bypass.StepId, RecoveryDecision.NeedsRestore));
-        JournalRecord rollbackFailed = Record(JournalRecordType.RecoveryRequired);
-        rollbackFailed.FailureCode = ErrorCode.NetRollbackFailed;
-        journal.Add(rollbackFailed);
+        journal.Add(JournalRecordFactory.Milestone(JournalRecordType.RollbackStarted, Id, Svc));
+        Revert(journal, dns, RecoveryDecision.RestoreFailed, ErrorCode.NetworkRestoreFailed);
+        Revert(journal, bypass, RecoveryDecision.NeedsRestore);
+        journal.Add(JournalRecordFactory.Failure(JournalRecordType.RecoveryRequired, Id, Svc,
+            ErrorCode.NetRollbackFailed, new JournalNote("unresolved", "1")));
 
         NetworkTransaction stuck = TransactionProjection.Project(Sequenced(journal)).Transactions[0];
         Assert.Equal(TransactionState.RecoveryRequired, stuck.State);
@@ -140,10 +132,9 @@ public class TransactionProjectionTests
         Assert.Equal(new[] { dns.StepId }, stuck.Steps.Where(s => s.MayOwnHostState).Select(s => s.StepId));
 
         // The next start: already marked, so recovery starts straight away and reverts what is left.
-        journal.Add(Record(JournalRecordType.RecoveryStarted));
-        journal.Add(Record(JournalRecordType.StepReverting, dns.StepId));
-        journal.Add(Reverted(dns.StepId, RecoveryDecision.NeedsRestore));
-        journal.Add(Record(JournalRecordType.Recovered));
+        journal.Add(JournalRecordFactory.Milestone(JournalRecordType.RecoveryStarted, Id, Svc));
+        Revert(journal, dns, RecoveryDecision.NeedsRestore);
+        journal.Add(JournalRecordFactory.Milestone(JournalRecordType.Recovered, Id, Svc));
 
         JournalProjection done = TransactionProjection.Project(Sequenced(journal));
         Assert.Empty(done.Faults);
@@ -157,10 +148,8 @@ public class TransactionProjectionTests
         List<JournalRecord> journal = CommittedJournal(out NetworkTransactionStep bypass, out _).Take(3).ToList();
         // The intent's copy of the bypass step no longer matches the fingerprint it was sealed with.
         journal[2].Steps[0].After[0].Value = "198.51.100.1";
-        JournalRecord orphan = Record(JournalRecordType.Prepared);
-        orphan.TransactionId = "never-created";
-        journal.Add(orphan);
-        journal.Add(Record(JournalRecordType.Committed));
+        journal.Add(JournalRecordFactory.Milestone(JournalRecordType.Prepared, "never-created", Svc));
+        journal.Add(JournalRecordFactory.Milestone(JournalRecordType.Committed, Id, Svc));
 
         JournalProjection projection = TransactionProjection.Project(Sequenced(journal));
 
@@ -172,40 +161,14 @@ public class TransactionProjectionTests
         Assert.Equal(TransactionState.Created, projection.Transactions[0].State);
     }
 
-    private static JournalRecord Record(JournalRecordType type, string stepId = "")
+    // What TransactionReverter writes for one step: the mark before the attempt, then the decision
+    // with what it read back (the prior state once put back, the applied one when the restore failed).
+    private static void Revert(List<JournalRecord> journal, NetworkTransactionStep step, RecoveryDecision decision,
+        ErrorCode failure = ErrorCode.Success)
     {
-        return new JournalRecord { Type = type, TransactionId = Id, ServiceInstanceId = "svc", StepId = stepId, Kind = NetworkTransactionKind.Connect };
-    }
-
-    private static JournalRecord Reverted(string stepId, RecoveryDecision decision)
-    {
-        JournalRecord record = Record(JournalRecordType.StepReverted, stepId);
-        record.Decision = decision;
-        return record;
-    }
-
-    // JournalRecordFactory.Describe: both images as notes, with their fingerprints and availabilities.
-    private static JournalRecord Intent(params NetworkTransactionStep[] steps)
-    {
-        JournalRecord record = Record(JournalRecordType.IntentRecorded);
-        foreach (NetworkTransactionStep step in steps)
-        {
-            var stored = new JournalStepRecord
-            {
-                StepId = step.StepId,
-                StateKind = step.Key.Kind,
-                StateScope = step.Key.Scope,
-                Operation = step.Operation,
-                BeforeAvailability = step.Before.Availability,
-                BeforeFingerprint = step.Before.Fingerprint,
-                AfterAvailability = step.After.Availability,
-                AfterFingerprint = step.After.Fingerprint,
-            };
-            foreach (NetworkStateField field in step.Before.Fields) stored.Before.Add(new JournalNote(field.Name, field.Value));
-            foreach (NetworkStateField field in step.After.Fields) stored.After.Add(new JournalNote(field.Name, field.Value));
-            record.Steps.Add(stored);
-        }
-        return record;
+        journal.Add(JournalRecordFactory.StepMark(JournalRecordType.StepReverting, Id, Svc, step.StepId));
+        string observed = failure == ErrorCode.Success ? step.Before.Fingerprint : step.After.Fingerprint;
+        journal.Add(JournalRecordFactory.StepReverted(Id, Svc, step.StepId, decision, observed, failure));
     }
 
     private static IEnumerable<JournalRecord> Sequenced(List<JournalRecord> records)
