@@ -1,7 +1,4 @@
-using System;
-using System.IO;
 using System.Reflection;
-using System.Security;
 using Microsoft.Win32;
 
 namespace Brinoto.App.Services
@@ -36,37 +33,7 @@ namespace Brinoto.App.Services
 
         public bool Set(bool enabled)
         {
-            try
-            {
-                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RunKeyPath))
-                {
-                    if (key == null)
-                    {
-                        return false;
-                    }
-                    if (enabled)
-                    {
-                        key.SetValue(ValueName, "\"" + ExecutablePath() + "\"", RegistryValueKind.String);
-                    }
-                    else
-                    {
-                        key.DeleteValue(ValueName, false);
-                    }
-                    return true;
-                }
-            }
-            catch (SecurityException)
-            {
-                return false;
-            }
-            catch (UnauthorizedAccessException)
-            {
-                return false;
-            }
-            catch (IOException)
-            {
-                return false;
-            }
+            return UserRegistry.SetOrDelete(RunKeyPath, ValueName, enabled ? "\"" + ExecutablePath() + "\"" : null, RegistryValueKind.String);
         }
 
         private static string ExecutablePath()

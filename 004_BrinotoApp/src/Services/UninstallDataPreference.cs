@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using System.Security;
 using Microsoft.Win32;
 
 namespace Brinoto.App.Services
@@ -35,37 +32,7 @@ namespace Brinoto.App.Services
 
         public bool Set(bool enabled)
         {
-            try
-            {
-                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(KeyPath))
-                {
-                    if (key == null)
-                    {
-                        return false;
-                    }
-                    if (enabled)
-                    {
-                        key.SetValue(ValueName, 1, RegistryValueKind.DWord);
-                    }
-                    else
-                    {
-                        key.DeleteValue(ValueName, false);
-                    }
-                    return true;
-                }
-            }
-            catch (SecurityException)
-            {
-                return false;
-            }
-            catch (UnauthorizedAccessException)
-            {
-                return false;
-            }
-            catch (IOException)
-            {
-                return false;
-            }
+            return UserRegistry.SetOrDelete(KeyPath, ValueName, enabled ? (object)1 : null, RegistryValueKind.DWord);
         }
     }
 }
