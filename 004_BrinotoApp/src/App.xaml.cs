@@ -153,6 +153,7 @@ namespace Brinoto.App
                 {
                     // The tray is only updated after a pump completes; a failed pump leaves the
                     // previous tray state.
+                    _tray.Relocalize(_shell.Connection.IsOnline);
                     _tray.Apply(_shell.TrayShowsConnected, _shell.TrayText);
                 }
             }

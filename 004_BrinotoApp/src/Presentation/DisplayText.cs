@@ -5,12 +5,10 @@ namespace Brinoto.App.Presentation
     /// <summary>
     /// Makes text that came from a link, a subscription or the service safe to draw: no control
     /// characters, no direction overrides that could make a name read as something else, trimmed
-    /// and capped in length.
+    /// and, where a caller asks, capped in length.
     /// </summary>
     public static class DisplayText
     {
-        public const int DefaultMaxLength = 96;
-
         /// <summary>The cleaned text, or null when nothing usable is left.</summary>
         public static string Sanitize(string value, int maxLength)
         {
@@ -54,9 +52,10 @@ namespace Brinoto.App.Presentation
             return text;
         }
 
+        /// <summary>The cleaned text at its full length, or the fallback when nothing usable is left.</summary>
         public static string SanitizeOr(string value, string fallback)
         {
-            return Sanitize(value, DefaultMaxLength) ?? fallback;
+            return Sanitize(value, 0) ?? fallback;
         }
 
         private static bool IsDirectionControl(char c)

@@ -83,7 +83,8 @@ public class AppJobTests : IDisposable
     [Fact]
     public async Task EditsAndSavesAServerWithoutEverReadingItsSecret()
     {
-        var editable = new ProfileEditable { ProfileId = "p1", DisplayName = "Old", Host = "example.org", Port = 443, Protocol = "ss", HasPassword = true, CipherApplies = true, EncryptionMethod = "aes-256-gcm" };
+        string path = "/" + new string('p', 119);
+        var editable = new ProfileEditable { ProfileId = "p1", DisplayName = "Old", Host = "example.org", Port = 443, Path = path, Protocol = "ss", HasPassword = true, CipherApplies = true, EncryptionMethod = "aes-256-gcm" };
         editable.AvailableCiphers.Add("aes-256-gcm");
         editable.AvailableCiphers.Add("2022-blake3-aes-256-gcm");
         var channel = new FakeServiceChannel()
@@ -106,6 +107,7 @@ public class AppJobTests : IDisposable
         var sent = (ProfileUpdateRequest)channel.Sent("profiles.update");
         Assert.Equal("p1", saved);
         Assert.Equal(8443, sent.Port);
+        Assert.Equal(path, sent.Path);
         Assert.Equal(SecretAction.Replace, sent.PasswordAction);
         Assert.Equal("new-key", sent.Password);
         Assert.Equal(SecretAction.Keep, sent.UserIdAction);
@@ -224,6 +226,12 @@ public class AppJobTests : IDisposable
         Assert.True(spinning);
         Assert.Equal("s1", ((SubscriptionIdRequest)channel.Sent("subscriptions.refresh")).SubscriptionId);
         Assert.Equal("Subscription updated: 2 server(s); 1 could not be read.", model.Message);
+
+        channel.On("subscriptions.refresh", _ => new ErrorInfo(405, "SubscriptionHttpStatus"));
+        await model.RefreshAsync("s1");
+        Assert.True(model.HasMessage);
+        Assert.Equal("The subscription site returned an error.", model.Message);
+        Assert.Equal(NoticeSeverity.Error, model.Severity);
 
         await model.RemoveAsync("s1");
         Assert.True(model.IsEmpty);
