@@ -19,8 +19,8 @@ namespace Brinoto.Updater
     /// </para>
     /// <para>
     /// Exit codes: 0 applied. 2 wrong usage, no plan, or the installed version could not be
-    /// read. 3 the plan was refused or the update was rolled back. 4 the update failed or an
-    /// unexpected error occurred.
+    /// read. 3 the plan was refused or the update was rolled back. 4 the installation was left
+    /// broken or an unexpected error occurred.
     /// </para>
     /// </remarks>
     internal static class Program

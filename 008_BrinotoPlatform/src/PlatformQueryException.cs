@@ -10,10 +10,6 @@ namespace Brinoto.Platform
     [Serializable]
     public class PlatformQueryException : Exception
     {
-        public PlatformQueryException()
-        {
-        }
-
         public PlatformQueryException(string message)
             : base(message)
         {
@@ -21,12 +17,6 @@ namespace Brinoto.Platform
 
         public PlatformQueryException(string message, Exception innerException)
             : base(message, innerException)
-        {
-        }
-
-        protected PlatformQueryException(System.Runtime.Serialization.SerializationInfo info,
-            System.Runtime.Serialization.StreamingContext context)
-            : base(info, context)
         {
         }
     }

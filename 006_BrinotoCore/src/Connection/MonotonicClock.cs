@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Threading;
 
 namespace Brinoto.Core.Connection
 {
@@ -25,23 +24,10 @@ namespace Brinoto.Core.Connection
         public TimeSpan Elapsed => _stopwatch.Elapsed;
     }
 
-    /// <summary>A clock that moves only when told to.</summary>
+    /// <summary>A clock that stands still, for tests that measure no time.</summary>
     public sealed class ManualClock : IMonotonicClock
     {
-        private long _ticks;
-
         /// <inheritdoc/>
-        public TimeSpan Elapsed => TimeSpan.FromTicks(Interlocked.Read(ref _ticks));
-
-        /// <summary>Moves the clock forward.</summary>
-        public void Advance(TimeSpan by)
-        {
-            if (by < TimeSpan.Zero)
-            {
-                throw new ArgumentOutOfRangeException("by", "A monotonic clock cannot move backwards.");
-            }
-
-            Interlocked.Add(ref _ticks, by.Ticks);
-        }
+        public TimeSpan Elapsed => TimeSpan.Zero;
     }
 }

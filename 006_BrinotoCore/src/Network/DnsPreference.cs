@@ -1,5 +1,3 @@
-using System;
-
 namespace Brinoto.Core.Network
 {
     /// <summary>
@@ -81,16 +79,6 @@ namespace Brinoto.Core.Network
             out DnsPreference preference)
         {
             preference = null;
-
-            if (!Enum.IsDefined(typeof(DnsMode), mode))
-            {
-                return DnsPreferenceRejection.UnknownMode;
-            }
-
-            if (!DnsTransportPolicy.IsDefined(transport))
-            {
-                return DnsPreferenceRejection.UnknownTransport;
-            }
 
             NetworkAddress primary = null;
             NetworkAddress secondary = null;

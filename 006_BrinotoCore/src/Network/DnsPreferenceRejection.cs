@@ -6,12 +6,6 @@ namespace Brinoto.Core.Network
         /// <summary>Accepted.</summary>
         None,
 
-        /// <summary>The mode is not one this build defines.</summary>
-        UnknownMode,
-
-        /// <summary>The transport is not one this build defines.</summary>
-        UnknownTransport,
-
         /// <summary>Custom name servers were asked for, but no primary server was given.</summary>
         CustomPrimaryMissing,
 

@@ -1,12 +1,11 @@
 using System;
 using Brinoto.Core.Errors;
-using Brinoto.Core.Profiles.Parsing;
 
 namespace Brinoto.Core.Subscriptions
 {
     /// <summary>
     /// The rules a subscription address must meet before anything is fetched from it: an absolute
-    /// HTTPS address of reasonable length, with a host that is not a local or private literal.
+    /// HTTPS address, with a host that is not a local or private literal.
     /// </summary>
     /// <remarks>
     /// Applied to the address the user gives and to every redirect target. Whether a host name
@@ -14,9 +13,6 @@ namespace Brinoto.Core.Subscriptions
     /// </remarks>
     public static class SubscriptionUrlValidator
     {
-        /// <summary>Longest address accepted, in characters.</summary>
-        private const int MaximumLength = 2048;
-
         /// <returns><c>null</c> when the address is acceptable; otherwise why not.</returns>
         public static BrinotoError Validate(string url, out Uri uri)
         {
@@ -26,16 +22,6 @@ namespace Brinoto.Core.Subscriptions
             if (trimmed.Length == 0)
             {
                 return new BrinotoError(ErrorCode.SubscriptionInvalid, "The subscription address is empty.");
-            }
-
-            if (trimmed.Length > MaximumLength)
-            {
-                return new BrinotoError(ErrorCode.SubscriptionInvalid, "The subscription address is longer than this client accepts.");
-            }
-
-            if (InputGuard.ContainsControlCharacters(trimmed))
-            {
-                return new BrinotoError(ErrorCode.SubscriptionInvalid, "The subscription address contains control characters.");
             }
 
             Uri candidate;

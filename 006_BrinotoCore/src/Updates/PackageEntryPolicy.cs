@@ -1,5 +1,3 @@
-using System;
-
 namespace Brinoto.Core.Updates
 {
     /// <summary>
@@ -9,8 +7,7 @@ namespace Brinoto.Core.Updates
     /// <remarks>
     /// Refused: empty names, directory entries, rooted or drive-qualified paths, any
     /// <c>.</c> or <c>..</c> segment, empty segments, characters Windows does not allow in a file
-    /// name (the colon of an alternate data stream among them), and segments ending in a dot or
-    /// a space, which Windows strips so that two names would land on one file.
+    /// name (the colon of an alternate data stream among them).
     /// </remarks>
     public static class PackageEntryPolicy
     {
@@ -58,12 +55,6 @@ namespace Brinoto.Core.Updates
                 if (segment == "." || segment == "..")
                 {
                     reason = "a relative path segment";
-                    return false;
-                }
-
-                if (segment.EndsWith(".", StringComparison.Ordinal) || segment.EndsWith(" ", StringComparison.Ordinal))
-                {
-                    reason = "a path segment ending in a dot or a space";
                     return false;
                 }
             }

@@ -87,10 +87,5 @@ namespace Brinoto.Core.Updates
 
             return 0;
         }
-
-        public override string ToString()
-        {
-            return Text;
-        }
     }
 }

@@ -170,7 +170,7 @@ namespace Brinoto.Core.Updates
                 return false;
             }
 
-            if (name == "." || name == ".." || name.Trim() != name || name.EndsWith(".", StringComparison.Ordinal))
+            if (name == "." || name == "..")
             {
                 return false;
             }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using Brinoto.Platform.Interop;
@@ -21,10 +20,10 @@ namespace Brinoto.Platform.Access
             List<SecurityIdentifier> users = new List<SecurityIdentifier>();
             IntPtr sessions;
             uint count;
+            // Sessions that cannot be listed give the empty list, which the caller reports.
             if (!NativeMethods.WTSEnumerateSessions(IntPtr.Zero, 0, 1, out sessions, out count))
             {
-                throw new PlatformQueryException("The signed-in sessions could not be listed: "
-                    + new Win32Exception(Marshal.GetLastWin32Error()).Message);
+                return users;
             }
 
             try

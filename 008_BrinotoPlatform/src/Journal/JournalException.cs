@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.Serialization;
 using Brinoto.Core.Errors;
 
 namespace Brinoto.Platform.Journal
@@ -24,18 +23,6 @@ namespace Brinoto.Platform.Journal
             Code = code;
         }
 
-        protected JournalException(SerializationInfo info, StreamingContext context)
-            : base(info, context)
-        {
-            Code = (ErrorCode)info.GetInt32("Code");
-        }
-
         public ErrorCode Code { get; private set; }
-
-        public override void GetObjectData(SerializationInfo info, StreamingContext context)
-        {
-            base.GetObjectData(info, context);
-            info.AddValue("Code", (int)Code);
-        }
     }
 }

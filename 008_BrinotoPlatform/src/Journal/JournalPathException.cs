@@ -9,10 +9,6 @@ namespace Brinoto.Platform.Journal
     [Serializable]
     public class JournalPathException : Exception
     {
-        public JournalPathException()
-        {
-        }
-
         public JournalPathException(string message)
             : base(message)
         {
@@ -20,12 +16,6 @@ namespace Brinoto.Platform.Journal
 
         public JournalPathException(string message, Exception innerException)
             : base(message, innerException)
-        {
-        }
-
-        protected JournalPathException(System.Runtime.Serialization.SerializationInfo info,
-            System.Runtime.Serialization.StreamingContext context)
-            : base(info, context)
         {
         }
     }

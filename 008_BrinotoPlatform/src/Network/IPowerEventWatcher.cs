@@ -8,8 +8,5 @@ namespace Brinoto.Platform.Network
     public interface IPowerEventWatcher
     {
         event EventHandler<PowerEventArgs> PowerChanged;
-
-        /// <summary>True between a suspend and the next transition.</summary>
-        bool Suspended { get; }
     }
 }

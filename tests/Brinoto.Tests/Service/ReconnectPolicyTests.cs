@@ -18,7 +18,7 @@ public sealed class ReconnectPolicyTests
     [Fact]
     public void DroppedConnectionIsRetriedUntilTheBudgetIsSpentThenAgainAfterTheCooldown()
     {
-        ManualClock clock = new ManualClock();
+        SteppedClock clock = new SteppedClock();
         ReconnectPolicy policy = ReconnectPolicy.CreateForTests();
         using (ReconnectCoordinator coordinator = new ReconnectCoordinator(policy, clock, () => true, Log(), () => 0.5))
         {
@@ -76,7 +76,7 @@ public sealed class ReconnectPolicyTests
             InitialDelay = TimeSpan.FromSeconds(1),
             MaximumDelay = TimeSpan.FromSeconds(5),
         };
-        ManualClock clock = new ManualClock();
+        SteppedClock clock = new SteppedClock();
         ReconnectBudget budget = new ReconnectBudget(clock);
         List<double> seconds = new List<double>();
         for (int spent = 0; spent < 5; spent++)
@@ -93,7 +93,7 @@ public sealed class ReconnectPolicyTests
     [Fact]
     public void AttemptsOlderThanTheWindowStopCountingAndResetClearsACooldown()
     {
-        ManualClock clock = new ManualClock();
+        SteppedClock clock = new SteppedClock();
         ReconnectBudget budget = new ReconnectBudget(clock);
         TimeSpan window = TimeSpan.FromSeconds(30);
 

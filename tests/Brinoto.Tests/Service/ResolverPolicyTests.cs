@@ -136,7 +136,8 @@ public sealed class ResolverPolicyTests
     public void SelectionStopsWhenAnotherAttemptWouldOverrunItsBudget()
     {
         ConnectionOptions options = ConnectionOptions.CreateForTests();
-        ManualClock clock = (ManualClock)options.Clock;
+        SteppedClock clock = new SteppedClock();
+        options.Clock = clock;
         ScriptedResolverProbe probe = new ScriptedResolverProbe(r => ResolverProbeOutcome.NoAnswer,
             () => clock.Advance(options.Timeouts.ResolverAttempt));
 

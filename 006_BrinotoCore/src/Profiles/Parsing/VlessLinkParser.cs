@@ -12,9 +12,6 @@ namespace Brinoto.Core.Profiles.Parsing
     /// </remarks>
     public sealed class VlessLinkParser : IProfileLinkParser
     {
-        /// <summary>Flow names longer than this are refused.</summary>
-        private const int MaximumFlowLength = 64;
-
         public string Scheme
         {
             get { return "vless"; }
@@ -53,16 +50,12 @@ namespace Brinoto.Core.Profiles.Parsing
                     warnings);
             }
 
-            // An absent or empty flow means none; a present one must be a plain short name.
+            // An absent or empty flow means none.
             string flow;
             components.Query.TryGetValue("flow", out flow);
             if (string.IsNullOrEmpty(flow))
             {
                 flow = null;
-            }
-            else if (!InputGuard.IsAcceptableField(flow, MaximumFlowLength))
-            {
-                return ProfileParseResult.Failure(ErrorCode.InvalidFieldValue, "The VLESS flow is malformed or too long.");
             }
 
             Profile profile = new Profile(profileId, ProxyProtocol.Vless, components.Endpoint);

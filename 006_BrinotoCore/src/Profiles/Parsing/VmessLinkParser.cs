@@ -22,9 +22,6 @@ namespace Brinoto.Core.Profiles.Parsing
     /// </remarks>
     public sealed class VmessLinkParser : IProfileLinkParser
     {
-        /// <summary>Security setting names longer than this are refused.</summary>
-        private const int MaximumMethodLength = 32;
-
         public string Scheme
         {
             get { return "vmess"; }
@@ -107,19 +104,13 @@ namespace Brinoto.Core.Profiles.Parsing
                 return ProfileParseResult.Failure(ErrorCode.MissingRequiredField, "The VMess payload carries no user id.");
             }
 
-            // Same 1024-character credential cap as UserInfoLink.
-            if (!InputGuard.IsAcceptableField(userId, 1024))
-            {
-                return ProfileParseResult.Failure(ErrorCode.InvalidFieldValue, "The VMess user id is malformed or too long.");
-            }
-
             // An absent alter id means 0, the AEAD form.
             int alterId = 0;
             string rawAlterId = Get(fields, "aid");
             if (!string.IsNullOrEmpty(rawAlterId)
-                && (!int.TryParse(rawAlterId, NumberStyles.None, CultureInfo.InvariantCulture, out alterId) || alterId > 65535))
+                && !int.TryParse(rawAlterId, NumberStyles.None, CultureInfo.InvariantCulture, out alterId))
             {
-                return ProfileParseResult.Failure(ErrorCode.InvalidFieldValue, "The VMess alter id is not a number between 0 and 65535.");
+                return ProfileParseResult.Failure(ErrorCode.InvalidFieldValue, "The VMess alter id is not a number.");
             }
 
             // An absent security setting means "auto", the engine's choice.
@@ -127,10 +118,6 @@ namespace Brinoto.Core.Profiles.Parsing
             if (string.IsNullOrEmpty(method))
             {
                 method = "auto";
-            }
-            else if (!InputGuard.IsAcceptableField(method, MaximumMethodLength))
-            {
-                return ProfileParseResult.Failure(ErrorCode.InvalidFieldValue, "The VMess security setting is malformed or too long.");
             }
 
             IDictionary<string, string> query = ToStreamParameters(fields);
@@ -261,8 +248,10 @@ namespace Brinoto.Core.Profiles.Parsing
 
                 return true;
             }
-            catch (XmlException)
+            catch (Exception)
             {
+                // The framework's JSON reader throws more than XmlException on a malformed
+                // payload; any of them means the link is refused, never that the parser throws.
                 return false;
             }
         }

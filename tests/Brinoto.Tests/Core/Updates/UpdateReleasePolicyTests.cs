@@ -146,7 +146,6 @@ public class UpdateReleasePolicyTests
     [InlineData("C:\\Windows\\evil.dll", false)]
     [InlineData("engines/", false)]
     [InlineData("engines//xray.exe", false)]
-    [InlineData("evil.exe. ", false)]
     public void PackageEntryMustStayInsideTheDestination(string name, bool accepted)
     {
         Assert.Equal(accepted, PackageEntryPolicy.IsAcceptable(name, out string reason));

@@ -53,6 +53,17 @@ public sealed class ProfilesJobsTests
     }
 
     [Fact]
+    public void AMalformedVmessLineIsRejectedAndTheRestOfThePasteImported()
+    {
+        using var ipc = new IpcHarness();
+        ProfileImportResponse added = ipc.Ok<ProfileImportResponse>(IpcMethods.ProfilesAdd,
+            new ProfileLinkRequest { Link = "trojan://pw@s2.example.com:443#ok\nvmess://eyJhIjp7MSwyXSwiYWRkIjoiaCJ9" });
+        Assert.Equal("s2.example.com:443", Assert.Single(added.Added).ServerLabel);
+        ImportRejection rejection = Assert.Single(added.Rejections);
+        Assert.Equal((2, "MalformedLink"), (rejection.LineNumber, rejection.CodeName));
+    }
+
+    [Fact]
     public void TheLibraryIsEditedAndKeptInTheEncryptedStore()
     {
         using var root = new TempRoot();
