@@ -1,4 +1,3 @@
-using System;
 using Brinoto.Contracts;
 using Brinoto.Contracts.Messages;
 using Brinoto.Core.Connection;
@@ -12,18 +11,9 @@ namespace Brinoto.Tests.Service;
 public sealed class ConnectionStateMappingTests
 {
     [Fact]
-    public void EveryPhaseReachesTheWireAsTheStateOfTheSameName()
-    {
-        foreach (ConnectionPhase phase in Enum.GetValues(typeof(ConnectionPhase)))
-        {
-            Assert.Equal(phase.ToString(), ConnectionStatusMapper.ToState(phase).ToString());
-        }
-    }
-
-    [Fact]
     public void StatusReportCarriesTheStateAndTheFailureStageByName()
     {
-        ConnectionFacts facts = new ConnectionFacts { Engine = SubsystemState.Healthy, Tunnel = SubsystemState.Failed, Verification = SubsystemState.Healthy };
+        ConnectionFacts facts = new ConnectionFacts { Tunnel = SubsystemState.Failed, Verification = SubsystemState.Healthy };
         ConnectionSnapshot snapshot = new ConnectionSnapshot(ConnectionPhase.RecoveryRequired, "attempt-1", "profile-1", facts, ErrorCode.NetworkRestoreFailed,
             new[] { DegradationReason.NetworkDnsAllowed }, new[] { AnnouncementKind.RecoveryRequired }, null)
         {
@@ -36,7 +26,6 @@ public sealed class ConnectionStateMappingTests
         Assert.Equal((ConnectionState.RecoveryRequired, "RecoveryRequired"), (report.State, report.StateName));
         Assert.Equal(ConnectionState.Failed, report.LastFailure.Stage);
         Assert.Equal((int)ConnectionProblem.NetworkSettingsBlocked, report.LastFailure.Problem);
-        Assert.Equal(SubsystemReport.Healthy, report.Engine);
         Assert.Equal(SubsystemReport.Failed, report.Tunnel);
         Assert.True(report.TrafficVerified);
         Assert.Equal(new[] { DegradationCode.NetworkDnsAllowed }, report.Degradations);

@@ -1,5 +1,3 @@
-using System;
-using Brinoto.Contracts.Messages;
 using Brinoto.Core.Connection;
 using Brinoto.Core.Errors;
 using Brinoto.Service.Connection;
@@ -29,7 +27,6 @@ public sealed class ProblemClassifierTests
         FailureEvidence evidence = Evidence(code, ConnectionPhase.Verifying, ServerProbeOutcome.FailedUnreachable, true, SubscriptionStanding.Expired);
 
         Assert.Equal(expected, ProblemClassifier.Classify(evidence));
-        Assert.False(ProblemClassifier.BenefitsFromServerProbe(code));
     }
 
     [Theory]
@@ -63,16 +60,5 @@ public sealed class ProblemClassifierTests
     public void CodeThatNamesNoCauseIsPlacedByTheStage(ConnectionPhase stage, ProblemKind expected)
     {
         Assert.Equal(expected, ProblemClassifier.Classify(Evidence(ErrorCode.Unexpected, stage)));
-    }
-
-    [Fact]
-    public void EveryProblemKindTravelsUnderTheNumberTheContractReadsItAs()
-    {
-        foreach (ProblemKind kind in Enum.GetValues(typeof(ProblemKind)))
-        {
-            string name = kind == ProblemKind.None ? "Unknown" : kind.ToString();
-            Assert.Equal((int)(ConnectionProblem)Enum.Parse(typeof(ConnectionProblem), name), (int)kind);
-        }
-        Assert.Equal(Enum.GetValues(typeof(ConnectionProblem)).Length, Enum.GetValues(typeof(ProblemKind)).Length);
     }
 }

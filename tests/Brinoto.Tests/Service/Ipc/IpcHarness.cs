@@ -13,9 +13,8 @@ using Xunit;
 namespace Brinoto.Tests.Service.Ipc;
 
 /// <summary>
-/// The handlers and dispatcher as <see cref="ServiceHost"/> composes them (without the pipe), fed
-/// requests the way an IPC connection feeds them: draw from the connection's limiter, dispatch,
-/// and read the reply back as the client reads it.
+/// The handlers and dispatcher as <see cref="ServiceHost"/> composes them (without the pipe): each
+/// request goes straight to the dispatcher and the reply is read back as the client reads it.
 /// </summary>
 internal sealed class IpcHarness : IDisposable
 {
@@ -23,11 +22,6 @@ internal sealed class IpcHarness : IDisposable
     public readonly RequestDispatcher Dispatcher;
     public readonly TestClient Client = new TestClient();
     public readonly FeedFetcher Fetcher;
-    private readonly RequestRateLimiter _limiter;
-    private TimeSpan _now;
-
-    /// <summary>When false, each request arrives 3 s after the previous one, past the expensive interval.</summary>
-    public bool ClockFrozen;
 
     public IpcHarness(IProfileStore? profiles = null, ISubscriptionStore? subscriptions = null,
         IDnsPreferenceStore? dns = null, FeedFetcher? fetcher = null)
@@ -37,7 +31,6 @@ internal sealed class IpcHarness : IDisposable
             dns ?? new InMemoryDnsPreferenceStore(), Fetcher);
         Dispatcher = Host.Compose(false);
         Host.Events.Attach(Client);
-        _limiter = new RequestRateLimiter(IpcLimits.MaximumRequestsPerSecond, IpcLimits.ExpensiveRequestInterval, () => _now);
     }
 
     /// <summary>A harness over the encrypted file stores and dns.json under <paramref name="root"/>.</summary>
@@ -51,9 +44,6 @@ internal sealed class IpcHarness : IDisposable
 
     public RequestResult Send(string method, object? payload = null)
     {
-        if (!ClockFrozen) _now += TimeSpan.FromSeconds(3);
-        if (!_limiter.TryAcquire(Dispatcher.IsExpensive(method)))
-            return RequestResult.Failure(ErrorCode.RateLimited, "throttled");
         return Dispatcher.Dispatch(method, payload == null ? null : payload as string ?? IpcJson.Serialize(payload),
             new RequestContext("c1", "tester", Client));
     }

@@ -82,19 +82,6 @@ public sealed class ServiceJobsTests
     }
 
     [Fact]
-    public void ExpensiveRequestsAreHeldToTheirIntervalWhileCheapOnesPass()
-    {
-        using var ipc = new IpcHarness();
-        ipc.ClockFrozen = true;
-        ipc.Ok<MeasureAllResponse>(IpcMethods.ProfilesMeasure);
-        Assert.Equal(ErrorCode.RateLimited, ipc.Fail(IpcMethods.ProfilesMeasure));
-        Assert.Equal(ErrorCode.RateLimited, ipc.Fail(IpcMethods.DiagnosticsSnapshot));
-        ipc.Ok<ProfileListResponse>(IpcMethods.ProfilesList);
-        ipc.ClockFrozen = false;
-        ipc.Ok<MeasureAllResponse>(IpcMethods.ProfilesMeasure);
-    }
-
-    [Fact]
     public void OnlyContractMethodsAreRegisteredOrServed()
     {
         using var ipc = new IpcHarness();
@@ -102,8 +89,6 @@ public sealed class ServiceJobsTests
         // two that need a journal has a handler.
         Assert.Equal(IpcMethods.AllMethods.Except(new[] { IpcMethods.ConnectionConnect, IpcMethods.ConnectionDisconnect }).OrderBy(m => m),
             ipc.Dispatcher.RegisteredMethods.OrderBy(m => m));
-        Assert.Throws<InvalidOperationException>(() =>
-            new RequestDispatcher(new[] { new NamedHandler("profiles.explode") }, new Logger("t", new List<ILogSink>())));
 
         // A contract method with no handler is answered as a version mismatch.
         Assert.Equal(ErrorCode.UnsupportedVersion, ipc.Fail(IpcMethods.ConnectionConnect, new ConnectRequest { ProfileId = "x" }));

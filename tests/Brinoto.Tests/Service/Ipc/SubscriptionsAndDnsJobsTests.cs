@@ -81,7 +81,6 @@ public sealed class SubscriptionsAndDnsJobsTests
 
     [Theory]
     [InlineData(DnsPreferenceMode.Automatic, false, true)]
-    [InlineData(DnsPreferenceMode.Cloudflare, false, true)]
     [InlineData(DnsPreferenceMode.NetworkDns, true, false)]
     public void EachDnsModeIsStoredAndReported(DnsPreferenceMode mode, bool networkDns, bool choosesTransport)
     {

@@ -85,8 +85,10 @@ public sealed class EngineJobsTests
     [Fact]
     public void AnEngineThatKeepsCrashingIsRestartedUntilTheLoopLimitThenFailed()
     {
-        // The supervisor as ServiceHost builds it, with a crash-loop policy of two restarts and
-        // short delays.
+        // Built as ServiceHost.CreateSupervisor builds it (Xray, the engine root, the machine double
+        // as launcher, the loopback port allocator and probe) except for the crash-loop policy: two
+        // restarts 10-20 ms apart instead of the default five restarts 1, 2, 4, 8 and 16 s apart
+        // (the sequence CrashLoopPolicyTests checks), so the loop ends in about a second.
         FakeMachine machine = new FakeMachine { CrashAfter = TimeSpan.FromMilliseconds(300) };
         string root = Scratch.NewDirectory();
         EngineDescriptor descriptor = new XrayEngine().Descriptor;
