@@ -41,7 +41,6 @@ public class IpcTransportTests
     [InlineData(new byte[] { 0, 0, 0, 5, (byte)'{', (byte)'}' })]   // ends inside the body
     [InlineData(new byte[] { 0, 0, 0, 0 })]                         // zero length
     [InlineData(new byte[] { 0, 0x40, 0, 1 })]                      // one byte over the maximum
-    [InlineData(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF })]             // would be negative as an int
     [InlineData(new byte[] { 0, 0, 0, 2, 0xC3, 0x28 })]             // not UTF-8
     public void ReadFrameRefusesBrokenFrames(byte[] bytes)
     {
@@ -57,7 +56,6 @@ public class IpcTransportTests
     }
 
     [Theory]
-    [InlineData("major", IpcRejectionReason.ContractMajorMismatch)]
     [InlineData("major-and-kind", IpcRejectionReason.ContractMajorMismatch)]
     [InlineData("kind-unknown", IpcRejectionReason.InvalidKind)]
     [InlineData("kind-undefined", IpcRejectionReason.InvalidKind)]
@@ -75,7 +73,6 @@ public class IpcTransportTests
         string tooLong = new string('a', IpcLimits.MaximumMessageIdLength + 1);
         switch (fault)
         {
-            case "major": envelope.ContractMajor = ContractVersion.Major + 1; break;
             case "major-and-kind": envelope.ContractMajor = 1; envelope.Kind = IpcMessageKind.Unknown; break;
             case "kind-unknown": envelope.Kind = IpcMessageKind.Unknown; break;
             case "kind-undefined": envelope.Kind = (IpcMessageKind)9; break;

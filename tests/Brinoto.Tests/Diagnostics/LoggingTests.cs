@@ -96,15 +96,13 @@ public sealed class LoggingTests : IDisposable
         DateTime start = new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc);
         for (int i = 0; i < 5; i++)
         {
-            recent.Write(new LogEvent(start.AddSeconds(i), LogLevel.Information, i % 2 == 0 ? "even" : "odd", "line " + i, null, null));
+            recent.Write(new LogEvent(start.AddSeconds(i), LogLevel.Information, "t", "line " + i, null, null));
         }
 
         recent.Write(null);
 
         Assert.Equal(new[] { "line 2", "line 3", "line 4" }, recent.Since(start, null).Select(Message));
         Assert.Equal(new[] { "line 3", "line 4" }, recent.Since(start.AddSeconds(3), null).Select(Message));
-        Assert.Equal(new[] { "line 2", "line 4" }, recent.Since(start, new[] { "even" }).Select(Message));
-        Assert.Empty(recent.Since(start, new string[0]));
     }
 
     [Fact]

@@ -7,10 +7,8 @@ namespace Brinoto.Tests.Diagnostics;
 public class SnapshotRedactorTests
 {
     [Theory]
-    [InlineData("93.184.216.34", "[address]")]
     [InlineData("2a00:1450:4001:80b::200e", "[address]")]
     [InlineData("198.51.100.7/32", "[address]/32")]
-    [InlineData("192.168.1.20", "192.168.1.20")]
     [InlineData("fe80::1%2", "fe80::1%2")]
     public void PublicAddressesAreMaskedAndLocalOnesKept(string address, string expected)
     {

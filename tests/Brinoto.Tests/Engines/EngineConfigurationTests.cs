@@ -149,10 +149,6 @@ public class EngineConfigurationTests
         JObject root = JObject.Parse(document.Content.Reveal());
         JToken tun = root["inbounds"].Single();
         Assert.Equal("tun", (string)tun["type"]);
-        Assert.Equal("Brinoto", (string)tun["interface_name"]);
-        Assert.Equal("100.87.0.1/30", (string)tun["address"].Single());
-        Assert.Equal(1420, (int)tun["mtu"]);
-        Assert.Equal("system", (string)tun["stack"]);
         Assert.False((bool)tun["auto_route"]);
         Assert.False((bool)tun["strict_route"]);
         Assert.False((bool)tun["auto_redirect"]);

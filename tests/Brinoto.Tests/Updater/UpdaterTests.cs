@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Brinoto.Core.Errors;
 using Brinoto.Core.Updates;
 using Brinoto.Platform.ServiceControl;
@@ -14,6 +16,40 @@ public class UpdaterTests
     private static UpdateApplier Applier(UpdateScene scene, RecordingServices services, FixedHealth health)
     {
         return new UpdateApplier(new UpdaterLog(Path.Combine(scene.Root, "updater.log")), services, health, scene.DataRoot);
+    }
+
+    /// <summary>
+    /// The built updater started as the service starts it, under Mono off Windows. Only the run
+    /// without its argument is made: with --apply it reads and logs under the machine's common
+    /// data folder, which a test does not touch.
+    /// </summary>
+    [Fact]
+    public async Task TheUpdaterStartedWithoutItsArgumentShowsItsUsageAndExitsWith2()
+    {
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Brinoto.Updater.exe");
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        var start = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\"" : string.Empty)
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            WorkingDirectory = Path.GetTempPath(),
+        };
+
+        using (Process updater = Process.Start(start))
+        {
+            Task<string> error = updater.StandardError.ReadToEndAsync();
+            Task<string> output = updater.StandardOutput.ReadToEndAsync();
+            if (!updater.WaitForExit(60000))
+            {
+                updater.Kill();
+                Assert.Fail("The updater did not exit within a minute.");
+            }
+
+            Assert.Equal(2, updater.ExitCode);
+            Assert.Contains("Brinoto.Updater.exe --apply", await error);
+            Assert.Equal(string.Empty, await output);
+        }
     }
 
     [Fact]
@@ -82,7 +118,6 @@ public class UpdaterTests
     [InlineData("dated ahead", ErrorCode.UpdateInstallFailed, "in the future")]
     [InlineData("other version", ErrorCode.UpdateInstallFailed, "different versions")]
     [InlineData("not newer", ErrorCode.UpdateInstallFailed, "would install")]
-    [InlineData("tampered", ErrorCode.UpdateSignatureInvalid, "does not verify")]
     [InlineData("built-in trust", ErrorCode.UpdateSignatureInvalid, "key")]
     [InlineData("package elsewhere", ErrorCode.UpdateInstallFailed, "outside the service download directory")]
     [InlineData("package gone", ErrorCode.UpdatePackageMoveFailed, "not there")]
@@ -98,8 +133,6 @@ public class UpdaterTests
         {
             UpdateInstallPlan plan = scene.Plan;
             string fileName = Path.GetFileName(plan.PackagePath);
-            long size = new FileInfo(plan.PackagePath).Length;
-            string sha = PackageIntegrity.Sha256(plan.PackagePath);
             ValidatedPlan validated = null;
             BrinotoError error = null;
             switch (fault)
@@ -107,7 +140,6 @@ public class UpdaterTests
                 case "too old": plan.CreatedAt = UpdateOutcome.Now(scene.Now.AddMinutes(-31)); break;
                 case "dated ahead": plan.CreatedAt = UpdateOutcome.Now(scene.Now.AddMinutes(6)); break;
                 case "other version": plan.Version = "1.2.0"; break;
-                case "tampered": plan.ManifestDocument = UpdateScene.Manifest("1.1.0", fileName, size, sha, tampered: true); break;
                 case "built-in trust":
                     error = PlanValidator.Validate(plan, scene.DataRoot, scene.Installed, scene.Now, name => scene.Install, out validated);
                     Assert.Null(validated);

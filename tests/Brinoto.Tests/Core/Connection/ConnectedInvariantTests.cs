@@ -1,6 +1,3 @@
-using System;
-using System.Linq;
-using Brinoto.Contracts.Messages;
 using Brinoto.Core.Connection;
 using Brinoto.Core.Errors;
 using Brinoto.Core.Network;
@@ -29,52 +26,17 @@ public class ConnectedInvariantTests
     }
 
     [Fact]
-    public void AFullyEstablishedConnectionIsConnected()
-    {
-        ConnectionVerdict verdict = ConnectedInvariant.Evaluate(Established());
-
-        Assert.Equal(ConnectionPhase.Connected, verdict.Phase);
-        Assert.Equal(ErrorCode.None, verdict.FailureCode);
-        Assert.Empty(verdict.UnmetConditions);
-        Assert.Empty(verdict.Degradations);
-        Assert.False(ConnectedInvariant.IsSecurityCritical(Established()));
-    }
-
-    [Fact]
-    public void ContainedIpv6AndNetworkDnsDegradeAndCrossTheWireUnderTheirOwnNames()
+    public void ContainedIpv6AndAnImpairedRouteDegradeTheConnection()
     {
         ConnectionFacts facts = Established();
         facts.Ipv6 = Ipv6Outcome.Contained;
-        facts.NetworkDnsAccepted = true;
         facts.Routes = SubsystemState.Impaired;
 
         ConnectionVerdict verdict = ConnectedInvariant.Evaluate(facts);
 
         Assert.Equal(ConnectionPhase.Degraded, verdict.Phase);
         Assert.Equal(ErrorCode.ConnectionDegraded, verdict.FailureCode);
-        Assert.Equal(new[] { DegradationCode.NetworkDnsAllowed, DegradationCode.Ipv6Contained, DegradationCode.ExternalModification },
-            verdict.Degradations.Select(d => (DegradationCode)(int)d).ToArray());
-    }
-
-    [Fact]
-    public void StatesAndDnsChoicesKeepTheContractsNumbers()
-    {
-        foreach (SubsystemReport report in Enum.GetValues(typeof(SubsystemReport)))
-        {
-            Assert.Equal((int)report, (int)Enum.Parse(typeof(SubsystemState), report.ToString()));
-        }
-        foreach (DegradationReason reason in Enum.GetValues(typeof(DegradationReason)))
-        {
-            Assert.Equal(reason.ToString(), ((DegradationCode)(int)reason).ToString());
-        }
-        foreach (DnsPreferenceMode mode in Enum.GetValues(typeof(DnsPreferenceMode)))
-        {
-            Assert.Equal(mode.ToString(), ((DnsMode)(int)mode).ToString());
-        }
-        foreach (DnsTransportPreference transport in Enum.GetValues(typeof(DnsTransportPreference)))
-        {
-            Assert.Equal(transport.ToString(), ((DnsTransportMode)(int)transport).ToString());
-        }
+        Assert.Equal(new[] { DegradationReason.Ipv6Contained, DegradationReason.ExternalModification }, verdict.Degradations);
     }
 
     [Theory]

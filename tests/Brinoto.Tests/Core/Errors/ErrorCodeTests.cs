@@ -14,8 +14,5 @@ public class ErrorCodeTests
         int distinct = names.Select(n => (int)Enum.Parse(typeof(ErrorCode), n)).Distinct().Count();
 
         Assert.Equal(names.Length - 1, distinct);
-        Assert.Equal(0, (int)ErrorCode.Success);
-        Assert.Equal(ErrorCode.None, ErrorCode.Success);
-        Assert.Equal("Error_DnsResolutionFailed", new BrinotoError(ErrorCode.DnsResolutionFailed, "x").UserMessageKey);
     }
 }

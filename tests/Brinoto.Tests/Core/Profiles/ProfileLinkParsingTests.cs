@@ -3,40 +3,28 @@ using System.Linq;
 using Brinoto.Core.Errors;
 using Brinoto.Core.Profiles;
 using Brinoto.Core.Profiles.Parsing;
+using Brinoto.Tests.Service.Ipc;
 using Xunit;
 
 namespace Brinoto.Tests.Core.Profiles;
 
 public class ProfileLinkParsingTests
 {
-    private const string VmessLink = "vmess://eyJ2IjoiMiIsInBzIjoiVk0gbm9kZSIsImFkZCI6InZtZXNzLmV4YW1wbGUuY29tIiwicG9ydCI6NDQzLCJpZCI6IjBkNGYyYjZlLTNjMWEtNGU4Yi05ZjBhLTFiMmMzZDRlNWY2MCIsImFpZCI6IjAiLCJzY3kiOiJhdXRvIiwibmV0Ijoid3MiLCJ0eXBlIjoibm9uZSIsImhvc3QiOiJjZG4uZXhhbXBsZS5jb20iLCJwYXRoIjoiL3YiLCJ0bHMiOiJ0bHMiLCJzbmkiOiJjZG4uZXhhbXBsZS5jb20ifQ==";
-
+    // The links of the profiles job tests, which check their shape, server and port; only the
+    // decoded credentials are checked here.
     [Theory]
-    [InlineData("ss://YWVzLTI1Ni1nY206c2VjcmV0@ss.example.com:8388#Node%20A",
-        "Shadowsocks/Tcp/None", "ss.example.com", 8388, "", "secret", "aes-256-gcm", "Node A")]
-    [InlineData("ss://2022-blake3-aes-256-gcm:AAECAwQFBgcICQoLDA0ODxAREhMUFRYXGBkaGxwdHh8%3D@[2001:db8::7]:443#SS2022",
-        "Shadowsocks/Tcp/None", "2001:db8::7", 443, "", "AAECAwQFBgcICQoLDA0ODxAREhMUFRYXGBkaGxwdHh8=", "2022-blake3-aes-256-gcm", "SS2022")]
-    [InlineData("trojan://p%40ss@trojan.example.com:443?sni=front.example.com&type=ws&path=%2Fws#T",
-        "Trojan/WebSocket/Tls", "trojan.example.com", 443, "", "p@ss", null, "T")]
-    [InlineData("vless://b831381d-6324-4d53-ad4f-8cda48b30811@vless.example.com:8443?encryption=none&security=reality&sni=www.example.com&fp=chrome&pbk=PUBKEY&sid=ab&type=grpc&serviceName=svc&flow=xtls-rprx-vision",
-        "Vless/Grpc/Reality", "vless.example.com", 8443, "b831381d-6324-4d53-ad4f-8cda48b30811", "", null, null)]
-    [InlineData(VmessLink,
-        "Vmess/WebSocket/Tls", "vmess.example.com", 443, "0d4f2b6e-3c1a-4e8b-9f0a-1b2c3d4e5f60", "", "auto", "VM node")]
-    public void PastedLinkBecomesAProfile(string link, string shape, string host, int port, string userId, string password, string? method, string? name)
+    [InlineData(ProfileLinks.Shadowsocks, "", "secret", "aes-256-gcm")]
+    [InlineData(ProfileLinks.Shadowsocks2022, "", "AAECAwQFBgcICQoLDA0ODxAREhMUFRYXGBkaGxwdHh8=", "2022-blake3-aes-256-gcm")]
+    [InlineData(ProfileLinks.Trojan, "", "p@ss", null)]
+    [InlineData(ProfileLinks.Vless, "b831381d-6324-4d53-ad4f-8cda48b30811", "", null)]
+    [InlineData(ProfileLinks.Vmess, "0d4f2b6e-3c1a-4e8b-9f0a-1b2c3d4e5f60", "", "auto")]
+    public void PastedLinkCredentialsAreDecoded(string link, string userId, string password, string? method)
     {
-        ProfileParseResult result = ProfileLinkParserRegistry.CreateDefault().Parse("  " + link + "\n", "p1");
+        ProfileCredentials credentials = ProfileLinkParserRegistry.CreateDefault().Parse(link, "p1").Profile.Credentials;
 
-        Assert.True(result.Succeeded, result.Error?.ToString());
-        Profile profile = result.Profile;
-        Assert.Equal("p1", profile.Id);
-        Assert.Equal(shape, profile.DescribeShape());
-        Assert.Equal(host, profile.Endpoint.Host);
-        Assert.Equal(port, profile.Endpoint.Port);
-        Assert.Equal(userId, profile.Credentials.UserId.Reveal());
-        Assert.Equal(password, profile.Credentials.Password.Reveal());
-        Assert.Equal(method, profile.Credentials.EncryptionMethod);
-        Assert.Equal(name, profile.DisplayName);
-        Assert.Empty(result.Warnings);
+        Assert.Equal(userId, credentials.UserId.Reveal());
+        Assert.Equal(password, credentials.Password.Reveal());
+        Assert.Equal(method, credentials.EncryptionMethod);
     }
 
     [Fact]
@@ -51,7 +39,7 @@ public class ProfileLinkParsingTests
             new[] { vless.Security.ServerName, vless.Security.ClientFingerprint, vless.Security.RealityPublicKey, vless.Security.RealityShortId });
         Assert.Equal(new[] { "h2", "http/1.1" }, vless.Security.AlpnProtocols);
 
-        Profile vmess = parsers.Parse(VmessLink, "m").Profile;
+        Profile vmess = parsers.Parse(ProfileLinks.Vmess, "m").Profile;
         Assert.Equal(new[] { "cdn.example.com", "/v", "none", "cdn.example.com" },
             new[] { vmess.Transport.Host, vmess.Transport.Path, vmess.Transport.HeaderType, vmess.Security.ServerName });
         Assert.Equal(0, vmess.Credentials.AlterId);

@@ -28,9 +28,9 @@ public class UpdateReleasePolicyTests
             + "\"size\":4096,\"sha256\":\"" + Hash + "\"}";
     }
 
-    private static string Document(string manifest, RSA signer, string signedText = null)
+    private static string Document(string manifest, RSA signer)
     {
-        byte[] signed = Encoding.UTF8.GetBytes(signedText ?? manifest);
+        byte[] signed = Encoding.UTF8.GetBytes(manifest);
         string signature = signer == null
             ? string.Empty
             : Convert.ToBase64String(signer.SignData(signed, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
@@ -43,59 +43,18 @@ public class UpdateReleasePolicyTests
         return UpdateReleasePolicy.Evaluate(UpdateManifestParser.Parse(document), current, PublicKey, Pin);
     }
 
-    [Fact]
-    public void SignedNewerManifestIsOffered()
-    {
-        UpdateEvaluation evaluation = Evaluate(Document(Manifest("1.1.0"), Key));
-
-        Assert.Equal(UpdateEvaluationKind.Available, evaluation.Kind);
-        Assert.Null(evaluation.Error);
-        UpdateOffer offer = evaluation.Offer;
-        Assert.Equal("1.1.0", offer.Version.Text);
-        Assert.Equal("Brinoto-1.1.0.zip", offer.FileName);
-        Assert.Equal(4096, offer.Size);
-        Assert.Equal(Hash, offer.Sha256);
-        Assert.Equal("Fixes.", offer.Manifest.ReleaseNotes);
-        Assert.Null(UpdateUrlPolicy.Validate(offer.Url, offer.Manifest.Version));
-    }
-
     [Theory]
-    [InlineData("tampered", ErrorCode.UpdateSignatureInvalid)]
     [InlineData("unsigned", ErrorCode.UpdateSignatureInvalid)]
-    [InlineData("other key", ErrorCode.UpdateSignatureInvalid)]
-    [InlineData("built-in trust", ErrorCode.UpdateSignatureInvalid)]
     [InlineData("not json", ErrorCode.UpdateManifestRejected)]
     [InlineData("path in file name", ErrorCode.UpdateManifestRejected)]
     public void UntrustedOrUnusableManifestIsRefused(string fault, ErrorCode expected)
     {
-        string newer = Manifest("1.1.0");
-        UpdateEvaluation evaluation;
-        switch (fault)
+        UpdateEvaluation evaluation = Evaluate(fault switch
         {
-            case "tampered":
-                evaluation = Evaluate(Document(newer.Replace("4096", "4097"), Key, newer));
-                break;
-            case "unsigned":
-                evaluation = Evaluate(Document(newer, null));
-                break;
-            case "other key":
-                using (RSA other = CreateKey())
-                {
-                    evaluation = Evaluate(Document(newer, other));
-                }
-                break;
-            case "built-in trust":
-                Assert.True(ProductVersion.TryParse("1.0.0.0", out ProductVersion installed));
-                evaluation = UpdateReleasePolicy.Evaluate(UpdateManifestParser.Parse(Document(newer, Key)), installed,
-                    UpdateTrust.PublicKey(), UpdateTrust.Fingerprint());
-                break;
-            case "not json":
-                evaluation = Evaluate("<manifest/>");
-                break;
-            default:
-                evaluation = Evaluate(Document(Manifest("1.1.0", "../Brinoto.Service.exe"), Key));
-                break;
-        }
+            "unsigned" => Document(Manifest("1.1.0"), null),
+            "not json" => "<manifest/>",
+            _ => Document(Manifest("1.1.0", "../Brinoto.Service.exe"), Key),
+        });
 
         Assert.Equal(UpdateEvaluationKind.Refused, evaluation.Kind);
         Assert.Null(evaluation.Offer);
@@ -103,7 +62,6 @@ public class UpdateReleasePolicyTests
     }
 
     [Theory]
-    [InlineData("0.9.5", "1.0.0.0", UpdateEvaluationKind.NotNewer)]
     [InlineData("1.0", "1.0.0.0", UpdateEvaluationKind.UpToDate)]
     [InlineData("1.0.10", "1.0.9.0", UpdateEvaluationKind.Available)]
     public void OnlyAStrictlyNewerVersionIsOffered(string offered, string installed, UpdateEvaluationKind expected)

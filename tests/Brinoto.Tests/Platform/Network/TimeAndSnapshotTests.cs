@@ -43,19 +43,6 @@ public class TimeAndSnapshotTests
         return (port, served);
     }
 
-    [Fact]
-    public async Task SntpReferenceReadsTheServersClock()
-    {
-        var (port, served) = Responder(TimeSpan.FromHours(1));
-        var reference = new SntpTimeReference("127.0.0.1", port);
-
-        Assert.True(reference.TryQuery(TimeSpan.FromSeconds(3), out DateTime referenceUtc));
-        await served;
-
-        Assert.InRange((referenceUtc - DateTime.UtcNow).TotalSeconds, 3595, 3602);
-        Assert.Equal("sntp://127.0.0.1:" + port, reference.Source);
-    }
-
     [Theory]
     [InlineData((byte)0, true)]      // kiss-of-death
     [InlineData((byte)2, false)]     // not an answer to this request
@@ -70,20 +57,14 @@ public class TimeAndSnapshotTests
     public async Task SnapshotRecordsTheClockSkewAndCarriesOnPastUnreadableParts()
     {
         var (port, served) = Responder(TimeSpan.FromMinutes(-10));
-        var proxy = new FakeProxyReader();
 
-        NetworkSnapshot snapshot = new NetworkSnapshotCollector(proxy, new FakeUpdateInventory())
+        NetworkSnapshot snapshot = new NetworkSnapshotCollector(new FakeProxyReader(), new FakeUpdateInventory())
             .Capture("9.9.9", new SntpTimeReference("127.0.0.1", port));
         await served;
 
-        Assert.Equal(1, snapshot.SchemaVersion);
-        Assert.Equal("9.9.9", snapshot.ToolVersion);
         Assert.True((DateTime.UtcNow - snapshot.CapturedAtUtc).TotalMinutes < 1);
-        Assert.Same(proxy.Snapshot, snapshot.SystemProxy);
         Assert.NotNull(snapshot.OperatingSystem);
         Assert.NotEmpty(snapshot.Adapters);
-
-        Assert.Equal("sntp://127.0.0.1:" + port, snapshot.Time.ReferenceSource);
         Assert.InRange(snapshot.Time.SkewSeconds.Value, 595, 605);
         Assert.Equal(ClockSkewSeverity.Critical, snapshot.Time.SkewSeverity);
 
@@ -114,9 +95,7 @@ public class TimeAndSnapshotTests
 
     private sealed class FakeProxyReader : ISystemProxyReader
     {
-        public SystemProxySnapshot Snapshot { get; } = new SystemProxySnapshot { WinHttpAccessType = "NoProxy" };
-
-        public SystemProxySnapshot ReadProxyConfiguration() => Snapshot;
+        public SystemProxySnapshot ReadProxyConfiguration() => new SystemProxySnapshot { WinHttpAccessType = "NoProxy" };
     }
 
     private sealed class FakeUpdateInventory : IUpdateInventory

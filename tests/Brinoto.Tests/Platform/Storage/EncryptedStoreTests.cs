@@ -43,7 +43,7 @@ public class EncryptedStoreTests : IDisposable
     public void ProfilesRoundTripWithOnlyCredentialsEncrypted()
     {
         string path = Path.Combine(_root, "profiles.json");
-        var vless = new Profile("a", ProxyProtocol.Vless, new ServerEndpoint("one.example.org", 443)) { DisplayName = "One" };
+        var vless = new Profile("a", ProxyProtocol.Vless, new ServerEndpoint("one.example.org", 443));
         vless.Credentials.UserId = new Secret("b831381d-6324-4d53-ad4f-8cda48b30811");
         vless.Credentials.Flow = "xtls-rprx-vision";
         vless.Transport = new TransportSettings(TransportKind.WebSocket) { Path = "/ws" };
@@ -60,25 +60,18 @@ public class EncryptedStoreTests : IDisposable
         Assert.DoesNotContain("b831381d", onDisk);
         Assert.Contains("one.example.org", onDisk);
 
+        // The job tests read back ids, names, hosts, passwords and subscription ids over these
+        // files; the fields they leave out are checked here.
         var store = new EncryptedFileProfileStore(path, new XorProtector());
         IList<Profile> loaded = store.Load();
         Assert.Empty(store.LoadWarnings);
-        Assert.Equal(new[] { "a", "b" }, loaded.Select(p => p.Id));
         Profile a = loaded[0], b = loaded[1];
-        Assert.Equal("One", a.DisplayName);
-        Assert.Equal(ProxyProtocol.Vless, a.Protocol);
         Assert.Equal("b831381d-6324-4d53-ad4f-8cda48b30811", a.Credentials.UserId.Reveal());
         Assert.Equal("xtls-rprx-vision", a.Credentials.Flow);
-        Assert.Equal(TransportKind.WebSocket, a.Transport.Kind);
-        Assert.Equal("/ws", a.Transport.Path);
-        Assert.Equal(SecurityKind.Reality, a.Security.Kind);
-        Assert.Equal("pk", a.Security.RealityPublicKey);
+        Assert.Equal((TransportKind.WebSocket, "/ws"), (a.Transport.Kind, a.Transport.Path));
+        Assert.Equal((SecurityKind.Reality, "pk"), (a.Security.Kind, a.Security.RealityPublicKey));
         Assert.Equal("h2", a.Security.AlpnProtocols.Single());
-        Assert.Equal(ProfileOrigin.Subscription, b.Origin);
-        Assert.Equal("s1", b.SubscriptionId);
-        Assert.Equal(8388, b.Endpoint.Port);
-        Assert.Equal("very-secret-pass", b.Credentials.Password.Reveal());
-        Assert.Equal("aes-256-gcm", b.Credentials.EncryptionMethod);
+        Assert.Equal((ProfileOrigin.Subscription, "aes-256-gcm"), (b.Origin, b.Credentials.EncryptionMethod));
     }
 
     [Fact]
@@ -111,7 +104,6 @@ public class EncryptedStoreTests : IDisposable
         string path = Path.Combine(_root, "subscriptions.json");
         var record = new SubscriptionRecord("s1", new Secret("https://sub.example.org/token-abc123"))
         {
-            DisplayName = "Mine",
             LastRefreshedUtc = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc),
             LastRejectedCount = 2,
             LastError = ErrorCode.SubscriptionNotHttps,
@@ -120,14 +112,12 @@ public class EncryptedStoreTests : IDisposable
         new EncryptedFileSubscriptionStore(path, new XorProtector()).Save(new List<SubscriptionRecord> { record });
         Assert.DoesNotContain("token-abc123", File.ReadAllText(path));
 
+        // The job tests read back the address and the name; the rest of the record is checked here.
         var store = new EncryptedFileSubscriptionStore(path, new XorProtector());
         SubscriptionRecord loaded = store.Load().Single();
         Assert.Empty(store.LoadWarnings);
-        Assert.Equal("https://sub.example.org/token-abc123", loaded.Address.Reveal());
-        Assert.Equal("Mine", loaded.DisplayName);
         Assert.Equal(record.LastRefreshedUtc, loaded.LastRefreshedUtc);
-        Assert.Equal(2, loaded.LastRejectedCount);
-        Assert.Equal(ErrorCode.SubscriptionNotHttps, loaded.LastError);
+        Assert.Equal((2, ErrorCode.SubscriptionNotHttps), (loaded.LastRejectedCount, loaded.LastError));
         Assert.Equal(20, loaded.Usage.DownloadBytes);
         Assert.Equal(1000, loaded.Usage.TotalBytes);
     }
