@@ -1,7 +1,3 @@
-using System;
-using System.Diagnostics;
-using System.IO;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace Brinoto.Tests.Service;
@@ -14,32 +10,12 @@ public sealed class ServiceCommandsTests
     [InlineData("--bogus", 2, "Unknown option: --bogus")]
     public void TheServiceExecutablePrintsItsUsageAndAnswersWithItsExitCode(string argument, int exitCode, string firstLine)
     {
-        // Brinoto.Service.exe is copied beside the test assembly, which references its project.
-        string folder = Path.GetDirectoryName(new Uri(typeof(ServiceCommandsTests).Assembly.CodeBase).LocalPath)!;
-        string exe = Path.Combine(folder, "Brinoto.Service.exe");
-        bool mono = Type.GetType("Mono.Runtime") != null;
-        var start = new ProcessStartInfo(mono ? "mono" : exe, ((mono ? "\"" + exe + "\" " : "") + argument).Trim())
-        {
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            CreateNoWindow = true,
-        };
+        var (exit, output, error) = BuiltProgram.Run("Brinoto.Service.exe", argument);
 
-        using Process process = Process.Start(start)!;
-        Task<string> output = process.StandardOutput.ReadToEndAsync();
-        Task<string> error = process.StandardError.ReadToEndAsync();
-        if (!process.WaitForExit(30000))
-        {
-            process.Kill();
-            Assert.Fail("Brinoto.Service.exe " + argument + " did not exit within 30 s.");
-        }
-        process.WaitForExit();
-
-        Assert.Equal(exitCode, process.ExitCode);
+        Assert.Equal(exitCode, exit);
         // The usage goes to standard error, so standard output carries only command results.
-        Assert.StartsWith(firstLine, error.Result);
-        Assert.Contains("Brinoto.Service.exe --install", error.Result);
-        Assert.Equal("", output.Result);
+        Assert.StartsWith(firstLine, error);
+        Assert.Contains("Brinoto.Service.exe --install", error);
+        Assert.Equal("", output);
     }
 }

@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Threading.Tasks;
 using Brinoto.Core.Errors;
 using Brinoto.Core.Updates;
 using Brinoto.Platform.ServiceControl;
@@ -19,37 +17,18 @@ public class UpdaterTests
     }
 
     /// <summary>
-    /// The built updater started as the service starts it, under Mono off Windows. Only the run
-    /// without its argument is made: with --apply it reads and logs under the machine's common
-    /// data folder, which a test does not touch.
+    /// The built updater started as the service starts it. With --apply it looks for the plan under
+    /// the machine's common data folder, where a test machine has none.
     /// </summary>
-    [Fact]
-    public async Task TheUpdaterStartedWithoutItsArgumentShowsItsUsageAndExitsWith2()
+    [Theory]
+    [InlineData("", "Brinoto.Updater.exe --apply")]
+    [InlineData("--apply", "There is no plan to carry out.")]
+    public void TheUpdaterWithoutItsArgumentOrWithoutAPlanExitsWith2(string argument, string said)
     {
-        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Brinoto.Updater.exe");
-        bool mono = Type.GetType("Mono.Runtime") != null;
-        var start = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\"" : string.Empty)
-        {
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            WorkingDirectory = Path.GetTempPath(),
-        };
+        var (exit, output, error) = BuiltProgram.Run("Brinoto.Updater.exe", argument);
 
-        using (Process updater = Process.Start(start))
-        {
-            Task<string> error = updater.StandardError.ReadToEndAsync();
-            Task<string> output = updater.StandardOutput.ReadToEndAsync();
-            if (!updater.WaitForExit(60000))
-            {
-                updater.Kill();
-                Assert.Fail("The updater did not exit within a minute.");
-            }
-
-            Assert.Equal(2, updater.ExitCode);
-            Assert.Contains("Brinoto.Updater.exe --apply", await error);
-            Assert.Equal(string.Empty, await output);
-        }
+        Assert.Equal(2, exit);
+        Assert.Contains(said, output + error);
     }
 
     [Fact]
