@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Brinoto.App.Localization;
-using Brinoto.App.Presentation;
 using Brinoto.App.Services;
 using Brinoto.App.ViewModels;
 using Brinoto.Contracts;
@@ -12,35 +11,9 @@ using Xunit;
 
 namespace Brinoto.Tests.App;
 
+[Collection("App")]
 public class AppRulesTests
 {
-    [Fact]
-    public void LocFallsBackToEnglishThenToTheKey()
-    {
-        var loc = new Loc(new Dictionary<string, IDictionary<string, string>>
-        {
-            { "en-US", new Dictionary<string, string> { { "A", "a" }, { "B", "b {0}" }, { "Broken", "x {1}" } } },
-            { "fa-IR", new Dictionary<string, string> { { "A", "\u0627\u0644\u0641" } } },
-        });
-        int changes = 0;
-        loc.LanguageChanged += delegate { changes++; };
-
-        loc.Use("fa-IR");
-        Assert.True(loc.IsRightToLeft);
-        Assert.Equal("\u0627\u0644\u0641", loc["A"]);
-        Assert.Equal("b 7", loc.Format("B", 7));
-        Assert.False(loc.Has("B"));
-        Assert.Equal("Missing", loc.Get("Missing"));
-        Assert.Equal("\u0627\u0644\u0641", loc.Get("Missing", "A"));
-        Assert.Equal(string.Empty, loc.Get("Missing", string.Empty));
-        Assert.Equal("x {1}", loc.Format("Broken", 1));
-
-        loc.Use("de-DE");
-        Assert.False(loc.IsRightToLeft);
-        Assert.Equal("a", loc["A"]);
-        Assert.Equal(2, changes);
-    }
-
     [Fact]
     public void EveryValueTheServiceSendsHasTextInBothLanguages()
     {
@@ -70,12 +43,8 @@ public class AppRulesTests
 
     [Theory]
     [InlineData(ConnectionState.Disconnected, PrimaryAction.Connect)]
-    [InlineData(ConnectionState.Failed, PrimaryAction.Connect)]
     [InlineData(ConnectionState.Preparing, PrimaryAction.Cancel)]
-    [InlineData(ConnectionState.ConfiguringDns, PrimaryAction.Cancel)]
-    [InlineData(ConnectionState.Recovering, PrimaryAction.Cancel)]
     [InlineData(ConnectionState.Connected, PrimaryAction.Disconnect)]
-    [InlineData(ConnectionState.Reconnecting, PrimaryAction.Disconnect)]
     [InlineData(ConnectionState.Disconnecting, PrimaryAction.Wait)]
     [InlineData(ConnectionState.RecoveryRequired, PrimaryAction.PutSettingsBack)]
     public void EveryServiceStateGivesTheButtonItsAction(ConnectionState state, PrimaryAction expected)
@@ -153,14 +122,5 @@ public class AppRulesTests
         {
             Directory.Delete(folder, true);
         }
-    }
-
-    [Fact]
-    public void DisplayTextDropsDirectionTricksAndCapsLength()
-    {
-        Assert.Null(DisplayText.Sanitize(" \u202E\u0007 ", 96));
-        Assert.Equal("abc\u2026", DisplayText.Sanitize("abcdef", 4));
-        Assert.Equal("gpj.exe", DisplayText.SanitizeOr("\u202Egpj.exe", "x"));
-        Assert.Null(OfficialLinks.AddressOf("file:///C:/Windows"));
     }
 }

@@ -2,10 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Brinoto.App.Services;
+using Brinoto.Contracts.Transport;
 
 namespace Brinoto.Tests.App;
 
-/// <summary>Answers each method from a table and records what was sent.</summary>
+/// <summary>Answers each method from a table, records what was sent and pushes events as the service does.</summary>
 internal sealed class FakeServiceChannel : IServiceChannel
 {
     private readonly Dictionary<string, Func<object, object>> _answers = new Dictionary<string, Func<object, object>>();
@@ -16,7 +17,7 @@ internal sealed class FakeServiceChannel : IServiceChannel
 
     public event EventHandler LinkStateChanged { add { } remove { } }
 
-    public event EventHandler<ServiceEventArgs> ServiceEvent { add { } remove { } }
+    public event EventHandler<ServiceEventArgs> ServiceEvent;
 
     public void RetryNow()
     {
@@ -27,6 +28,12 @@ internal sealed class FakeServiceChannel : IServiceChannel
     {
         _answers[method] = answer;
         return this;
+    }
+
+    /// <summary>Pushes a payload on a topic, serialized as the service publishes it.</summary>
+    public void Raise(string topic, object payload)
+    {
+        ServiceEvent?.Invoke(this, new ServiceEventArgs(topic, IpcJson.Serialize(payload)));
     }
 
     public object Sent(string method)
