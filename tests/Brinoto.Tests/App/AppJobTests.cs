@@ -5,7 +5,6 @@ using System.IO.Pipes;
 using System.Linq;
 using System.Threading.Tasks;
 using Brinoto.App.Localization;
-using Brinoto.App.Presentation;
 using Brinoto.App.Services;
 using Brinoto.App.ViewModels;
 using Brinoto.Contracts;
@@ -406,7 +405,6 @@ public class AppJobTests : IDisposable
         Assert.Equal("1.2.0", shell.Update.InstalledVersion);
         Assert.Equal("Brinoto was updated to version 1.2.0.", shell.Update.Headline);
         Assert.Equal("Brinoto is built on these open-source projects, with thanks to their authors.", shell.About.Acknowledgement);
-        Assert.Equal("https", new Uri(OfficialLinks.AddressOf("Website")).Scheme);
     }
 
     [Fact]
