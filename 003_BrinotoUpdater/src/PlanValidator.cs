@@ -124,6 +124,12 @@ namespace Brinoto.Updater
                     "The plan names a directory the service does not run from.");
             }
 
+            if (SamePath(dataRoot, directory) || IsUnder(dataRoot, directory))
+            {
+                return new BrinotoError(ErrorCode.UpdateInstallFailed,
+                    "The installation directory is inside the data root.");
+            }
+
             error = CheckInstallDirectory(directory, plan);
             if (error != null) return error;
 
@@ -217,7 +223,7 @@ namespace Brinoto.Updater
                     "The installation directory is inside Windows.");
             }
 
-            // This uses the data root named by the plan, not the dataRoot argument.
+            // This uses the data root named by the plan; the dataRoot argument is checked in Validate.
             if (SamePath(plan.DataRoot, directory) || IsUnder(plan.DataRoot, directory))
             {
                 return new BrinotoError(ErrorCode.UpdateInstallFailed,
