@@ -117,8 +117,7 @@ namespace Brinoto.Updater
         {
             if (_outcomePath.Length > 0)
             {
-                outcome.TrySave(_outcomePath);
-                OutcomeRecorded = true;
+                OutcomeRecorded = outcome.TrySave(_outcomePath);
             }
 
             return outcome;

@@ -47,9 +47,10 @@ namespace Brinoto.Platform.Updates
         /// Writes the record, on a best-effort basis.
         ///
         /// The update has already finished by the time this runs, so losing the record — a locked
-        /// file, a full disk — must not turn a recorded outcome into an exception.
+        /// file, a full disk — must not turn a recorded outcome into an exception. Returns whether
+        /// the record was written.
         /// </summary>
-        public void TrySave(string path)
+        public bool TrySave(string path)
         {
             try
             {
@@ -67,6 +68,7 @@ namespace Brinoto.Platform.Updates
                 }
                 // Written as UTF-8 without a byte order mark, the same encoding Load reads with.
                 File.WriteAllText(path, document.ToString(Formatting.Indented), new UTF8Encoding(false));
+                return true;
             }
             catch (IOException)
             {
@@ -76,6 +78,8 @@ namespace Brinoto.Platform.Updates
             {
                 // Likewise.
             }
+
+            return false;
         }
 
         /// <summary>
