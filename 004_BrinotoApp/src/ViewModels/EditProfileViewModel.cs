@@ -294,6 +294,7 @@ namespace Brinoto.App.ViewModels
             {
                 if (Set(ref _busy, value))
                 {
+                    Raise("CanSave");
                     Save.RaiseCanExecuteChanged();
                     SaveAndConnect.RaiseCanExecuteChanged();
                 }
