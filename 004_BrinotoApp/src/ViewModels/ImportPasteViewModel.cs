@@ -193,9 +193,9 @@ namespace Brinoto.App.ViewModels
                 // Set even when everything failed, so the same text cannot be imported twice from
                 // this dialog.
                 _done = true;
-                // With nothing counted, the error message from a failed call is left in place
-                // rather than overwritten.
-                if (imported > 0 || subscriptions > 0 || duplicates > 0 || rejected > 0)
+                // After a failed call, or with nothing counted, the message from the failed call is
+                // left in place rather than overwritten.
+                if (!failed && (imported > 0 || subscriptions > 0 || duplicates > 0 || rejected > 0))
                     Describe(imported, duplicates, rejected, subscriptions);
                 // Completed is raised only when something was added; duplicates or rejects alone
                 // do not count.
