@@ -633,6 +633,12 @@ namespace Brinoto.App.ViewModels
             ProfileItemViewModel target = _selected;
             if (target == null) return;
 
+            // A missing or declining confirmation ends here before anything is sent to the engine.
+            if (!await ConfirmedAsync("Profiles_ConfirmRemove", "Profiles_ConfirmRemoveBody").ConfigureAwait(true))
+            {
+                return;
+            }
+
             var result = await _channel.CallAsync<ProfileIdRequest>("profiles.remove",
                 new ProfileIdRequest { ProfileId = target.Id }).ConfigureAwait(true);
 
@@ -903,11 +909,21 @@ namespace Brinoto.App.ViewModels
         private void RestoreSelection(string previous)
         {
             // The field is cleared directly, not through Selected, so the row from the previous
-            // load is not touched and no SelectionChanged fires for it. SelectById then selects
-            // the matching new row through the setter.
+            // load is not touched and no SelectionChanged fires merely for clearing it. SelectById
+            // then selects the matching new row through the setter. When no row matches, the loss
+            // of the selection is announced here.
+            ProfileItemViewModel old = _selected;
             _selected = null;
             foreach (ProfileItemViewModel item in _all) item.IsSelected = false;
             SelectById(previous);
+            if (old != null && _selected == null)
+            {
+                Raise(nameof(Selected));
+                Raise(nameof(HasSelection));
+                Remove.RaiseCanExecuteChanged();
+                var handler = SelectionChanged;
+                if (handler != null) handler(this, EventArgs.Empty);
+            }
         }
 
         private void Rebuild()

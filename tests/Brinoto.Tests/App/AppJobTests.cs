@@ -491,6 +491,10 @@ public class AppJobTests : IDisposable
         await shell.Profiles.Delete.ExecuteAsync(shell.Profiles.Find("p3"));
         Assert.Equal("p3", ((ProfileIdRequest)channel.Sent("profiles.remove")).ProfileId);
         Assert.Null(shell.Profiles.Find("p3"));
+        shell.Profiles.SelectById("p1");
+        shell.ConfirmAsync = (title, body) => Task.FromResult(false);
+        await shell.Profiles.Remove.ExecuteAsync(null);
+        Assert.Equal(1, channel.Count("profiles.remove"));
 
         shell.Profiles.Sort = ProfileSort.Latency;
         await shell.Profiles.MeasureAll.ExecuteAsync(null);
