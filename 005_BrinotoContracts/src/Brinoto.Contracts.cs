@@ -264,6 +264,14 @@ namespace Brinoto.Contracts.Transport {
           this.Dispatch(frame);
         }
       } catch (IpcProtocolException) {
+        // The stream cannot be resynchronized after a bad frame, so the connection is closed.
+        NamedPipeClientStream current = this.stream;
+        if (current != null) {
+          try {
+            current.Dispose();
+          } catch (IOException) {
+          }
+        }
       } catch (IOException) {
       } catch (ObjectDisposedException) {
       } finally {
