@@ -145,12 +145,7 @@ namespace Brinoto.Core.Connection
             Require(verdict, facts.TransactionCommitted, "transaction", ErrorCode.TransactionRecoveryRequired);
             RequireHealthy(verdict, facts.Verification, "verification", ErrorCode.ConnectivityVerificationFailed);
 
-            // DNS is stricter than the other subsystems here: Absent passes this check, Impaired
-            // passes and degrades below, and only Failed or Unknown fail it.
-            if (facts.Dns == SubsystemState.Failed || facts.Dns == SubsystemState.Unknown)
-            {
-                Fail(verdict, "dns", ErrorCode.DnsVerificationFailed);
-            }
+            RequireHealthy(verdict, facts.Dns, "dns", ErrorCode.DnsVerificationFailed);
 
             // Any unmet condition returns Failed before degradations are looked at, so a failed
             // verdict never carries degradation reasons.

@@ -42,6 +42,7 @@ public class ConnectedInvariantTests
     [Theory]
     [InlineData("engine", ErrorCode.EngineLost)]
     [InlineData("transaction", ErrorCode.TransactionRecoveryRequired)]
+    [InlineData("dns", ErrorCode.DnsVerificationFailed)]
     [InlineData("ipv6", ErrorCode.Ipv6LeakRisk)]
     public void AnUnmetConditionFailsTheConnectionWithItsOwnCode(string broken, ErrorCode expected)
     {
@@ -51,6 +52,7 @@ public class ConnectedInvariantTests
         {
             case "engine": facts.Engine = SubsystemState.Starting; facts.Verification = SubsystemState.Failed; break;
             case "transaction": facts.TransactionCommitted = false; break;
+            case "dns": facts.Dns = SubsystemState.Absent; break;
             case "ipv6": facts.Ipv6 = Ipv6Outcome.Leaking; facts.Engine = SubsystemState.Failed; break;
         }
 
