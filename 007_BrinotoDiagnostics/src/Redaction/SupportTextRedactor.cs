@@ -21,8 +21,9 @@ public static class SupportTextRedactor
     // Windows account names (DOMAIN\user): a word-ish segment and a backslash, followed by a user
     // part that stops at whitespace or the next backslash.
     // The leading backslash guard keeps a log file path (C:\Users\Name\file.log) intact:
-    // its "Users\Name" segment is a path tail, not an account.
-    private static readonly Regex Account = new Regex(@"(?<![\w\\])[A-Za-z0-9._-]{1,63}\\[^\s\\]+", Options);
+    // its "Users\Name" segment is a path tail, not an account. A segment that follows a path
+    // folder and a space (C:\Program Files\App) is the rest of that folder name, not an account.
+    private static readonly Regex Account = new Regex(@"(?<![\w\\])(?<!\\[^\s\\]*\s)[A-Za-z0-9._-]{1,63}\\[^\s\\]+", Options);
 
     // A dotted quad standing on its own. Quads that are part of a longer dotted or word token are
     // left alone. A leading "version=" / "contract=" / "engine=" label names the version of a binary

@@ -10,6 +10,7 @@ public class RedactionTests
     [InlineData("fetch https://sub.example.com/list?token=1 failed", "fetch [url] failed")]
     [InlineData("user CONTOSO\\alice signed in", "user [account] signed in")]
     [InlineData("log at C:\\Users\\Name\\service.log", "log at C:\\Users\\Name\\service.log")]
+    [InlineData("log at C:\\Program Files\\Brinoto\\service.log", "log at C:\\Program Files\\Brinoto\\service.log")]
     [InlineData("host=10.1.2.3 via 127.0.0.1", "host=[address] via 127.0.0.1")]
     [InlineData("engine version=136.0.7103.94 1.2.3.4.5", "engine version=136.0.7103.94 1.2.3.4.5")]
     [InlineData("gateway fe80::1 and 2001:db8:0:0:1 at 12:30:45, ::1 kept", "gateway [address] and [address] at 12:30:45, ::1 kept")]
