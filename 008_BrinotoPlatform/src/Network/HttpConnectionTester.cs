@@ -68,9 +68,14 @@ namespace Brinoto.Platform.Network
                 return outcome;
             }
 
-            // The cast assumes an http or https address; another supported scheme would throw
-            // here.
-            HttpWebRequest http = (HttpWebRequest)request;
+            // Only an http or https address yields an HttpWebRequest; another supported scheme is
+            // reported as a disallowed destination.
+            HttpWebRequest http = request as HttpWebRequest;
+            if (http == null)
+            {
+                outcome.Failure = ErrorCode.ConnectionTestRefused;
+                return outcome;
+            }
             http.Method = "GET";
             // A negative or over-large timeout makes this cast or the setter fail; the timeout is
             // expected to be positive and within Int32 milliseconds.
@@ -129,7 +134,12 @@ namespace Brinoto.Platform.Network
         {
             try
             {
-                // Unlike Test, this path runs no destination check before the request.
+                // As in Test, the destination is checked before the request.
+                if (CheckDestination(address) != ErrorCode.Success)
+                {
+                    return null;
+                }
+
                 WebRequest request = WebRequest.Create(address);
                 HttpWebRequest http = (HttpWebRequest)request;
                 http.Method = "GET";
