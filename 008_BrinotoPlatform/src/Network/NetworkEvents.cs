@@ -75,13 +75,17 @@ namespace Brinoto.Platform.Network
 
             if (handler == null) return;
 
-            try
+            var args = new PowerEventArgs(transition);
+            foreach (EventHandler<PowerEventArgs> single in handler.GetInvocationList())
             {
-                handler(this, new PowerEventArgs(transition));
-            }
-            catch (Exception)
-            {
-                // Nothing to recover on a service callback thread.
+                try
+                {
+                    single(this, args);
+                }
+                catch (Exception)
+                {
+                    // Nothing to recover on a service callback thread.
+                }
             }
         }
 
