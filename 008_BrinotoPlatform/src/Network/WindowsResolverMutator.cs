@@ -193,7 +193,7 @@ namespace Brinoto.Platform.Network
         internal static void Revert(NetworkStateKey key, NetworkStateValue original)
         {
             // Only the interface is checked here. The family is checked inside ApplyList, so a
-            // present static IPv6 original throws there.
+            // present IPv6 original throws there.
             NetworkInterfaceId id;
             if (!NetworkStateVocabulary.TryReadInterface(key, out id))
             {
@@ -203,7 +203,10 @@ namespace Brinoto.Platform.Network
             }
             // An absent original needs no action, because a resolver list is never deleted.
             if (!original.IsPresent) return;
-            if (NetworkStateVocabulary.IsDhcpResolvers(original))
+            AddressFamily family;
+            if (NetworkStateVocabulary.IsDhcpResolvers(original) &&
+                NetworkStateVocabulary.TryReadFamily(key, out family) &&
+                family == AddressFamily.Ipv4)
             {
                 // DHCP restore always allows storing for an offline adapter. This path waits for
                 // visibility but does not flush the cache.
