@@ -183,14 +183,16 @@ namespace Brinoto.Platform.Storage
                 string staging = _path + ".tmp";
                 System.IO.File.WriteAllText(staging, text, new UTF8Encoding(false));
 
-                // File.Move on this framework throws when the target exists, so the old store is
-                // deleted first. Between the delete and the move only the ".tmp" file holds the
-                // data.
+                // File.Move on this framework throws when the target exists, so an existing store
+                // is swapped for the staging file with File.Replace and is never absent from disk.
                 if (System.IO.File.Exists(_path))
                 {
-                    System.IO.File.Delete(_path);
+                    System.IO.File.Replace(staging, _path, null);
                 }
-                System.IO.File.Move(staging, _path);
+                else
+                {
+                    System.IO.File.Move(staging, _path);
+                }
             }
             catch (IOException exception)
             {
