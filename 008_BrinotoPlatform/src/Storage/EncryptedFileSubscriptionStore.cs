@@ -172,13 +172,16 @@ namespace Brinoto.Platform.Storage
                 string staging = _path + ".tmp";
                 System.IO.File.WriteAllText(staging, text, new UTF8Encoding(false));
 
-                // File.Move does not overwrite on this framework, so the existing store is deleted
-                // first; in between, only the ".tmp" file holds the data.
+                // File.Move does not overwrite on this framework, so an existing store is swapped
+                // with File.Replace and is never absent; a first save simply moves the file in.
                 if (System.IO.File.Exists(_path))
                 {
-                    System.IO.File.Delete(_path);
+                    System.IO.File.Replace(staging, _path, null);
                 }
-                System.IO.File.Move(staging, _path);
+                else
+                {
+                    System.IO.File.Move(staging, _path);
+                }
             }
             catch (IOException exception)
             {
