@@ -164,9 +164,9 @@ namespace Brinoto.Platform.Updates
                 {
                     actual += read;
 
-                    // The declared length is read for budgeting, but the expanded bytes are what is counted
+                    // The declared length is read for budgeting, so the expanded bytes are held to it
                     // for the copy.
-                    if (actual > 1073741824L)
+                    if (actual > entry.Length)
                         return new BrinotoError(ErrorCode.UpdateExtractionFailed, "A package entry expanded past what this client will write.");
 
                     output.Write(buffer, 0, read);
