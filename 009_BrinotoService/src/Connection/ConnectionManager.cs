@@ -616,7 +616,9 @@ namespace Brinoto.Service.Connection
                 _tunnelInterface = tunnelInterface;
                 // Every later read is reported against a baseline rather than against whatever
                 // happened before this attempt began.
-                _trafficBaseline = _traffic.Read(tunnelInterface);
+                try { _trafficBaseline = _traffic.Read(tunnelInterface); }
+                // An unreadable baseline stays null, and the counters are then reported whole.
+                catch (Exception e) when (!(e is OperationCanceledException)) { _trafficBaseline = null; }
             }
             Report(attempt, SubsystemKind.Tunnel, SubsystemState.Healthy);
 
