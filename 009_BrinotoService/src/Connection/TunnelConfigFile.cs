@@ -81,7 +81,7 @@ namespace Brinoto.Service.Connection
             }
 
             // The file's permissions are set after the content is written, so for that interval it
-            // carries the directory's inherited permissions.
+            // carries the permissions inherited from the restricted directory.
             if (_restrictAccess) RestrictFile(path);
 
             _path = path;
@@ -133,11 +133,10 @@ namespace Brinoto.Service.Connection
 
         private void EnsureRoot()
         {
-            // An existing directory keeps whatever permissions it already has; restriction is
-            // applied only when it is created here.
-            if (Directory.Exists(_root)) return;
+            // Restriction is applied to an existing directory as well, so files created inside
+            // inherit only the restricted rules from the start.
+            if (!Directory.Exists(_root)) Directory.CreateDirectory(_root);
 
-            Directory.CreateDirectory(_root);
             if (_restrictAccess) RestrictDirectory(_root);
         }
 
