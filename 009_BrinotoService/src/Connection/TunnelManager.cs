@@ -175,12 +175,13 @@ namespace Brinoto.Service.Connection
                 _recentOutput.Clear();
             }
 
-            // The job groups the engine process, so Stop can end it through the job as well as
-            // through Terminate.
-            job.TryAssign(System.Diagnostics.Process.GetProcessById(process.ProcessId));
-
             try
             {
+                // The job groups the engine process, so Stop can end it through the job as well as
+                // through Terminate.
+                try { job.TryAssign(System.Diagnostics.Process.GetProcessById(process.ProcessId)); }
+                catch (ArgumentException) { }
+
                 NetworkInterfaceId id = WaitForAdapter(settings.InterfaceName, process, cancellationToken);
                 lock (_gate)
                 {
