@@ -150,8 +150,8 @@ namespace Brinoto.Service.Ipc
         {
             var security = new PipeSecurity();
 
-            // Each allowed identity gets read/write and may create pipe instances, but it does not
-            // get change-permissions or ownership rights.
+            // Each allowed identity gets read/write, but it does not get instance-creation,
+            // change-permissions or ownership rights.
             foreach (var identity in _allowed)
             {
                 security.AddAccessRule(new PipeAccessRule(
@@ -162,7 +162,6 @@ namespace Brinoto.Service.Ipc
                         | PipeAccessRights.WriteAttributes
                         | PipeAccessRights.ReadExtendedAttributes
                         | PipeAccessRights.WriteExtendedAttributes
-                        | PipeAccessRights.CreateNewInstance
                         | PipeAccessRights.ReadPermissions,
                     AccessControlType.Allow));
             }
@@ -173,6 +172,18 @@ namespace Brinoto.Service.Ipc
                 new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
                 PipeAccessRights.FullControl,
                 AccessControlType.Allow));
+
+            // The account the service runs under may create further instances of its own pipe.
+            using (var current = WindowsIdentity.GetCurrent())
+            {
+                if (current.User != null)
+                {
+                    security.AddAccessRule(new PipeAccessRule(
+                        current.User,
+                        PipeAccessRights.CreateNewInstance,
+                        AccessControlType.Allow));
+                }
+            }
 
             return security;
         }
