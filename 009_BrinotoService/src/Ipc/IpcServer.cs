@@ -246,7 +246,7 @@ namespace Brinoto.Service.Ipc
             return new NamedPipeServerStream(
                 _pipeName,
                 PipeDirection.InOut,
-                _maximumConnections,
+                NamedPipeServerStream.MaxAllowedServerInstances,
                 PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous,
                 BufferSize,
