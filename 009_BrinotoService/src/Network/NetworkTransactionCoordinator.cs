@@ -381,6 +381,12 @@ namespace Brinoto.Service.Network
                 verificationCode = ErrorCode.OperationTimedOut;
                 verificationDetail = "Verification did not finish in time.";
             }
+            catch (Exception ex)
+            {
+                proved = false;
+                verificationCode = ErrorCode.NetVerificationFailed;
+                verificationDetail = "Verification could not be completed: " + ex.Message;
+            }
 
             // A success that races with cancellation is rolled back. Only a transaction that was
             // proved and still wanted is committed.
@@ -486,6 +492,13 @@ namespace Brinoto.Service.Network
                 catch (Exception ex) when (IsObservationFailure(ex))
                 {
                     observed = NetworkStateValue.Unreadable();
+                }
+
+                // The step stays Started here, so the reverter treats it as possibly applied.
+                if (!observed.Matches(step.After))
+                {
+                    return ApplyOutcome.Failed(ErrorCode.NetVerificationFailed,
+                        "A change was applied but was not observed to have taken effect.");
                 }
 
                 if (!TryAppend(JournalRecordFactory.StepApplied(transactionId, _instanceId, step.StepId, observed.Fingerprint), result))

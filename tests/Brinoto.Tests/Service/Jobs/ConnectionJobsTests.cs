@@ -150,6 +150,22 @@ public sealed class ConnectionJobsTests
     }
 
     [Fact]
+    public void AResolverChangeTheHostDoesNotTakeFailsTheConnectAndIsRolledBack()
+    {
+        using (ServiceUnderTest service = new ServiceUnderTest())
+        {
+            string profileId = service.AddServer();
+            service.Network.IgnoreApply = NetworkStateKind.Resolver;
+
+            RequestResult result = service.Call("connection.connect", new ConnectRequest { ProfileId = profileId });
+
+            Assert.Equal(ErrorCode.NetVerificationFailed, result.Error.Code);
+            Assert.Equal(0, service.Network.Count);
+            Assert.Equal(TransactionState.RolledBack, Assert.Single(service.Journal().Transactions).State);
+        }
+    }
+
+    [Fact]
     public void AChangedNetworkOrAResumeRebuildsTheConnectionButTheEchoOfItsOwnChangesDoesNot()
     {
         using (ServiceUnderTest service = new ServiceUnderTest())

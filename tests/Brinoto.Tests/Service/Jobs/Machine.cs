@@ -196,6 +196,9 @@ internal sealed class FakeNetwork : INetworkMutationProvider
     /// <summary>Changes of this kind are refused.</summary>
     public NetworkStateKind? RefuseApply { get; set; }
 
+    /// <summary>Changes of this kind are accepted but not made.</summary>
+    public NetworkStateKind? IgnoreApply { get; set; }
+
     /// <summary>Putting back a value of this kind is refused.</summary>
     public NetworkStateKind? RefuseRevert { get; set; }
 
@@ -229,7 +232,7 @@ internal sealed class FakeNetwork : INetworkMutationProvider
     {
         BeforeApply?.Invoke(key);
         if (RefuseApply == key.Kind) throw new NetworkMutationException(ErrorCode.NetworkOperationFailed, "refused");
-        Set(key, desired);
+        if (IgnoreApply != key.Kind) Set(key, desired);
         return Task.CompletedTask;
     }
 
