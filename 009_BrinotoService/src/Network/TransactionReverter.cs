@@ -102,6 +102,14 @@ namespace Brinoto.Service.Network
                     observed = failure == ErrorCode.Success && RecoveryPolicy.RequiresAction(decision)
                         ? await ObserveQuietly(provider, step.Key, options.ObserveTimeout, cancellationToken).ConfigureAwait(false)
                         : observed;
+
+                    if (failure == ErrorCode.Success && RecoveryPolicy.RequiresAction(decision)
+                        && !observed.Matches(step.Before))
+                    {
+                        failure = ErrorCode.NetworkRestoreFailed;
+                        failureDetail = "The setting read back after the restore did not match its earlier value.";
+                        decision = RecoveryDecision.RestoreFailed;
+                    }
                 }
 
                 NetworkStateValue result = observed;
