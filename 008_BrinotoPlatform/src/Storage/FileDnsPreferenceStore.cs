@@ -196,15 +196,16 @@ namespace Brinoto.Platform.Storage
                     json,
                     new UTF8Encoding(false));
 
-                // File.Move in .NET Framework throws if the destination exists, so the old file is
-                // deleted first. A crash between the delete and the move leaves only the .tmp
-                // file, and Load then returns the default.
+                // File.Move in .NET Framework throws if the destination exists, so an existing
+                // file is swapped with File.Replace and is never absent from disk.
                 if (File.Exists(_path))
                 {
-                    File.Delete(_path);
+                    File.Replace(temporaryPath, _path, null);
                 }
-
-                File.Move(temporaryPath, _path);
+                else
+                {
+                    File.Move(temporaryPath, _path);
+                }
             }
             catch (IOException e)
             {
