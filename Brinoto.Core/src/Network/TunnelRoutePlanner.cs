@@ -168,7 +168,7 @@ namespace Brinoto.Core.Network
 
             // The cap of 64 applies to the finished plan. Each distinct server address, each IPv4
             // default-route adapter and each capture half adds one step.
-            if (steps.Count > 64)
+            if (steps.Count > NetworkChangePlan.MaximumStepCount)
             {
                 return TunnelPlanResult.Failed(
                     ErrorCode.UnsupportedNetworkTopology,
