@@ -334,10 +334,10 @@ namespace Brinoto.Core.Network
 
             // These prefixes become step ids such as capture4.lower; ids must stay distinct within
             // a plan.
-            string family6 = family == AddressFamily.Ipv6 ? "capture6" : "capture4";
+            string stepIdPrefix = family == AddressFamily.Ipv6 ? "capture6" : "capture4";
 
-            AddCaptureRoute(zero, tunnelGateway, tunnelInterface, family6 + ".lower", steps);
-            AddCaptureRoute(upper, tunnelGateway, tunnelInterface, family6 + ".upper", steps);
+            AddCaptureRoute(zero, tunnelGateway, tunnelInterface, stepIdPrefix + ".lower", steps);
+            AddCaptureRoute(upper, tunnelGateway, tunnelInterface, stepIdPrefix + ".upper", steps);
         }
 
         private static void AddCaptureRoute(
