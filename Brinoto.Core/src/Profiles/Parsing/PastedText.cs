@@ -111,8 +111,7 @@ namespace Brinoto.Core.Profiles.Parsing
 
             // A single Replace pass shortens each run of three newlines but can leave longer runs.
             // Token splitting does not depend on it.
-            string result = builder.ToString().Replace("\n\n\n", "\n\n").Trim();
-            return result;
+            return builder.ToString().Replace("\n\n\n", "\n\n").Trim();
         }
 
         /// <summary>Finds every link and subscription address in <paramref name="text"/>, in document order.</summary>
