@@ -113,8 +113,7 @@ namespace Brinoto.Platform.Network
                 return false;
             }
             var row = new MibIpInterfaceRow();
-            // 2 and 23 are the Windows values for AF_INET and AF_INET6.
-            row.Family = (family == AddressFamily.Ipv6) ? (ushort)23 : (ushort)2;
+            row.Family = (family == AddressFamily.Ipv6) ? NativeMethods.AfInet6 : NativeMethods.AfInet;
             row.InterfaceLuid = id.Luid;
             // The native row has a fixed array of 16 zone indices, which must be allocated before
             // marshalling.
@@ -136,7 +135,7 @@ namespace Brinoto.Platform.Network
             // for.
             if (row.InterfaceLuid != id.Luid ||
                 row.InterfaceIndex != index ||
-                row.Family != ((family == AddressFamily.Ipv6) ? (ushort)23 : (ushort)2))
+                row.Family != ((family == AddressFamily.Ipv6) ? NativeMethods.AfInet6 : NativeMethods.AfInet))
             {
                 return false;
             }
@@ -162,7 +161,7 @@ namespace Brinoto.Platform.Network
                 return false;
             }
             var row = new MibIpInterfaceRow();
-            row.Family = (family == AddressFamily.Ipv6) ? (ushort)23 : (ushort)2;
+            row.Family = (family == AddressFamily.Ipv6) ? NativeMethods.AfInet6 : NativeMethods.AfInet;
             row.InterfaceLuid = id.Luid;
             row.ZoneIndices = new uint[16];
             uint result;
