@@ -140,8 +140,7 @@ namespace Brinoto.Platform.Network
                     return null;
                 }
 
-                WebRequest request = WebRequest.Create(address);
-                HttpWebRequest http = (HttpWebRequest)request;
+                HttpWebRequest http = (HttpWebRequest)WebRequest.Create(address);
                 http.Method = "GET";
                 http.Timeout = (int)timeout.TotalMilliseconds;
                 http.ReadWriteTimeout = (int)timeout.TotalMilliseconds;
