@@ -133,7 +133,7 @@ namespace Brinoto.Engines.SingBox
 
             // Automatic routing and redirection are all off, so sing-box adds no routes of its
             // own; traffic reaches the adapter only through routes set elsewhere.
-            JObject inbound = new JObject
+            return new JObject
             {
                 ["type"] = "tun",
                 ["tag"] = TunInboundTag,
@@ -145,14 +145,12 @@ namespace Brinoto.Engines.SingBox
                 ["auto_redirect"] = false,
                 ["stack"] = StackName(settings.Stack)
             };
-
-            return inbound;
         }
 
         private static JObject BuildProxyOutbound(TunnelSettings settings)
         {
             // SOCKS5 to the local listener.
-            JObject outbound = new JObject
+            return new JObject
             {
                 ["type"] = "socks",
                 ["tag"] = ProxyOutboundTag,
@@ -160,8 +158,6 @@ namespace Brinoto.Engines.SingBox
                 ["server_port"] = settings.LocalProxyPort,
                 ["version"] = "5"
             };
-
-            return outbound;
         }
 
         private static string StackName(TunnelStack stack)
