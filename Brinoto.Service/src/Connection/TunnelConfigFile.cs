@@ -40,7 +40,7 @@ namespace Brinoto.Service.Connection
         /// <summary>
         /// Where the document currently is, null once removed.
         /// </summary>
-        public string Path_
+        public string CurrentPath
         {
             get { return _path; }
         }
