@@ -520,7 +520,7 @@ namespace Brinoto.Service.Connection
             RememberProbeTarget(profile, preflight);
             lock (_stateGate) _facts.ProfileValidated = true;
 
-            if ((await AdvanceAsync(attempt, ConnectionPhase.StartingEngine, metrics).ConfigureAwait(false)) is ConnectionResult connectingPhase) return connectingPhase;
+            if ((await AdvanceAsync(attempt, ConnectionPhase.StartingEngine, metrics).ConfigureAwait(false)) is ConnectionResult startingEnginePhase) return startingEnginePhase;
 
             // Engine before the TUN, and the TUN before the routes. A route installed before the
             // engine is listening would blackhole the machine even though the tunnel "came up".
@@ -548,7 +548,7 @@ namespace Brinoto.Service.Connection
             }
 
             // The local listener has to be proven before anything points routes at it.
-            if ((await AdvanceAsync(attempt, ConnectionPhase.WaitingForEngine, metrics).ConfigureAwait(false)) is ConnectionResult engineReady) return engineReady;
+            if ((await AdvanceAsync(attempt, ConnectionPhase.WaitingForEngine, metrics).ConfigureAwait(false)) is ConnectionResult waitingForEnginePhase) return waitingForEnginePhase;
             Report(attempt, SubsystemKind.LocalProxy, SubsystemState.Starting);
             if (!(await WaitForLocalProxyAsync(proxyPort, cancellationToken).ConfigureAwait(false)))
             {
@@ -558,7 +558,7 @@ namespace Brinoto.Service.Connection
             Report(attempt, SubsystemKind.LocalProxy, SubsystemState.Healthy);
             steps.Mark("socksReady");
 
-            if ((await AdvanceAsync(attempt, ConnectionPhase.PreparingNetwork, metrics).ConfigureAwait(false)) is ConnectionResult dnsVerifyingPhase) return dnsVerifyingPhase;
+            if ((await AdvanceAsync(attempt, ConnectionPhase.PreparingNetwork, metrics).ConfigureAwait(false)) is ConnectionResult preparingNetworkPhase) return preparingNetworkPhase;
             var underlay = preflight.Underlay ?? _underlay.Read();
             // Only an IPv4 default route is looked for. Without one, the attempt fails here,
             // before the tunnel or any route is set up.
@@ -595,7 +595,7 @@ namespace Brinoto.Service.Connection
             }
             lock (_stateGate) _facts.NetworkDnsAccepted = resolvers.LeakAccepted;
 
-            if ((await AdvanceAsync(attempt, ConnectionPhase.StartingTunnel, metrics).ConfigureAwait(false)) is ConnectionResult applyingPhase) return applyingPhase;
+            if ((await AdvanceAsync(attempt, ConnectionPhase.StartingTunnel, metrics).ConfigureAwait(false)) is ConnectionResult startingTunnelPhase) return startingTunnelPhase;
 
             Report(attempt, SubsystemKind.Tunnel, SubsystemState.Starting);
             var tunnelSettings = new TunnelSettings { LocalProxyPort = proxyPort };
@@ -649,7 +649,7 @@ namespace Brinoto.Service.Connection
                 _facts.ServerBypassValid = true;
             }
 
-            if ((await AdvanceAsync(attempt, ConnectionPhase.ConfiguringRoutes, metrics).ConfigureAwait(false)) is ConnectionResult routesVerifyingPhase) return routesVerifyingPhase;
+            if ((await AdvanceAsync(attempt, ConnectionPhase.ConfiguringRoutes, metrics).ConfigureAwait(false)) is ConnectionResult configuringRoutesPhase) return configuringRoutesPhase;
             Report(attempt, SubsystemKind.Routes, SubsystemState.Starting);
 
             // The steps are announced one at a time, as the transaction actually reaches them,
