@@ -285,7 +285,7 @@ public sealed class ReconnectCoordinator : IDisposable
 	/// </summary>
 	/// <remarks>
 	/// This is the mechanism behind the rule that user cancellation must win even while
-	/// a backoff delay is running (<c>RT-05-CONN-010</c>): disarming the timer alone
+	/// a backoff delay is running: disarming the timer alone
 	/// would let a wait that had already fired slip through, so the flag is what
 	/// actually closes that window.
 	/// </remarks>
@@ -306,7 +306,7 @@ public sealed class ReconnectCoordinator : IDisposable
 	/// <summary>
 	/// Clears the budget and the cancelled state, for a run the user chose to start or
 	/// an established session that has been stable long enough to prove the budget
-	/// should not still count (<c>RT-05-CONN-011</c>).
+	/// should not still count.
 	/// </summary>
 	public void Reset()
 	{

@@ -4,10 +4,9 @@ using Brinoto.Diagnostics.Logging;
 using Brinoto.Platform.Network;
 using Brinoto.Service.Network;
 
-// The outcome of the auto/override/encrypted resolver decision
-// (RT-05-NWT-014..016, RT-05-CONN-004). Fail-closed: Refused carries an
-// ErrorCode and no plan, so a caller cannot accidentally proceed on a plan
-// it forgot to check - Succeeded is false and Plan is null.
+// The outcome of the auto/override/encrypted resolver decision. Fail-closed:
+// Refused carries an ErrorCode and no plan, so a caller cannot accidentally
+// proceed on a plan it forgot to check - Succeeded is false and Plan is null.
 namespace Brinoto.Service.Connection;
 
 public sealed class ResolverSelectionResult
