@@ -622,7 +622,7 @@ namespace Brinoto.Service.Connection
             }
             Report(attempt, SubsystemKind.Tunnel, SubsystemState.Healthy);
 
-            var request = new TunnelPlanRequest(underlay, tunnelInterface, NetworkAddress.Parse("100.87.0.1"))
+            var request = new TunnelPlanRequest(underlay, tunnelInterface, NetworkAddress.Parse(TunnelSettings.DefaultIpv4Address))
             {
                 EngineRunsOnHost = true,
                 Ipv6Policy = Ipv6TunnelPolicy.NativeTunnelOrBypass,
