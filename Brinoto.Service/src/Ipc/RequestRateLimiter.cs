@@ -27,7 +27,7 @@ namespace Brinoto.Service.Ipc
         private bool _hasExpensive;
 
         public RequestRateLimiter()
-            : this(50, IpcLimits.ExpensiveRequestInterval, null)
+            : this(IpcLimits.MaximumRequestsPerSecond, IpcLimits.ExpensiveRequestInterval, null)
         {
         }
 
