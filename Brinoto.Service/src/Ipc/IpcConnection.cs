@@ -168,7 +168,7 @@ namespace Brinoto.Service.Ipc
                 // The queue holds at most 256 events. When it is full the oldest is dropped, so a
                 // client that does not read sees the most recent events rather than stalling the
                 // hub.
-                if (_queue.Count >= 256)
+                if (_queue.Count >= IpcLimits.MaximumQueuedEventsPerConnection)
                 {
                     _queue.Dequeue();
                     Interlocked.Increment(ref _droppedEvents);
