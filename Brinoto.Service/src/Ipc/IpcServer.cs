@@ -53,7 +53,7 @@ namespace Brinoto.Service.Ipc
             IpcSecurityPolicy policy,
             EventHub hub,
             Logger logger,
-            int maximumConnections = 8)
+            int maximumConnections = IpcLimits.MaximumConcurrentConnections)
         {
             if (string.IsNullOrEmpty(pipeName)) { throw new ArgumentException("A pipe name is required.", "pipeName"); }
             if (dispatcher == null) { throw new ArgumentNullException("dispatcher"); }
