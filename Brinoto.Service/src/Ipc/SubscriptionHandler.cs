@@ -47,7 +47,7 @@ namespace Brinoto.Service.Ipc
                     ErrorCode.InvalidRequest, "The subscription payload did not decode.");
             }
             // At most 16 topics per request; 17 is refused whole, and nothing is applied.
-            if (request.Topics.Count > 16)
+            if (request.Topics.Count > IpcLimits.MaximumTopicsPerRequest)
             {
                 return RequestResult.Failure(
                     ErrorCode.MalformedPayload, "Too many topics in one request.");
