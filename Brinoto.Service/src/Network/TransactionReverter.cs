@@ -112,17 +112,15 @@ namespace Brinoto.Service.Network
                     }
                 }
 
-                NetworkStateValue result = observed;
-
                 if (!WriteMark(journal, log, JournalRecordFactory.StepReverted(transactionId, instanceId, step.StepId, decision,
-                    result.Fingerprint, failure)))
+                    observed.Fingerprint, failure)))
                 {
                     summary.JournalFailed = true;
                     return summary;
                 }
 
                 step.Decision = decision;
-                step.ObservedFingerprint = result.Fingerprint;
+                step.ObservedFingerprint = observed.Fingerprint;
                 Record(summary, step, decision, failure, failureDetail, log, transactionId);
             }
 
