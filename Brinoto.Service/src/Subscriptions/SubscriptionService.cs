@@ -306,8 +306,7 @@ namespace Brinoto.Service.Subscriptions
             // server listed at the same place keeps its id across refreshes.
             for (var index = 0; index < decoded.Profiles.Count; index++)
             {
-                var profile = Rebuild(decoded.Profiles[index], ProfileRegistry.SubscriptionProfileId(record.Id, index + 1), record.Id);
-                kept.Add(profile);
+                kept.Add(Rebuild(decoded.Profiles[index], ProfileRegistry.SubscriptionProfileId(record.Id, index + 1), record.Id));
             }
 
             var activeRetained = false;
