@@ -224,8 +224,7 @@ namespace Brinoto.Service
             RequestDispatcher dispatcher = Compose(withFileLog);
 
             // The server is created last, after every handler exists, so no client request can
-            // reach a half-built host. The last argument caps concurrent pipe instances, but only
-            // IpcServer's code settles that; here it is 8.
+            // reach a half-built host. The last argument caps concurrent clients.
             _server = new IpcServer(_pipeName, dispatcher, _policy, _hub, _logger, IpcLimits.MaximumConcurrentConnections);
             _server.Start();
             if (waitForPipe && !_server.WaitUntilListening(TimeSpan.FromSeconds(10)))
