@@ -412,14 +412,19 @@ namespace Brinoto.App.ViewModels
                 _selected = value;
                 if (_selected != null) _selected.IsSelected = true;
 
-                Raise(nameof(Selected));
-                Raise(nameof(HasSelection));
-                // Remove can only run with a selection, so its enabled state follows this.
-                Remove.RaiseCanExecuteChanged();
-
-                var handler = SelectionChanged;
-                if (handler != null) handler(this, EventArgs.Empty);
+                AnnounceSelection();
             }
+        }
+
+        private void AnnounceSelection()
+        {
+            Raise(nameof(Selected));
+            Raise(nameof(HasSelection));
+            // Remove can only run with a selection, so its enabled state follows this.
+            Remove.RaiseCanExecuteChanged();
+
+            var handler = SelectionChanged;
+            if (handler != null) handler(this, EventArgs.Empty);
         }
 
         public bool HasSelection { get { return _selected != null; } }
@@ -916,14 +921,7 @@ namespace Brinoto.App.ViewModels
             _selected = null;
             foreach (ProfileItemViewModel item in _all) item.IsSelected = false;
             SelectById(previous);
-            if (old != null && _selected == null)
-            {
-                Raise(nameof(Selected));
-                Raise(nameof(HasSelection));
-                Remove.RaiseCanExecuteChanged();
-                var handler = SelectionChanged;
-                if (handler != null) handler(this, EventArgs.Empty);
-            }
+            if (old != null && _selected == null) AnnounceSelection();
         }
 
         private void Rebuild()
