@@ -209,7 +209,8 @@ namespace Brinoto.Service.Engines
             _disposed = true;
             _stopRequested = true;
             // Waits at most five seconds for an in-flight operation; the engine is stopped whether
-            // or not the lock was obtained.
+            // or not the lock was obtained. The semaphore is left undisposed, because that operation
+            // still releases it and a later Start or Stop still waits on it.
             bool acquired = _lifecycle.Wait(TimeSpan.FromSeconds(5.0));
             try
             {
@@ -221,7 +222,6 @@ namespace Brinoto.Service.Engines
                 {
                     _lifecycle.Release();
                 }
-                _lifecycle.Dispose();
             }
         }
 
@@ -545,8 +545,9 @@ namespace Brinoto.Service.Engines
             lock (_stateGate)
             {
                 // Drops exits from a process that has already been replaced or cleared by
-                // StopCore, so only the current engine's exit can start crash handling.
-                if (!ReferenceEquals(exited, _process))
+                // StopCore, so only the current engine's exit can start crash handling. An exit
+                // while Starting is the readiness loop's to report as a failed start.
+                if (!ReferenceEquals(exited, _process) || _state == EngineRunState.Starting)
                 {
                     return;
                 }

@@ -79,6 +79,14 @@ public sealed class EngineJobsTests
             Assert.Equal("Failed", status.State);
             Assert.Equal((int)ErrorCode.EngineExitedEarly, status.LastErrorCode);
             Assert.Null(status.SocksPort);
+
+            // An engine that exits while the start still waits for it fails that start, and no
+            // restart follows it.
+            service.Machine.ExitAtOnce = null;
+            service.Machine.ExitDuringStart = TimeSpan.FromMilliseconds(300);
+            Assert.Equal(ErrorCode.EngineExitedEarly, service.Call("engine.start", new EngineStartRequest { ProfileId = profileId }).Error.Code);
+            Assert.False(Scratch.Until(() => service.Machine.Launches.Count > 2, 2));
+            Assert.Equal("Failed", service.Answer<EngineStatusResponse>("engine.status").State);
         }
     }
 
@@ -112,6 +120,11 @@ public sealed class EngineJobsTests
             Assert.Equal(3, failed.RestartCount);
             Assert.Equal(3, machine.Launches.Count);
             lock (seen) Assert.Equal(2, seen.FindAll(s => s.State == EngineRunState.Restarting && s.LastError == ErrorCode.EngineCrashed).Count);
+
+            // Once disposed, the supervisor refuses a start and still answers a stop.
+            supervisor.Dispose();
+            Assert.Equal("The supervisor has been disposed.", supervisor.Start(profile, CompatibilityPolicy.SecureOnly).Error.TechnicalDetail);
+            Assert.True(supervisor.Stop().Succeeded);
         }
         Scratch.Delete(root);
     }

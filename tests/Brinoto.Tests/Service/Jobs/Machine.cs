@@ -269,6 +269,9 @@ internal sealed class FakeMachine : IProcessLauncher, IUnderlayReader, IConnecti
     /// <summary>Running engines exit with code 2 this long after their listener is first reached.</summary>
     public TimeSpan? CrashAfter { get; set; }
 
+    /// <summary>Engines exit with code 2 this long after launch, before their listener opens.</summary>
+    public TimeSpan? ExitDuringStart { get; set; }
+
     public bool Online { get; set; } = true;
 
     /// <summary>Called when traffic through the applied routes is checked.</summary>
@@ -281,6 +284,8 @@ internal sealed class FakeMachine : IProcessLauncher, IUnderlayReader, IConnecti
         lock (Launches) Launches.Add(request);
         FakeProcess process = ExitAtOnce is int code
             ? FakeProcess.Dead(code, "failed to load config: bad outbound")
+            : ExitDuringStart is TimeSpan after
+            ? FakeProcess.Exiting(after)
             : FakeProcess.Listening((int)JObject.Parse(request.StandardInput)["inbounds"][0]["port"], CrashAfter);
         lock (Processes) Processes.Add(process);
         return process;
@@ -389,6 +394,13 @@ internal sealed class FakeProcess : ILaunchedProcess
     }
 
     public static FakeProcess Dead(int code, string lastWords) => new FakeProcess(null, lastWords, code);
+
+    public static FakeProcess Exiting(TimeSpan after)
+    {
+        FakeProcess process = new FakeProcess(new TcpListener(IPAddress.Loopback, 0), "failed to open the inbound", null);
+        process._crash = new Timer(_ => process.Exit(2), null, after, Timeout.InfiniteTimeSpan);
+        return process;
+    }
 
     public event EventHandler<ProcessOutputEventArgs> OutputReceived;
 
