@@ -69,7 +69,7 @@ namespace Brinoto.Service.Ipc
                 // The exception goes only to the log; the reply below carries no type, message or
                 // stack.
                 _logger.Error("An IPC handler threw", ex, new LogField("method", method), new LogField("connectionId", context.ConnectionId));
-                return RequestResult.Failure(ErrorCode.UnsupportedVersion, "The handler failed. See the service log for detail.");
+                return RequestResult.Failure(ErrorCode.Internal, "The handler failed. See the service log for detail.");
             }
         }
     }

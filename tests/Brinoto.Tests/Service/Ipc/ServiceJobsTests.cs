@@ -99,7 +99,7 @@ public sealed class ServiceJobsTests
     {
         var dispatcher = new RequestDispatcher(new[] { new NamedHandler(IpcMethods.Ping) }, new Logger("t", new List<ILogSink>()));
         RequestResult result = dispatcher.Dispatch(IpcMethods.Ping, null, new RequestContext("c", null, new TestClient()));
-        Assert.Equal(ErrorCode.UnsupportedVersion, result.Error.Code);
+        Assert.Equal(ErrorCode.Internal, result.Error.Code);
         Assert.DoesNotContain("boom", result.Error.TechnicalDetail);
     }
 
