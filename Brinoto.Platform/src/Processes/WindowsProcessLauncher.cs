@@ -187,11 +187,13 @@ namespace Brinoto.Platform.Processes
             /// <summary>
             /// _gate guards disposal and exit-state queries; _earlyGate guards the subscriber list
             /// together with the early-output queue, so a line is either queued or delivered, never
-            /// lost between the two.
+            /// lost between the two. _deliveryGate is held while lines are handed to subscribers, so
+            /// a live line waits until the replay before it is done.
             /// </summary>
             private readonly object _gate = new object();
             private readonly Queue<ProcessOutputEventArgs> _early = new Queue<ProcessOutputEventArgs>();
             private readonly object _earlyGate = new object();
+            private readonly object _deliveryGate = new object();
             private bool _disposed;
             private int _exitRaised;
             private EventHandler<ProcessOutputEventArgs> _outputReceived;
@@ -223,36 +225,40 @@ namespace Brinoto.Platform.Processes
             {
                 add
                 {
-                    // Early output is replayed onto the first subscriber, in order and exactly once. The
-                    // handlers run after the lock is released, so a subscriber cannot wedge the reader threads.
+                    // Early output is replayed onto the first subscriber, in order and exactly once,
+                    // before any live line. The handlers run after _earlyGate is released, so a
+                    // subscriber cannot wedge the reader threads while they queue lines.
                     ProcessOutputEventArgs[] replay = null;
-                    lock (_earlyGate)
+                    lock (_deliveryGate)
                     {
-                        _outputReceived += value;
-                        // Replay happens once only; later subscribers get live lines only.
-                        if (!_replayed && _early.Count > 0)
+                        lock (_earlyGate)
                         {
-                            _replayed = true;
-                            replay = _early.ToArray();
-                            _early.Clear();
+                            _outputReceived += value;
+                            // Replay happens once only; later subscribers get live lines only.
+                            if (!_replayed && _early.Count > 0)
+                            {
+                                _replayed = true;
+                                replay = _early.ToArray();
+                                _early.Clear();
+                            }
                         }
-                    }
 
-                    // Replay runs outside the lock; a handler that throws is ignored so the
-                    // remaining lines are still delivered.
-                    if (replay == null || value == null)
-                    {
-                        return;
-                    }
-
-                    for (int i = 0; i < replay.Length; i++)
-                    {
-                        try
+                        // Replay runs outside _earlyGate; a handler that throws is ignored so the
+                        // remaining lines are still delivered.
+                        if (replay == null || value == null)
                         {
-                            value(this, replay[i]);
+                            return;
                         }
-                        catch (Exception)
+
+                        for (int i = 0; i < replay.Length; i++)
                         {
+                            try
+                            {
+                                value(this, replay[i]);
+                            }
+                            catch (Exception)
+                            {
+                            }
                         }
                     }
                 }
@@ -498,12 +504,15 @@ namespace Brinoto.Platform.Processes
                     }
                 }
 
-                try
+                lock (_deliveryGate)
                 {
-                    handler(this, args);
-                }
-                catch (Exception)
-                {
+                    try
+                    {
+                        handler(this, args);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
 
