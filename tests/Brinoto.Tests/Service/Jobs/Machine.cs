@@ -397,7 +397,7 @@ internal sealed class FakeProcess : ILaunchedProcess
 
     public static FakeProcess Exiting(TimeSpan after)
     {
-        FakeProcess process = new FakeProcess(new TcpListener(IPAddress.Loopback, 0), "failed to open the inbound", null);
+        FakeProcess process = new FakeProcess(null, "failed to open the inbound", null);
         process._crash = new Timer(_ => process.Exit(2), null, after, Timeout.InfiniteTimeSpan);
         return process;
     }
@@ -431,7 +431,7 @@ internal sealed class FakeProcess : ILaunchedProcess
             if (!IsRunning) return;
             IsRunning = false;
             ExitCode = code;
-            _listener.Stop();
+            _listener?.Stop();
         }
         Exited?.Invoke(this, EventArgs.Empty);
     }
